@@ -1,0 +1,8 @@
+using UnityEngine;
+
+namespace SeltaVik
+{
+    public partial class Game : MonoBehaviour
+    {
+    }
+}
