@@ -413,7 +413,7 @@ namespace SeltaVik
                 : "ui/nightfire_portrait_framed_v4");
 
         /// <summary>Creates a child object with a sprite renderer.</summary>
-        public static SpriteRenderer Renderer(Transform parent, string name, Sprite s, Material m, int order)
+        public static SpriteRenderer Renderer(Transform parent, string name, Sprite s, Material m, int order = 0)
         {
             var go = new GameObject(name);
             // false keeps local position, rotation and scale so the child sits at the parent's

@@ -33,6 +33,11 @@ namespace SeltaVik {
       return null;
     }
     public bool Has(string name) => clips.ContainsKey(name);
+    // Frame count of a state's first clip in any direction, 0 when the state has none.
+    public int Frames(string state) {
+      foreach (var kv in clips) if (kv.Key.StartsWith(state + "_")) return kv.Value.frames.Length;
+      return 0;
+    }
     // The lit counterpart of a frame, when the glyph has one.
     public Sprite Emissive(Sprite frame) => frame != null && emissive.TryGetValue(frame, out var e) ? e : null;
   }

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using SeltaVik.Ui;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.Controls;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
-using J = MiniJSON.Json;
 
 namespace SeltaVik
 {

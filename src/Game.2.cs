@@ -136,7 +136,7 @@ namespace SeltaVik
 
         public string MusicScene => cutscene != null ? cutscene.SceneId : "";
 
-        public void ShowStory(string id, Action after)
+        public void ShowStory(string id, Action after = null)
         {
             // Field scenes play in the world and call the continuation at once without switching
             // mode or recording progress.

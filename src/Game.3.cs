@@ -113,7 +113,7 @@ namespace SeltaVik
             // stage 3 at full level gives 1.08.
             return (Prefs.difficulty<=1?Mathf.Lerp(.82f,1f,Mathf.Clamp01((level-1)/9f)):1f)*(1f+Mathf.Max(0,stage-1)*.04f);
         }
-        public Foe SpawnEnemy(string kind,Vector2 pos,bool isBoss)
+        public Foe SpawnEnemy(string kind,Vector2 pos,bool isBoss=false)
         {if(kind=="boss")kind="patchwork_titan";if(kind=="warden")kind="bear";if(!GameData.Profiles.ContainsKey(kind))kind="wolf";
             GameObject go=new GameObject("Foe_"+kind);go.transform.SetParent(actorsRoot,false);
             Foe f=go.AddComponent<Foe>();f.Position=world.NearestWalkable(pos);f.Setup(this,kind,isBoss,EnemyLevel(isBoss));

@@ -364,7 +364,7 @@ public partial class Game : MonoBehaviour
 				// window rather than letting the hero choose a skill it never uses.
 				float cost = s == 4 && (h.InMech || h.InProtocol) ? 0f : h.stats.costs[s];
 				if (!Hero.SkillUnlocked(h.level, s) || h.cooldowns[s] > 0 || h.resource < cost) continue;
-				io.pressed.Add(s == 4 ? Act.Equipment : (Act)(2 + s)); break;
+				io.pressed.Add(s == 4 ? Act.Ultimate : (Act)(2 + s)); break;
 			}
 			if (h.CoreUnlocked && h.resource > 75f && h.BufferedSkill < 0)
 				io.pressed.Add(Act.Core);

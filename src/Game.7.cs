@@ -3,7 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
-using static V;
+using static SeltaVik.V;
 
 namespace SeltaVik
 {

@@ -21,31 +21,31 @@ public static class GameData
       crit=.22f,critDamage=1.75f,rate=.29f,resource="FOCUS",regen=10,onHit=4,primaryScale=.56f,
       skills=new[]{"Ember Shot","Volley","Shadow Step","Inferno Trap","Phoenix Ascendant"},
       skillCopy=new[]{"A precise burning arrow. Hold to keep firing.","Drive a powerful piercing ember shot through your targets.","Rain a delayed volley of arrows across the target area.","Evade through danger in a rush of shadow. Brief invulnerability.","Place a burning trap that erupts when enemies step close.","Level 10: loose a penetrating phoenix that burns through every foe in its path."},
-      costs=new float[]{18,28,15,24,60},cooldowns=new[]{3.5f,7,3,8,24},accent=HexColor.Hex("ff7a2e"),baseAttributes=new[]{12,22,10,16},growth=new[]{1,3,1,2},primaryAttribute="dexterity",usesAttack=true,portrait="ui/nightfire_portrait_framed_v4",element="fire"}},
+      costs=new float[]{18,28,15,24,60},cooldowns=new[]{3.5f,7,3,8,24},accent=V.Hex("ff7a2e"),baseAttributes=new[]{12,22,10,16},growth=new[]{1,3,1,2},primaryAttribute="dexterity",usesAttack=true,portrait="ui/nightfire_portrait_framed_v4",element="fire"}},
     {"angela",new HeroClass{key="angela",name="LIGHTSTORM",role="SORCERESS",tag="MAGIC / AREA / CONTROL",
       description="Brighter worlds ahead.\nStorm lightning, arcane force and frost.",health=310,attack=22,spell=36,speed=245,armor=7,
       crit=.12f,critDamage=1.75f,rate=.36f,resource="ARCANE POWER",regen=5,onHit=5,primaryScale=.52f,
       skills=new[]{"Ball Lightning","Arcane Nova","Blink","Static Field","Crown of the Storm"},
       skillCopy=new[]{"Launch a focused arcane bolt. Hold to keep casting.","Hurl a crackling ball of lightning that bursts on impact.","Release an arcane blast around you that hurls enemies back.","Blink through danger and reposition.","Charge the ground with a static field that keeps arcing through enemies.","Level 10: call down a crown of storm lightning on the target area."},
-      costs=new float[]{20,25,15,30,65},cooldowns=new[]{3,6,3,8,23f},accent=HexColor.Hex("9a7bff"),baseAttributes=new[]{8,12,26,12},growth=new[]{1,1,3,2},primaryAttribute="intelligence",portrait="ui/lightstorm_portrait_painted_v2",element="lightning"}},
+      costs=new float[]{20,25,15,30,65},cooldowns=new[]{3,6,3,8,23f},accent=V.Hex("9a7bff"),baseAttributes=new[]{8,12,26,12},growth=new[]{1,1,3,2},primaryAttribute="intelligence",portrait="ui/lightstorm_portrait_painted_v2",element="lightning"}},
     {"lyra",new HeroClass{key="lyra",name="LYRA",role="TECH SPECIALIST",tag="PLASMA / DRONES / MECH",
       description="Good loot. Better streams.\nGuardian leaves the comms room and takes the field.",health=285,attack=27,spell=27,speed=260,armor=5,
       crit=.16f,critDamage=1.75f,rate=.25f,resource="BATTERY",regen=8,onHit=2,primaryScale=.5f,
       skills=new[]{"Plasma Burst","Drone Bomb","Jet Dash","Defense Field","Mech Call"},
       skillCopy=new[]{"Fire a violet plasma bolt. Mech mode fires twin cannons.","Fire a fan of piercing plasma bolts toward your target.","Deploy two homing drone bombs. Mech mode launches four.","Jet through danger with brief invulnerability.","Deploy a protective energy field and pulse nearby enemies.","Level 10: pilot your mech for ten seconds. While active, recast for Overdrive Barrage."},
-      costs=new float[]{18,28,15,25,65},cooldowns=new[]{3.5f,7,3,9,28},accent=HexColor.Hex("d075ff"),baseAttributes=new[]{8,18,24,14},growth=new[]{1,2,3,2},primaryAttribute="intelligence",portrait="ui/guardian_portrait_circular",element="magic"}},
+      costs=new float[]{18,28,15,25,65},cooldowns=new[]{3.5f,7,3,9,28},accent=V.Hex("d075ff"),baseAttributes=new[]{8,18,24,14},growth=new[]{1,2,3,2},primaryAttribute="intelligence",portrait="ui/guardian_portrait_circular",element="magic"}},
     {"paladin",new HeroClass{key="paladin",name="DARIUS",role="TECH PALADIN",tag="HAMMER / AEGIS / HOLY TECH",
       description="Owen Marsh. Named for his first D&D character.\nEnergy hammer, shields and powered armor.",health=330,attack=39,spell=32,speed=225,armor=8,
       crit=.12f,critDamage=1.75f,rate=.38f,resource="CONVICTION",regen=3,onHit=0,primaryScale=.46f,
       skills=new[]{"Righteous Strike","Protective Field","Aegis Rush","Holy Launcher","Darius Protocol"},
       skillCopy=new[]{"Directional hammer cleave. Every third strike is stronger; hits restore Conviction.","Crush enemies in a forward hammer arc.","Raise a protective field, reducing incoming damage by 40% for four seconds.","Rush through danger with brief protection.","Fire a piercing bolt of radiant energy.","Level 10: amplify your armor and attacks for eight seconds. Recast for Judgment Core."},
-      costs=new float[]{18,25,12,28,65},cooldowns=new[]{3.5f,8,3,5.5f,28},accent=HexColor.Hex("f1c26d"),baseAttributes=new[]{24,10,16,24},growth=new[]{3,1,2,2},primaryAttribute="strength",usesAttack=true,melee=true,portrait="ui/paladin_portrait_gold_v3",element="holy"}},
+      costs=new float[]{18,25,12,28,65},cooldowns=new[]{3.5f,8,3,5.5f,28},accent=V.Hex("f1c26d"),baseAttributes=new[]{24,10,16,24},growth=new[]{3,1,2,2},primaryAttribute="strength",usesAttack=true,melee=true,portrait="ui/paladin_portrait_gold_v3",element="holy"}},
     {"codebreaker",new HeroClass{key="codebreaker",name="CODEBREAKER",role="MELEE FIGHTER",tag="BATON / COUNTER / SYNC",
       description="Karen steps back into the fight.\nBuild Sync through connected strikes and precise counters.",health=310,attack=34,spell=34,speed=280,armor=7,
       crit=.16f,critDamage=1.65f,rate=.42f,resource="SYNC",regen=0,onHit=0,primaryScale=.58f,
       skills=new[]{"Packet Cutter","Backdoor Guard","Rollback Rush","Firewall Lock","Kernel Panic"},
       skillCopy=new[]{"Baton combo. Every third connected strike is heavier and builds extra Sync.","A three-strike baton flurry in front of you.","Raise a directional guard. A blocked hit from the front counterattacks and restores 30 Sync.","Dash through danger, then strike back the way you came.","Lock down everything around you: ordinary enemies are stunned, and you gain a 20% ward.","Level 10: a four-beat combo ending in a wide discharge."},
-      costs=new float[]{20,0,0,25,75},cooldowns=new[]{4f,5,4,9,28},accent=HexColor.Hex("7dff9a"),baseAttributes=new[]{18,24,12,18},growth=new[]{2,3,1,2},primaryAttribute="dexterity",usesAttack=true,melee=true,portrait="ui/codebreaker_portrait_green_v2",element="physical"}}};
+      costs=new float[]{20,0,0,25,75},cooldowns=new[]{4f,5,4,9,28},accent=V.Hex("7dff9a"),baseAttributes=new[]{18,24,12,18},growth=new[]{2,3,1,2},primaryAttribute="dexterity",usesAttack=true,melee=true,portrait="ui/codebreaker_portrait_green_v2",element="physical"}}};
     /// <summary>
     /// baseAttributes and growth each hold four entries, one per key here, and primaryAttribute is
     /// one of these names.
@@ -92,7 +92,7 @@ public static class GameData
     {get{if(profiles!=null)return profiles;
     // Color defaults to "ffffff" and ranged to false; armor is left at FoeProfile's default.
     FoeProfile P(string name,string sprite,string role,float hp,float speed,float reach,float windup,float dmg,int xp,string color="ffffff",bool ranged=false)=>
-      new FoeProfile{name=name,sprite=sprite,role=role,hp=hp,speed=speed,reach=reach,windup=windup,damage=dmg,xp=xp,color=HexColor.Hex(color),ranged=ranged};
+      new FoeProfile{name=name,sprite=sprite,role=role,hp=hp,speed=speed,reach=reach,windup=windup,damage=dmg,xp=xp,color=V.Hex(color),ranged=ranged};
     // Reach for fox_mage and ember_courier reuses ComicTraversalSpawnDistance (300), and the xp
     // for signal_relay reuses MaxLevel, so changing either constant changes those foes. Several
     // kinds share a sprite, and ProjectileTint keys on that sprite.
@@ -150,8 +150,8 @@ public static class GameData
     /// other). Unlisted keys such as seltavik get the final fallback.
     /// </summary>
     public static Color ProjectileTint(string sourceKind,int variant,bool hostile)
-    {if(!hostile)return sourceKind=="angela"?(variant==0?new Color(.6f,.45f,1):HexColor.Hex("8adfff")):sourceKind=="lyra"?HexColor.Hex("bb79ff"):sourceKind=="paladin"?HexColor.Hex("f1c26d"):new Color(1,.4f,.08f);
+    {if(!hostile)return sourceKind=="angela"?(variant==0?new Color(.6f,.45f,1):V.Hex("8adfff")):sourceKind=="lyra"?V.Hex("bb79ff"):sourceKind=="paladin"?V.Hex("f1c26d"):new Color(1,.4f,.08f);
       // Hostile shots go by the sprite of the source's profile. A kind not in Profiles resolves to
       // the wolf sprite, which is how "angela" gets past the ritualist and courier checks.
-      var sprite=GameData.Profile(sourceKind).sprite;return sprite=="ritualist"?HexColor.Hex("b09bff"):sprite=="courier"?HexColor.Hex("70ead0"):sourceKind=="angela"?new Color(.6f,.45f,1):new Color(1,.4f,.08f);}}
+      var sprite=GameData.Profile(sourceKind).sprite;return sprite=="ritualist"?V.Hex("b09bff"):sprite=="courier"?V.Hex("70ead0"):sourceKind=="angela"?new Color(.6f,.45f,1):new Color(1,.4f,.08f);}}
 }

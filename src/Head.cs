@@ -46,6 +46,8 @@ namespace SeltaVik
         StageCard,
         Complete,
         Skills,
-        Story
+        Story,
+        Title = Menu,
+        Boot
     }
 }

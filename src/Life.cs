@@ -2,15 +2,6 @@ using UnityEngine;
 
 namespace SeltaVik
 {
-    public enum FoeState
-    {
-        Idle,
-        Chase,
-        Position,
-        Attack,
-        Recover
-    }
-
     public class DecalPulse : MonoBehaviour
     {
         private SpriteRenderer r;

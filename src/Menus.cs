@@ -48,7 +48,7 @@ public class Menus : MonoBehaviour {
     /// reflect the current bindings. When fromPause is false, game.mode is set to Settings. From
     /// pause, the mode is left as it is.
     /// </summary>
-    public void ShowControls(bool fromPause, int page = 0) {
+    public void ShowControls(bool fromPause = false, int page = 0) {
         Clear();
         controlsOpen = true; controlsFromPause = fromPause;
         Act[] actions = PcBindings.ActiveActions;
@@ -330,7 +330,7 @@ public class Menus : MonoBehaviour {
         Button play=Choice(card.transform,"RESUME",-120,game.Resume); Button inv=Choice(card.transform,"INVENTORY",-186,game.ShowInventory); Button skills=Choice(card.transform,"SKILL TREE",-252,game.ShowSkills); Button endgame=Choice(card.transform,sideMode?"ABANDON RUN":"ENDGAME / DEADNET",-318,()=> { if(game.InDeadnet) game.LeaveDeadnet(); else if(game.InSlam) game.FinishSlam(false); else ShowEndgame(); }); Button travel=game.InHaven?Choice(card.transform,"SAFEHOUSE TRANSIT",-384,game.HavenTransit):Choice(card.transform,"TRAVEL TO SAFEHOUSE",-384,game.HavenTransit); Button archive=Choice(card.transform,"STORY ARCHIVE",-450,()=>ShowArchive("")); Button settings=Choice(card.transform,"SETTINGS",-516,()=>ShowSettings(true)); Button restart=Choice(card.transform,sideMode?"RETURN TO CHECKPOINT":"RESTART ENCOUNTER",-582,game.RestartEncounter); Button menu=Choice(card.transform,"MAIN MENU",-648,game.ShowMenu);
         Focus(play);
     }
-    public void ShowArchive(string selected) {
+    public void ShowArchive(string selected = "") {
         game.mode=GameMode.Pause; Clear();
         UI.Fill(UI.Image(root,Art.Square,new Color(0,0,0,.70f),"Dim",true).rectTransform);
         Image card=Card(new Vector2(1180,820),Vector2.zero);

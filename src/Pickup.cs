@@ -27,7 +27,7 @@ public class Pickup : MonoBehaviour {
         case "bonus": case "mission": case "service": case "lift": case "node": case "lore": return Controls.Label(Act.Interact)+" / "+title;
         case "health": return "Healing Potion"; default: return "";
     } } }
-    public static Pickup Create(Game g, Transform parent, Vector2 pos, string kind, int rarity, Item item=null, Vector2? from=null) {
+    public static Pickup Create(Game g, Transform parent, Vector2 pos, string kind, int rarity=0, Item item=null, Vector2? from=null) {
         GameObject o=new GameObject("Pickup_"+kind); o.transform.SetParent(parent,false); o.transform.position=pos;
         Pickup x=o.AddComponent<Pickup>(); x.game=g;x.kind=kind;x.rarity=rarity;x.item=item;
         // Drops that start within 4 units of their target skip the arc; arcTime stays 1 so the

@@ -19,7 +19,7 @@ namespace SeltaVik
 
         /// Decoy and orbit fields are limited to one per hero, other modes to
         /// three; the oldest fields of the same mode end to make room.
-        public static SkillField Create(Game g, Hero hero, Vector2 at, string mode, float damage, float radius, float life)
+        public static SkillField Create(Game g, Hero hero, Vector2 at, string mode, float damage, float radius, float life = 3f)
         {
             // Decoy and orbit allow one field per hero; every other mode allows three.
             int configuredCap = mode == "decoy" || mode == "orbit" ? 1 : 3;

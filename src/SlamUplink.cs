@@ -77,7 +77,7 @@ public class SlamUplink : MonoBehaviour {
         // The lane runs from the map centre away from the uplink, from 150 to 850 units out. If
         // the uplink sits within 10 units of the centre, the direction falls back to the right to
         // avoid normalising a near-zero vector.
-        var center=Iso.World(32,32),side=(center-Position).sqrMagnitude<100?Vector2.right:(center-Position).normalized;
+        Vector2 center=Iso.World(32,32),side=(center-Position).sqrMagnitude<100?Vector2.right:(center-Position).normalized;
         laneFrom=center+side*150f;laneTo=center+side*850f;laneWarning=1.8f;laneLife=.35f;
         lane=Art.Renderer(game.transform,"SurgeLane",Art.Square,Art.AdditiveMat,-30860);lane.transform.position=(laneFrom+laneTo)*.5f;
         lane.transform.rotation=Quaternion.Euler(0,0,V.Angle(laneTo-laneFrom)*Mathf.Rad2Deg);Art.Fit(lane,new Vector2(Vector2.Distance(laneFrom,laneTo),104f));

@@ -164,37 +164,37 @@ namespace SeltaVik
     /// Obj and Arr never return null. A missing or mistyped value gives a fresh empty collection,
     /// so writes to it do not reach the source.
     /// </summary>
-    public static class JsonAccess
+    public static class J
     {
         public static Dictionary<string,object> Obj(object o)=>o as Dictionary<string,object>??new Dictionary<string,object>();
         public static List<object> Arr(object o)=>o as List<object>??new List<object>();
         public static object Get(Dictionary<string,object> d,string key){return d!=null&&d.TryGetValue(key,out var v)?v:null;}
         public static bool Has(Dictionary<string,object> d,string key)=>d!=null&&d.ContainsKey(key);
-        public static float ToFloat(object o,float fallback=0){switch(o){case double d:return (float)d;case float f:return f;case int i:return i;case long l:return l;case bool b:return b?1:0;case string s:return float.TryParse(s,System.Globalization.NumberStyles.Float,System.Globalization.CultureInfo.InvariantCulture,out var v)?v:fallback;default:return fallback;}}
+        public static float F(object o,float fallback=0){switch(o){case double d:return (float)d;case float f:return f;case int i:return i;case long l:return l;case bool b:return b?1:0;case string s:return float.TryParse(s,System.Globalization.NumberStyles.Float,System.Globalization.CultureInfo.InvariantCulture,out var v)?v:fallback;default:return fallback;}}
         /// <summary>
         /// Rounds half to even: 2.5 gives 2 and 3.5 gives 4.
         /// </summary>
-        public static int ToInt(object o,int fallback=0)=>o==null?fallback:Mathf.RoundToInt(ToFloat(o,fallback));
-        public static string ToText(object o,string fallback="")=>o==null?fallback:o.ToString();
+        public static int I(object o,int fallback=0)=>o==null?fallback:Mathf.RoundToInt(F(o,fallback));
+        public static string S(object o,string fallback="")=>o==null?fallback:o.ToString();
         /// <summary>
-        /// A string converts through ToFloat, so "true" gives false and only numeric text other
+        /// A string converts through F, so "true" gives false and only numeric text other
         /// than 0 gives true.
         /// </summary>
-        public static bool ToBool(object o,bool fallback=false)=>o is bool v?v:(o==null?fallback:ToFloat(o)!=0);
-        public static float ToFloat(Dictionary<string,object> d,string key,float fallback=0)=>Has(d,key)?ToFloat(d[key],fallback):fallback;
-        public static int ToInt(Dictionary<string,object> d,string key,int fallback=0)=>Has(d,key)?ToInt(d[key],fallback):fallback;
-        public static string ToText(Dictionary<string,object> d,string key,string fallback="")=>Has(d,key)&&d[key]!=null?d[key].ToString():fallback;
-        public static bool ToBool(Dictionary<string,object> d,string key,bool fallback=false)=>Has(d,key)?ToBool(d[key],fallback):fallback;
+        public static bool B(object o,bool fallback=false)=>o is bool v?v:(o==null?fallback:F(o)!=0);
+        public static float F(Dictionary<string,object> d,string key,float fallback=0)=>Has(d,key)?F(d[key],fallback):fallback;
+        public static int I(Dictionary<string,object> d,string key,int fallback=0)=>Has(d,key)?I(d[key],fallback):fallback;
+        public static string S(Dictionary<string,object> d,string key,string fallback="")=>Has(d,key)&&d[key]!=null?d[key].ToString():fallback;
+        public static bool B(Dictionary<string,object> d,string key,bool fallback=false)=>Has(d,key)?B(d[key],fallback):fallback;
         public static Dictionary<string,object> Obj(Dictionary<string,object> d,string key)=>Obj(Get(d,key));
         public static List<object> Arr(Dictionary<string,object> d,string key)=>Arr(Get(d,key));
         /// <summary>
         /// Fewer than two entries gives Vector2.zero; extra entries are ignored.
         /// </summary>
-        public static Vector2 ToVector2(object o){var a=Arr(o);return a.Count>=2?new Vector2(ToFloat(a[0]),ToFloat(a[1])):Vector2.zero;}
+        public static Vector2 V2(object o){var a=Arr(o);return a.Count>=2?new Vector2(F(a[0]),F(a[1])):Vector2.zero;}
         /// <summary>
         /// Fewer than four entries gives a zero Rect.
         /// </summary>
-        public static Rect ToRect(object o){var a=Arr(o);return a.Count>=4?new Rect(ToFloat(a[0]),ToFloat(a[1]),ToFloat(a[2]),ToFloat(a[3])):default;}
-        public static List<string> Strings(object o){var r=new List<string>();foreach(var x in Arr(o))r.Add(ToText(x));return r;}
+        public static Rect R(object o){var a=Arr(o);return a.Count>=4?new Rect(F(a[0]),F(a[1]),F(a[2]),F(a[3])):default;}
+        public static List<string> Strings(object o){var r=new List<string>();foreach(var x in Arr(o))r.Add(S(x));return r;}
     }
 }

@@ -58,6 +58,9 @@ namespace SeltaVik
             return rt;
         }
 
+        public static RectTransform Place(this Transform t, Vector2 anchor, Vector2 position, Vector2 size,
+            Vector2? pivot = null) => Place((RectTransform)t, anchor, position, size, pivot);
+
         /// <summary>
         /// This stretches to the parent. A positive inset shrinks every side by that amount; a
         /// negative one grows past the parent.
@@ -108,10 +111,10 @@ namespace SeltaVik
             return graphic;
         }
 
-        public static T Outlined<T>(this T graphic, Color color, float distance = 1.5f) where T : Graphic
+        public static T Outlined<T>(this T graphic, Color? color = null, float distance = 1.5f) where T : Graphic
         {
             var o = graphic.gameObject.AddComponent<Outline>();
-            o.effectColor = color;
+            o.effectColor = color ?? new Color(0, 0, 0, 0.8f);
             o.effectDistance = new Vector2(distance, -distance);
             return graphic;
         }
