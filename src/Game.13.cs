@@ -9,7 +9,7 @@ namespace SeltaVik
 {
     public partial class Game : MonoBehaviour
     {
-        private IEnumerable<(string path, Dictionary<string, object> node, bool inPostgame)> Checksites()
+        private IEnumerable<(string path, Dictionary<string, object> node, bool inPostgame)> AllRows()
         {
             // Regular dialogue events are never flagged as postgame.
             foreach (string section in new[] { "events" }) foreach (var pair in J.Obj(NarrativeCatalog.Obj("dialogue"), section)) foreach (object item in J.Arr(pair.Value)) yield return ($"dialogue.{pair.Key}", J.Obj(item), false);
@@ -19,7 +19,7 @@ namespace SeltaVik
             foreach (string section in new[] { "events", "postgame_events" }) foreach (var pair in J.Obj(boss, section)) foreach (object item in J.Arr(pair.Value)) yield return ($"boss.{pair.Key}", J.Obj(item), false);
             foreach (var pair in StoryArcs.Beats) foreach (object item in J.Arr(pair.Value)) yield return ($"arc.{pair.Key}", J.Obj(item), false);
         }
-        private IEnumerator ChecksitesCapture()
+        private IEnumerator EndgameCapture()
         {
             yield return Frames(5); Prefs.difficulty = 1; NewGame("seltavik");
             yield return Frames(2); menus.PendingContinue();

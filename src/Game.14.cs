@@ -12,7 +12,7 @@ namespace SeltaVik
         /// with exit code 1 if any check failed. Later sections rely on the account, hero and save
         /// state left by earlier ones, so the order of sections matters.
         /// </summary>
-        private IEnumerator Suite()
+        private IEnumerator EndgameTest()
         {
             // Waits a few frames so the scene and menus exist before the first save or game call.
             yield return Frames(5);

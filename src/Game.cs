@@ -96,8 +96,8 @@ namespace SeltaVik
         int failures;
         bool captureWide;
 
-        static readonly string[] AuditStates;
-        static readonly HashSet<string> Speakers;
+        static readonly string[] AuditStates = { "idle", "walk", "attack", "hurt", "death" };
+        static readonly HashSet<string> Speakers = new HashSet<string> { "hero", "narrator", "meridian", "deadcode", "eric", "eli", "mara", "medic", "sam", "seltavik", "angela", "paladin", "lyra", "guardian", "codebreaker", "carnage" };
         const int CommsLimit = 170;
         const int SceneLimit = 240;
         const int PanelLimit = 340;
@@ -107,7 +107,7 @@ namespace SeltaVik
         float maxFootError;
         public DeadnetRun deadnet;
         public const float SurgeTarget = 100f;
-        static readonly string[] HazardStyles;
+        static readonly string[] HazardStyles = { "static", "meltdown", "ground", "failure" };
         int deadnetDepth;
         bool slamTest;
         int slamLastRound;
@@ -117,11 +117,11 @@ namespace SeltaVik
         float deadnetReport;
         public const int ForgeSetCost = 80;
         public const int TransmuteCost = 60;
-        public static readonly string[] ContractKinds;
-        public static readonly int[] RestorationMilestones;
+        public static readonly string[] ContractKinds = { "survivors", "tech", "bleed" };
+        public static readonly int[] RestorationMilestones = { 3, 6, 9, 12, 15 };
         public SlamRun slam;
-        static readonly Vector2Int[] UplinkCells;
-        static readonly string[] SlamRotation;
+        static readonly Vector2Int[] UplinkCells = { new Vector2Int(22, 32), new Vector2Int(42, 32), new Vector2Int(32, 22), new Vector2Int(32, 42) };
+        static readonly string[] SlamRotation = { "commanders", "nodes", "lanes", "hold" };
         public const int TelegraphBudget = 5;
         ComicProp comicControl;
         Text comicTransmission;
@@ -129,7 +129,7 @@ namespace SeltaVik
         Dictionary<string, object> havenLayout;
         Dictionary<string, object> capitalLayout;
         Dictionary<string, object> lookoutLayout;
-        static readonly int[] VendorPrices;
+        static readonly int[] VendorPrices = { 30, 75, 160, 340, 700, 1400 };
         bool lookoutSimulation;
         bool practiceGodMode;
         float practiceTime;

@@ -1,0 +1,101 @@
+using System;
+using System.IO;
+using System.Reflection;
+using UnityEngine;
+using Xunit;
+
+namespace SeltaVik.Tests
+{
+    [Collection("Engine")]
+    public class GameTests
+    {
+        static void Frames(int n) { for (int i = 0; i < n; i++) EngineHost.Frame(); }
+
+        // A new run on the title screen's path, with the save in a fresh temporary folder.
+        static Game Play()
+        {
+            Environment.SetEnvironmentVariable("PERSISTENT_DATA_PATH", Path.Combine(Path.GetTempPath(), "seltavik-tests-" + Guid.NewGuid().ToString("N")));
+            EngineHost.Reset();
+            var game = new GameObject("Game").AddComponent<Game>();
+            game.automated = true;
+            Prefs.fullCampaignCompleted = false;
+            Frames(2);
+            game.NewGame("seltavik");
+            Frames(2);
+            game.menus.PendingContinue();
+            Frames(3);
+            return game;
+        }
+
+        static object Call(object target, string name, params object[] args) =>
+            typeof(Game).GetMethod(name, BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public).Invoke(target, args);
+
+        [Fact]
+        public void HubsKeepTheCampaignSpot()
+        {
+            var game = Play();
+            int stage = game.stage, encounter = game.encounter;
+            Vector2 at = game.hero.Position;
+            game.EnterHaven(false, "capital");
+            Assert.False(game.InHaven);
+
+            Prefs.gateway["capital_found"] = true;
+            foreach (string site in new[] { "arlington", "capital" })
+            {
+                Assert.True(game.CanTravelToHaven, "travel " + game.encounterActive + " " + game.foes.Count + " " + game.mode + " " + (game.hero == null));
+                game.EnterHaven(false, site);
+                Frames(2);
+                Assert.Equal(site, game.HavenSite);
+                if (site == "capital")
+                {
+                    Call(game, "SwitchHaven", "lookout");
+                    Frames(2);
+                    Assert.Equal("lookout", game.HavenSite);
+                    Assert.Contains(game.pickups, p => p != null && p.key == "hub_hero_angela");
+                }
+                Assert.True(game.InHaven);
+                game.LeaveHaven();
+                Frames(2);
+                Assert.False(game.InHaven);
+                Assert.Equal((stage, encounter), (game.stage, game.encounter));
+                Assert.True(Vector2.Distance(at, game.hero.Position) < 60f, site + " " + at + " " + game.hero.Position);
+            }
+        }
+
+        [Fact]
+        public void ContractPaysOnce()
+        {
+            var game = Play();
+            Prefs.campaignComplete = Prefs.fullCampaignCompleted = true;
+            game.hero.level = 30;
+            game.hero.backpack.Clear();
+            var account = EndgameAccount.Data();
+            int materials = EndgameAccount.Materials, completed = J.I(account, "contracts_completed", 0), restoration = Game.Restoration;
+            Assert.True(game.StartContract("tech", 2));
+            Frames(2);
+            Call(game, "CompleteContract");
+            Call(game, "CompleteContract");
+            Assert.True(game.deadnet.finished);
+            Assert.Equal(completed + 1, J.I(account, "contracts_completed", 0));
+            Assert.Equal(restoration + 1, Game.Restoration);
+            Assert.Equal(materials + EndgameEconomy.ContractMaterials(2, "seltavik"), EndgameAccount.Materials);
+            Assert.Equal(1, game.hero.backpack.Count + EndgameAccount.Inbox.Count);
+        }
+
+        [Fact]
+        public void VendorPricesRiseWithRarity()
+        {
+            Play();
+            int last = 0;
+            for (int rarity = 0; rarity <= 6; rarity++)
+            {
+                var item = ItemCatalog.Make("bow", Mathf.Min(rarity, 4), false, "seltavik", 10, 10);
+                item.rarity = rarity;
+                int price = (int)Call(null, "Price", item);
+                if (rarity <= 5) Assert.True(price > last);
+                else Assert.Equal(last, price);
+                last = price;
+            }
+        }
+    }
+}
