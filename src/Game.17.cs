@@ -241,9 +241,9 @@ namespace SeltaVik
         /// </summary>
         IEnumerator CapitalHubChecks()
         {
-            if (hero == null) { NewGame("seltavik"); yield return Frames(2); menus.PendingContinue(); yield return Frames(3); }
-            KillAll();
-            yield return Frames(2);
+            // Safety is where the run (re)starts: a fresh run, or the current encounter restarted.
+            if (hero == null) { NewGame("seltavik"); yield return Frames(2); menus.PendingContinue(); }
+            else RestartEncounter();
             int spotStage = stage, spotEncounter = encounter;
             DiscoverCapital();
             yield return Frames(3);
@@ -317,8 +317,7 @@ namespace SeltaVik
             yield return Frames(2);
             menus.PendingContinue();
             yield return Frames(4);
-            KillAll();
-            yield return Frames(2);
+            RestartEncounter();
             EnterHaven(false, "arlington");
             yield return Seconds(.8f);
             Check(InHaven && HavenSite == "arlington", "capture enters Arlington Haven");

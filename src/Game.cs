@@ -96,7 +96,7 @@ namespace SeltaVik
         int failures;
         bool captureWide;
 
-        static readonly string[] AuditStates = { "idle", "walk", "attack", "hurt", "death" };
+        static readonly string[] AuditStates = { "idle", "walk", "attack", "ability", "hurt", "death" };
         static readonly HashSet<string> Speakers = new HashSet<string> { "hero", "narrator", "meridian", "deadcode", "eric", "eli", "mara", "medic", "sam", "seltavik", "angela", "paladin", "lyra", "guardian", "codebreaker", "carnage" };
         const int CommsLimit = 170;
         const int SceneLimit = 240;

@@ -6,15 +6,8 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public enum RuntimeInitializeLoadType { AfterSceneLoad, BeforeSceneLoad, AfterAssembliesLoaded, BeforeSplashScreen, SubsystemRegistration }
-
     [AttributeUsage(AttributeTargets.Method, AllowMultiple = false)]
-    public class RuntimeInitializeOnLoadMethodAttribute : Attribute
-    {
-        public RuntimeInitializeOnLoadMethodAttribute() { }
-        public RuntimeInitializeOnLoadMethodAttribute(RuntimeInitializeLoadType loadType) { this.loadType = loadType; }
-        public RuntimeInitializeLoadType loadType { get; set; } = RuntimeInitializeLoadType.AfterSceneLoad;
-    }
+    public class RuntimeInitializeOnLoadMethodAttribute : Attribute { }
 
     public static class EngineHost
     {
@@ -28,20 +21,13 @@ namespace UnityEngine
 
         public static void RunInitializeMethods(Assembly game)
         {
-            var found = new List<(MethodInfo m, RuntimeInitializeLoadType t)>();
             foreach (var type in game.GetTypes())
                 foreach (var m in type.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                {
-                    var a = m.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>();
-                    if (a != null && m.GetParameters().Length == 0) found.Add((m, a.loadType));
-                }
-            // "Before" load types run ahead of the default AfterSceneLoad ones.
-            found.Sort((p, q) => (p.t == RuntimeInitializeLoadType.AfterSceneLoad ? 1 : 0).CompareTo(q.t == RuntimeInitializeLoadType.AfterSceneLoad ? 1 : 0));
-            foreach (var (m, _) in found)
-            {
-                try { m.Invoke(null, null); }
-                catch (Exception e) { Lifetime.Log(e); }
-            }
+                    if (m.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>() != null && m.GetParameters().Length == 0)
+                    {
+                        try { m.Invoke(null, null); }
+                        catch (Exception e) { Lifetime.Log(e); }
+                    }
         }
 
         public static void Frame()

@@ -128,7 +128,7 @@ namespace UnityEngine.InputSystem.UI
             if (!actionsAssigned) return;
             Navigation(es);
             var mouse = Mouse.current;
-            if (mouse != null && Environment.GetEnvironmentVariable("UI_NOPTR") == null) Pointer(es, mouse);
+            if (mouse != null) Pointer(es, mouse);
         }
 
         void Navigation(EventSystem es)
@@ -226,19 +226,27 @@ namespace UnityEngine.InputSystem.UI
                 var canvas = r.GetComponent<Canvas>();
                 if (canvas == null || !canvas.enabled || !(r.transform is RectTransform root)) continue;
                 GameObject top = null;
-                Walk(root, screen, ref top);
+                Vector3 scale = root.lossyScale;
+                Walk(root, root.rect, root.position, new Vector2(scale.x, scale.y), root.rotation != Quaternion.identity, screen, ref top);
                 if (top != null && (best == null || canvas.sortingOrder >= bestOrder)) { best = top; bestOrder = canvas.sortingOrder; }
             }
             return best;
         }
 
         // Draw order is depth first, so the last hit is on top. Masks clip their subtree; a group that
-        // does not block raycasts hides its subtree.
-        static void Walk(RectTransform rt, Vector2 screen, ref GameObject top)
+        // does not block raycasts hides its subtree. Rects are composed top-down (origin and scale);
+        // below a rotation each rect is tested through its transform.
+        static void Walk(RectTransform rt, Rect rect, Vector2 origin, Vector2 scale, bool rotated, Vector2 screen, ref GameObject top)
         {
             var go = rt.gameObject;
             if (!go.activeSelf) return;
-            bool inside = RectTransformUtility.RectangleContainsScreenPoint(rt, screen, null);
+            bool inside;
+            if (rotated) inside = RectTransformUtility.RectangleContainsScreenPoint(rt, screen, null);
+            else
+            {
+                Vector2 a = origin + new Vector2(scale.x * rect.xMin, scale.y * rect.yMin), b = origin + new Vector2(scale.x * rect.xMax, scale.y * rect.yMax);
+                inside = screen.x >= Mathf.Min(a.x, b.x) && screen.x < Mathf.Max(a.x, b.x) && screen.y >= Mathf.Min(a.y, b.y) && screen.y < Mathf.Max(a.y, b.y);
+            }
             foreach (var c in go.components)
             {
                 if ((c is Mask || c is RectMask2D) && ((Behaviour)c).enabled && !inside) return;
@@ -246,7 +254,14 @@ namespace UnityEngine.InputSystem.UI
             }
             foreach (var c in go.components)
                 if (c is Graphic gr && gr.enabled && gr.raycastTarget && inside) top = go;
-            foreach (var child in rt.children.ToArray()) if (child is RectTransform crt) Walk(crt, screen, ref top);
+            foreach (var child in rt.children.ToArray())
+            {
+                if (!(child is RectTransform crt)) continue;
+                Vector2 at = crt.PositionIn(rect);
+                Vector3 s = crt.localScale;
+                Walk(crt, crt.RectIn(rect), origin + new Vector2(scale.x * at.x, scale.y * at.y), new Vector2(scale.x * s.x, scale.y * s.y),
+                    rotated || crt.localRotation != Quaternion.identity, screen, ref top);
+            }
         }
     }
 }

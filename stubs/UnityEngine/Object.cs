@@ -87,7 +87,6 @@ namespace UnityEngine
         bool activeSelfValue = true;
         Transform transformValue;
 
-        public GameObject() : this("GameObject") { }
         public GameObject(string name) : this(name, Type.EmptyTypes) { }
         public GameObject(string name, params Type[] types)
         {
@@ -101,7 +100,6 @@ namespace UnityEngine
         }
 
         public Transform transform => transformValue;
-        public GameObject gameObject => this;
         public int layer { get; set; }
         public bool activeSelf => activeSelfValue;
         public bool activeInHierarchy
@@ -140,7 +138,7 @@ namespace UnityEngine
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
-        public Component AddComponent(Type type)
+        internal Component AddComponent(Type type)
         {
             var c = (Component)Activator.CreateInstance(type, true);
             Attach(c);
@@ -159,15 +157,13 @@ namespace UnityEngine
             return default;
         }
 
-        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
-        public T GetComponentInChildren<T>(bool includeInactive)
+        internal T GetComponentInChildren<T>(bool includeInactive)
         {
             var list = new List<T>();
             Collect(transformValue, includeInactive, list, true);
             return list.Count > 0 ? list[0] : default;
         }
-        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
-        public T[] GetComponentsInChildren<T>(bool includeInactive)
+        internal T[] GetComponentsInChildren<T>(bool includeInactive)
         {
             var list = new List<T>();
             Collect(transformValue, includeInactive, list, false);

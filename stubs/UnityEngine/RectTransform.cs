@@ -76,18 +76,26 @@ namespace UnityEngine
                     if (scaler != null && scaler.IsActive()) scaler.Handle();
                     size = new Vector2(Screen.width, Screen.height) / canvas.scaleFactor;
                 }
-                else size = Axis.Mul(ParentRect.size, anchorMaxValue - anchorMinValue) + sizeDeltaValue;
+                else return RectIn(ParentRect);
                 return new Rect(-pivotValue.x * size.x, -pivotValue.y * size.y, size.x, size.y);
             }
         }
+
+        // The rect and the local position inside a given parent rect (the raycaster walks down with these).
+        internal Rect RectIn(Rect parent)
+        {
+            Vector2 size = Axis.Mul(parent.size, anchorMaxValue - anchorMinValue) + sizeDeltaValue;
+            return new Rect(-pivotValue.x * size.x, -pivotValue.y * size.y, size.x, size.y);
+        }
+
+        internal Vector2 PositionIn(Rect parent) => AnchorReference(parent) + anchoredValue;
 
         public override Vector3 localPosition
         {
             get
             {
                 if (RootCanvasHere != null) return new Vector3(Screen.width * 0.5f, Screen.height * 0.5f, depth);
-                Rect p = ParentRect;
-                Vector2 at = AnchorReference(p) + anchoredValue;
+                Vector2 at = PositionIn(ParentRect);
                 return new Vector3(at.x, at.y, depth);
             }
             set

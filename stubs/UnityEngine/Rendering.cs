@@ -278,7 +278,7 @@ namespace UnityEngine
 
     public class Shader : Object
     {
-        internal static readonly Dictionary<string, object> globals = new Dictionary<string, object>();
+        static readonly Dictionary<string, object> globals = new Dictionary<string, object>();
         static Dictionary<string, Shader> byName;
 
         public static Shader Find(string name)

@@ -56,8 +56,6 @@ namespace UnityEngine
             return new Vector3(s.x == 0 ? 0 : v.x / s.x, s.y == 0 ? 0 : v.y / s.y, s.z == 0 ? 0 : v.z / s.z);
         }
 
-        public void SetParent(Transform p) => SetParent(p, true);
-
         public void SetParent(Transform p, bool worldPositionStays)
         {
             if (p == this) return;

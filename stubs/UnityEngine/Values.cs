@@ -129,7 +129,6 @@ namespace UnityEngine
         Vector3 centerValue, extentsValue;
         public Bounds(Vector3 center, Vector3 size) { centerValue = center; extentsValue = size * 0.5f; }
         public Vector3 center { get => centerValue; set => centerValue = value; }
-        public Vector3 extents => extentsValue;
         public Vector3 size => extentsValue * 2f;
         public Vector3 min => centerValue - extentsValue;
         public Vector3 max => centerValue + extentsValue;

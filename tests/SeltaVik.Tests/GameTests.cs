@@ -34,17 +34,20 @@ namespace SeltaVik.Tests
         public void HubsKeepTheCampaignSpot()
         {
             var game = Play();
-            int stage = game.stage, encounter = game.encounter;
-            Vector2 at = game.hero.Position;
+            // A restarted encounter stands the hero at its checkpoint, where travel is allowed.
+            game.RestartEncounter();
             game.EnterHaven(false, "capital");
             Assert.False(game.InHaven);
 
             Prefs.gateway["capital_found"] = true;
             foreach (string site in new[] { "arlington", "capital" })
             {
-                Assert.True(game.CanTravelToHaven, "travel " + game.encounterActive + " " + game.foes.Count + " " + game.mode + " " + (game.hero == null));
+                game.RestartEncounter();
+                int stage = game.stage, encounter = game.encounter;
+                Vector2 at = game.hero.Position;
                 game.EnterHaven(false, site);
                 Frames(2);
+                Assert.True(game.InHaven);
                 Assert.Equal(site, game.HavenSite);
                 if (site == "capital")
                 {
@@ -53,12 +56,11 @@ namespace SeltaVik.Tests
                     Assert.Equal("lookout", game.HavenSite);
                     Assert.Contains(game.pickups, p => p != null && p.key == "hub_hero_angela");
                 }
-                Assert.True(game.InHaven);
                 game.LeaveHaven();
                 Frames(2);
                 Assert.False(game.InHaven);
                 Assert.Equal((stage, encounter), (game.stage, game.encounter));
-                Assert.True(Vector2.Distance(at, game.hero.Position) < 60f, site + " " + at + " " + game.hero.Position);
+                Assert.True(Vector2.Distance(at, game.hero.Position) < 1f);
             }
         }
 
