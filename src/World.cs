@@ -374,11 +374,13 @@ namespace SeltaVik
             return p;
         }
 
-        /// <summary>Travels from toward to and stops at the last point that fits; returns to exactly
-        /// when nothing is in the way.</summary>
+        /// <summary>Travels from toward to and stops at the last point that fits (that is open, when
+        /// the start itself is already too close to a wall); returns to exactly when nothing is in
+        /// the way.</summary>
         public Vector2 Sweep(Vector2 from, Vector2 to, float radius = 0)
         {
-            if (!Fits(from, radius)) return from;
+            if (!Walkable(from)) return from;
+            if (!Fits(from, radius)) radius = 0f;
             int steps = Mathf.CeilToInt(Vector2.Distance(from, to) / 8f);
             Vector2 p = from;
             for (int i = 1; i <= steps; i++)

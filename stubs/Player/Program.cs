@@ -46,7 +46,7 @@ static class Program
         EngineHost.RunInitializeMethods(game);
         var clock = Stopwatch.StartNew();
         double next = 0;
-        while (!EngineHost.QuitRequested)
+        do
         {
             if (!automated) Commands();
             EngineHost.Frame();
@@ -55,7 +55,7 @@ static class Program
             double ahead = next - clock.Elapsed.TotalSeconds;
             if (ahead > 0) Thread.Sleep(TimeSpan.FromSeconds(ahead));
             else if (ahead < -0.25) next = clock.Elapsed.TotalSeconds;
-        }
+        } while (!EngineHost.QuitRequested);
         Console.Out.Flush();
         return EngineHost.ExitCode;
     }

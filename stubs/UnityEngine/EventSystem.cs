@@ -14,12 +14,12 @@ namespace UnityEngine.EventSystems
     public abstract class UIBehaviour : MonoBehaviour
     {
         protected virtual void Awake() { }
-        public virtual bool IsActive() => isActiveAndEnabled;
+        internal virtual bool IsActive() => isActiveAndEnabled;
     }
 
     public class BaseEventData
     {
-        public BaseEventData(EventSystem eventSystem) { this.eventSystem = eventSystem; }
+        internal BaseEventData(EventSystem eventSystem) { this.eventSystem = eventSystem; }
         internal EventSystem eventSystem { get; }
     }
 
@@ -65,7 +65,7 @@ namespace UnityEngine.EventSystems
         GameObject selected;
         bool selecting;
 
-        public static EventSystem current { get; set; }
+        public static EventSystem current { get; private set; }
         public GameObject currentSelectedGameObject => selected;
         public bool sendNavigationEvents { get; set; } = true;
 

@@ -11,7 +11,7 @@ namespace UnityEngine.InputSystem.Utilities
     public readonly struct ReadOnlyArray<TValue> : IReadOnlyList<TValue>
     {
         readonly TValue[] items;
-        public ReadOnlyArray(TValue[] array) { items = array; }
+        internal ReadOnlyArray(TValue[] array) { items = array; }
         public int Count => items?.Length ?? 0;
         public TValue this[int index] => items[index];
         public IEnumerator<TValue> GetEnumerator() => ((IEnumerable<TValue>)(items ?? Array.Empty<TValue>())).GetEnumerator();
@@ -24,8 +24,8 @@ namespace UnityEngine.InputSystem
     public abstract class InputControl
     {
         internal InputControl(string name) { this.name = name; }
-        public string name { get; }
-        public InputDevice device { get; internal set; }
+        internal string name { get; }
+        internal InputDevice device { get; set; }
         // Starts a new update: the current value becomes the previous one.
         internal virtual void Advance() { }
         public override string ToString() => name;
@@ -42,7 +42,7 @@ namespace UnityEngine.InputSystem
         static readonly List<InputDevice> devices = new List<InputDevice>();
         static readonly List<(InputDevice device, object state)> queue = new List<(InputDevice, object)>();
 
-        public static TDevice AddDevice<TDevice>(string name = null) where TDevice : InputDevice
+        public static TDevice AddDevice<TDevice>() where TDevice : InputDevice
         {
             var device = (TDevice)Activator.CreateInstance(typeof(TDevice), true);
             device.added = true;
@@ -60,7 +60,7 @@ namespace UnityEngine.InputSystem
             device.OnRemoved();
         }
 
-        public static void QueueStateEvent<TState>(InputDevice device, TState state, double time = -1) where TState : struct
+        public static void QueueStateEvent<TState>(InputDevice device, TState state) where TState : struct
         {
             if (device == null) throw new ArgumentNullException(nameof(device));
             if (device.added) queue.Add((device, state));
@@ -117,8 +117,6 @@ namespace UnityEngine.InputSystem
         public ButtonControl rightShoulder { get; }
         public ButtonControl startButton { get; }
         public ButtonControl selectButton { get; }
-        public ButtonControl leftStickButton { get; }
-        public ButtonControl rightStickButton { get; }
         public ButtonControl leftTrigger { get; }
         public ButtonControl rightTrigger { get; }
         public StickControl leftStick { get; }
@@ -133,8 +131,8 @@ namespace UnityEngine.InputSystem
             buttonEast = Add(new ButtonControl("buttonEast"));
             buttonSouth = Add(new ButtonControl("buttonSouth"));
             buttonWest = Add(new ButtonControl("buttonWest"));
-            leftStickButton = Add(new ButtonControl("leftStickPress"));
-            rightStickButton = Add(new ButtonControl("rightStickPress"));
+            var leftStickPress = Add(new ButtonControl("leftStickPress"));
+            var rightStickPress = Add(new ButtonControl("rightStickPress"));
             leftShoulder = Add(new ButtonControl("leftShoulder"));
             rightShoulder = Add(new ButtonControl("rightShoulder"));
             startButton = Add(new ButtonControl("start"));
@@ -145,7 +143,7 @@ namespace UnityEngine.InputSystem
             rightStick = new StickControl("rightStick", this);
             // Indexed by GamepadButton bit number.
             bits = new[] { dpad.up, dpad.down, dpad.left, dpad.right, buttonNorth, buttonEast, buttonSouth, buttonWest,
-                leftStickButton, rightStickButton, leftShoulder, rightShoulder, startButton, selectButton };
+                leftStickPress, rightStickPress, leftShoulder, rightShoulder, startButton, selectButton };
         }
 
         public void SetMotorSpeeds(float lowFrequency, float highFrequency) { }
@@ -168,7 +166,7 @@ namespace UnityEngine.InputSystem
 
     public class Keyboard : InputDevice
     {
-        public const int KeyCount = (int)Key.F24;
+        const int KeyCount = (int)Key.F24;
         public static Keyboard current { get; private set; }
         readonly KeyControl[] keys = new KeyControl[KeyCount];
         public ReadOnlyArray<KeyControl> allKeys => new ReadOnlyArray<KeyControl>(keys);
@@ -225,16 +223,13 @@ namespace UnityEngine.InputSystem
 
     public class Pointer : InputDevice
     {
-        public static Pointer current { get; internal set; }
         public Vector2Control position { get; }
         public Pointer() { position = Add(new Vector2Control("position")); }
-        internal override void MakeCurrent() => current = this;
-        internal override void OnRemoved() { if (current == this) current = null; }
     }
 
     public class Mouse : Pointer
     {
-        public static new Mouse current { get; private set; }
+        public static Mouse current { get; private set; }
         public ButtonControl leftButton { get; }
         public ButtonControl rightButton { get; }
         public ButtonControl middleButton { get; }
@@ -259,20 +254,20 @@ namespace UnityEngine.InputSystem
             for (int i = 0; i < buttons.Length; i++) buttons[i].value = (s.buttons & (1 << i)) != 0 ? 1f : 0f;
         }
 
-        internal override void MakeCurrent() { base.MakeCurrent(); current = this; }
-        internal override void OnRemoved() { base.OnRemoved(); if (current == this) current = null; }
+        internal override void MakeCurrent() => current = this;
+        internal override void OnRemoved() { if (current == this) current = null; }
     }
 
     public class Touchscreen : Pointer
     {
-        public static new Touchscreen current { get; private set; }
+        public static Touchscreen current { get; private set; }
         readonly TouchControl[] touchArray = new TouchControl[10];
         public ReadOnlyArray<TouchControl> touches => new ReadOnlyArray<TouchControl>(touchArray);
 
         public Touchscreen() { for (int i = 0; i < touchArray.Length; i++) touchArray[i] = new TouchControl("touch" + i, this); }
 
-        internal override void MakeCurrent() { base.MakeCurrent(); current = this; }
-        internal override void OnRemoved() { base.OnRemoved(); if (current == this) current = null; }
+        internal override void MakeCurrent() => current = this;
+        internal override void OnRemoved() { if (current == this) current = null; }
     }
 
     /// <summary>The Input System's key names and numbering.</summary>
@@ -378,7 +373,7 @@ namespace UnityEngine.InputSystem.Controls
 
     public class IntegerControl : InputControl<int>
     {
-        internal int value;
+        internal int value = 0;
         internal IntegerControl(string name) : base(name) { }
         public override int ReadValue() => value;
     }
@@ -405,8 +400,7 @@ namespace UnityEngine.InputSystem.LowLevel
     {
         DpadUp = 0, DpadDown = 1, DpadLeft = 2, DpadRight = 3, North = 4, East = 5, South = 6, West = 7,
         LeftStick = 8, RightStick = 9, LeftShoulder = 10, RightShoulder = 11, Start = 12, Select = 13,
-        LeftTrigger = 32, RightTrigger = 33,
-        X = West, Y = North, A = South, B = East, Cross = South, Square = West, Triangle = North, Circle = East
+        LeftTrigger = 32, RightTrigger = 33, Y = North
     }
 
     public struct GamepadState
@@ -454,8 +448,6 @@ namespace UnityEngine.InputSystem.LowLevel
     public struct MouseState
     {
         public Vector2 position;
-        public Vector2 delta;
-        public Vector2 scroll;
         public ushort buttons;
 
         public MouseState WithButton(MouseButton button, bool state = true)

@@ -159,7 +159,7 @@ namespace UnityEngine
     {
         public RenderMode renderMode { get; set; }
         public int sortingOrder { get; set; }
-        public float scaleFactor { get; set; } = 1f;
+        internal float scaleFactor { get; set; } = 1f;
         public Camera worldCamera { get; set; }
         public float planeDistance { get; set; } = 100f;
 
@@ -176,7 +176,6 @@ namespace UnityEngine
         public float alpha { get; set; } = 1f;
         public bool interactable { get; set; } = true;
         public bool blocksRaycasts { get; set; } = true;
-        public bool ignoreParentGroups { get; set; }
 
         // The groups from this object up: whether raycasts reach it, whether it is interactable, and its alpha.
         internal static void Read(Transform t, out bool blocks, out bool interactive, out float alpha)
@@ -187,7 +186,6 @@ namespace UnityEngine
                 var g = t.gameObject.GetComponent<CanvasGroup>();
                 if (g == null || !g.enabled) continue;
                 blocks &= g.blocksRaycasts; interactive &= g.interactable; alpha *= g.alpha;
-                if (g.ignoreParentGroups) break;
             }
         }
     }
@@ -219,27 +217,23 @@ namespace UnityEngine
 
     public class RectOffset
     {
-        public RectOffset() { }
         public RectOffset(int left, int right, int top, int bottom) { this.left = left; this.right = right; this.top = top; this.bottom = bottom; }
-        public int left { get; set; }
-        public int right { get; set; }
-        public int top { get; set; }
-        public int bottom { get; set; }
-        public int horizontal => left + right;
-        public int vertical => top + bottom;
+        internal int left, right, top, bottom;
+        internal int horizontal => left + right;
+        internal int vertical => top + bottom;
     }
 
     public struct TextGenerationSettings
     {
-        public Font font;
-        public int fontSize;
-        public float lineSpacing;
-        public bool richText;
-        public float scaleFactor;
-        public TextAnchor textAnchor;
-        public HorizontalWrapMode horizontalOverflow;
-        public VerticalWrapMode verticalOverflow;
-        public Vector2 generationExtents;
+        internal Font font;
+        internal int fontSize;
+        internal float lineSpacing;
+        internal bool richText;
+        internal float scaleFactor;
+        internal TextAnchor textAnchor;
+        internal HorizontalWrapMode horizontalOverflow;
+        internal VerticalWrapMode verticalOverflow;
+        internal Vector2 generationExtents;
     }
 
     /// <summary>
@@ -250,7 +244,7 @@ namespace UnityEngine
     {
         const float LineHeight = 1.15f;
 
-        public float GetPreferredWidth(string str, TextGenerationSettings settings)
+        internal float GetPreferredWidth(string str, TextGenerationSettings settings)
         {
             float widest = 0;
             foreach (var line in Clean(str, settings.richText).Split('\n')) widest = Math.Max(widest, Width(line, settings.fontSize));

@@ -246,7 +246,6 @@ namespace UnityEngine.UI
         public RectTransform content { get; set; }
         public RectTransform viewport { get; set; }
         public bool horizontal { get; set; } = true;
-        public bool vertical { get; set; } = true;
         public MovementType movementType { get; set; } = MovementType.Elastic;
         public float scrollSensitivity { get; set; } = 1f;
 
@@ -312,13 +311,12 @@ namespace UnityEngine.UI
         ScaleMode mode;
         Vector2 reference = new Vector2(800, 600);
         ScreenMatchMode match;
-        float matchValue, constant = 1f;
+        float matchValue;
 
         public ScaleMode uiScaleMode { get => mode; set { mode = value; Handle(); } }
         public Vector2 referenceResolution { get => reference; set { reference = value; Handle(); } }
         public ScreenMatchMode screenMatchMode { get => match; set { match = value; Handle(); } }
         public float matchWidthOrHeight { get => matchValue; set { matchValue = Mathf.Clamp01(value); Handle(); } }
-        public float scaleFactor { get => constant; set { constant = Mathf.Max(0.01f, value); Handle(); } }
 
         protected override void Awake() { all.Add(this); Handle(); }
         protected virtual void OnDestroy() { all.Remove(this); }
@@ -331,7 +329,7 @@ namespace UnityEngine.UI
             var canvas = GetComponent<Canvas>();
             var rt = transform as RectTransform;
             if (canvas == null || rt == null || rt.RootCanvasHere == null) return;
-            float scale = constant;
+            float scale = 1f;
             if (mode == ScaleMode.ScaleWithScreenSize)
             {
                 float w = Screen.width / reference.x, h = Screen.height / reference.y;
@@ -447,8 +445,8 @@ namespace UnityEngine.UI
 
     public abstract class LayoutGroup : UIBehaviour, ILayoutElement, ILayoutController
     {
-        public RectOffset padding { get; set; } = new RectOffset();
-        public TextAnchor childAlignment { get; set; }
+        public RectOffset padding { get; set; } = new RectOffset(0, 0, 0, 0);
+        internal TextAnchor childAlignment = TextAnchor.UpperLeft;
 
         protected override void Awake() => LayoutRebuilder.Register(this);
         protected virtual void OnDestroy() => LayoutRebuilder.Unregister(this);
@@ -487,7 +485,7 @@ namespace UnityEngine.UI
 
     public abstract class HorizontalOrVerticalLayoutGroup : LayoutGroup
     {
-        public float spacing { get; set; }
+        internal float spacing = 0;
         public bool childForceExpandWidth { get; set; } = true;
         public bool childForceExpandHeight { get; set; } = true;
         public bool childControlWidth { get; set; } = true;
@@ -573,7 +571,7 @@ namespace UnityEngine.UI
     public class ContentSizeFitter : UIBehaviour, ILayoutController
     {
         public enum FitMode { Unconstrained, MinSize, PreferredSize }
-        public FitMode horizontalFit { get; set; }
+        internal FitMode horizontalFit = FitMode.Unconstrained;
         public FitMode verticalFit { get; set; }
 
         protected override void Awake() => LayoutRebuilder.Register(this);
