@@ -455,7 +455,7 @@ namespace SeltaVik
             float reduced = Mathf.Max(1, amount - (damageType == "physical" ? armor : armor * 0.35f));
             reduced *= IncomingMultiplier();
             hp -= reduced;
-            if (isPlayer) game.Rumble(0.4f, Mathf.Clamp(reduced / maxHp * 3, 0.25f, 0.85f), 0.17f);
+            if (isPlayer) game.Rumble(0.4f, Mathf.Clamp(reduced / maxHp * 3, 0.25f, 0.85f), 0.17f, 2);
             hitFlash = damageType == "burn" ? 0.025f : critical ? 0.10f : 0.065f;
             if (damageType != "burn") hitSquash = boss ? 0.5f : 1f;
             // A heavy hit is judged on raw amount against 1.35 times the hero's Power, before

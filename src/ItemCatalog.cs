@@ -42,7 +42,7 @@ namespace SeltaVik
             ["baton"] = T("Shock Baton", "weapon", 1, 3, Only("codebreaker"), power: .04f),
             ["counter_bracer"] = T("Counter Bracer", "offhand", 2, 2, Only("codebreaker"), armor: .3f, haste: .01f),
             ["hood"] = T("Hood", "head", 2, 2, Wanderers, health: 10, armor: .3f),
-            ["headset"] = T("Headset", "head", 2, 2, Only("lyra"), health: 8, armor: .2f, haste: .006f),
+            ["headset"] = T("Signal Headset", "head", 2, 2, Only("lyra"), health: 8, armor: .2f, haste: .006f),
             ["oath_visor"] = T("Oath Visor", "head", 2, 2, Only("paladin"), health: 11, armor: .4f),
             ["armor"] = T("Armor", "body", 2, 3, Wanderers, health: 16, armor: .6f),
             ["tech_jacket"] = T("Tech Jacket", "body", 2, 3, Only("lyra"), health: 14, armor: .5f, haste: .006f),
