@@ -218,6 +218,8 @@ namespace SeltaVik
 
         private void StartRun(string heroKind, int fromStage, int fromEncounter, bool keepLoadout)
         {
+            // A Deadnet or Slam left through MAIN MENU ends here, so the new run is the campaign.
+            deadnet = null; slam = null;
             chosen = heroKind;
             Prefs.chosenClass = heroKind;
             Prefs.hasRun = true;

@@ -135,7 +135,7 @@ namespace SeltaVik
             foreach (var c in layout.arenaCells) SetFloor(c.x, c.y);
             foreach (var room in layout.rooms)
             {
-                rooms.Add(new RectInt(room.center.x - 9, room.center.y - 9, 19, 19));
+                rooms.Add(new RectInt(room.center.x - 7, room.center.y - 7, 15, 15));
                 zones.Add(new Zone { name = room.id.Replace('_', ' ').ToUpperInvariant(), at = (Vector2)room.center });
             }
             int r = DeadnetLayout.ArenaRadius;

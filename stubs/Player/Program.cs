@@ -75,6 +75,8 @@ static class Program
         if (releaseClick) { buttons = 0; releaseClick = false; busy = true; }
         if (holdFrames > 0) { if (--holdFrames == 0) heldKeys = Array.Empty<Key>(); busy = true; }
         if (waitFrames > 0) { waitFrames--; busy = true; }
+        // A screen asked for while keys are held (e.g. LeftAlt loot labels) is read with them still down.
+        while (holdFrames > 0 && lines.TryPeek(out var next) && next.Trim().ToLowerInvariant() == "screen" && lines.TryDequeue(out next)) Run("screen");
         while (!busy && lines.TryDequeue(out var line)) busy = Run(line.Trim());
         InputSystem.QueueStateEvent(keyboard, new KeyboardState(heldKeys));
         InputSystem.QueueStateEvent(mouse, new MouseState { position = pointer, buttons = buttons });

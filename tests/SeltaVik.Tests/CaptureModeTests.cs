@@ -46,9 +46,8 @@ namespace SeltaVik.Tests
         public void WalkCaptureWritesEveryScenarioAndPassesItsPathChecks()
         {
             var run = Ends("WALK_CAPTURE_", "--walk-capture");
-            // Blank frames, and walk frames without ground marks in the shipped art, are all the stand-in leaves failing.
-            string[] needArt = { " walk capture contains a rendered scene", " feet planted: NaN", " sampled walking contact" };
-            var failed = run.Log.Split('\n').Where(l => l.StartsWith("FAIL: ") && !needArt.Any(l.TrimEnd().EndsWith)).ToList();
+            // Blank frames are all the stand-in leaves failing.
+            var failed = run.Log.Split('\n').Where(l => l.StartsWith("FAIL: ") && !l.TrimEnd().EndsWith(" walk capture contains a rendered scene")).ToList();
             Assert.True(failed.Count == 0, string.Join("\n", failed));
             Assert.True(File.Exists(Path.Combine(run.Out, "walk_log.txt")));
             foreach (var hero in new[] { "seltavik", "angela", "paladin", "lyra", "codebreaker" })
