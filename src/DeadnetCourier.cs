@@ -9,7 +9,7 @@ namespace SeltaVik
     /// </summary>
     public class DeadnetCourier : MonoBehaviour
     {
-        const float Speed = 95f, EscortRange = 260f, ThreatRange = 240f;
+        const float Speed = 140f, EscortRange = 260f, ThreatRange = 240f;
         private Game game;
         private readonly List<Vector2> route = new List<Vector2>();
         private float length, travelled; private int leg;

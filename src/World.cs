@@ -360,7 +360,7 @@ namespace SeltaVik
             int steps = Mathf.CeilToInt(length / 12f);
             Vector2 step = delta / steps, p = from;
             bool wedged = !Fits(from, radius);
-            bool Allowed(Vector2 q) => wedged ? Walkable(q) : Fits(q, radius);
+            bool Allowed(Vector2 q) => wedged ? Walkable(q) || !Walkable(p) : Fits(q, radius);
             float du = step.x / 96f - step.y / 48f, dv = -step.y / 48f - step.x / 96f;
             Vector2 alongU = du * new Vector2(48f, -24f), alongV = dv * new Vector2(-48f, -24f);
             if (Mathf.Abs(dv) > Mathf.Abs(du)) (alongU, alongV) = (alongV, alongU);

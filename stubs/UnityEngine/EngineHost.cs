@@ -186,7 +186,6 @@ namespace UnityEngine
     {
         // There is no monitor: the display reports a common desktop size.
         public static Display main { get; } = new Display();
-        public static Display[] displays => new[] { main };
         public int systemWidth => 1920;
         public int systemHeight => 1080;
     }
