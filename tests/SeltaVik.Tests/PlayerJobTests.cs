@@ -149,6 +149,7 @@ namespace SeltaVik.Tests
             NewGame();
             Prefs.fullCampaignCompleted = true;
             game.hero.level = 30;
+            EndgameAccount.Inbox.Clear(); // the account is static: earlier tests in this process may have filled it
             EndgameAccount.Bank("test:vault", new[] { ItemCatalog.Make("ring", 4, false, "seltavik", 30, 30) }, 0);
             int bag = game.hero.backpack.Count;
             Press(Key.Escape);
