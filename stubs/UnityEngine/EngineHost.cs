@@ -157,7 +157,7 @@ namespace UnityEngine
         public static int vSyncCount { get; set; } = 1;
     }
 
-    public enum FullScreenMode { ExclusiveFullScreen, FullScreenWindow, MaximizedWindow, Windowed }
+    public enum FullScreenMode { ExclusiveFullScreen, FullScreenWindow, Windowed }
 
     public static class Screen
     {

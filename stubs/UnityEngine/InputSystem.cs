@@ -398,8 +398,8 @@ namespace UnityEngine.InputSystem.LowLevel
 {
     public enum GamepadButton
     {
-        DpadUp = 0, DpadDown = 1, DpadLeft = 2, DpadRight = 3, North = 4, East = 5, South = 6, West = 7,
-        LeftStick = 8, RightStick = 9, LeftShoulder = 10, RightShoulder = 11, Start = 12, Select = 13,
+        DpadUp = 0, DpadDown = 1, DpadRight = 3, North = 4, East = 5, South = 6, West = 7,
+        LeftShoulder = 10, RightShoulder = 11, Start = 12, Select = 13,
         LeftTrigger = 32, RightTrigger = 33, Y = North
     }
 
@@ -443,7 +443,7 @@ namespace UnityEngine.InputSystem.LowLevel
         internal bool Get(Key key) { int i = (int)key; return ((i < 64 ? low : high) & (1ul << (i & 63))) != 0; }
     }
 
-    public enum MouseButton { Left, Right, Middle, Forward, Back }
+    public enum MouseButton { Left, Right }
 
     public struct MouseState
     {

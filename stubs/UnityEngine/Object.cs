@@ -203,7 +203,6 @@ namespace UnityEngine
         public override string name { get => gameObjectValue?.name; set { if (gameObjectValue != null) gameObjectValue.name = value; } }
         public T GetComponent<T>() => gameObjectValue.GetComponent<T>();
         public T GetComponentInChildren<T>() => gameObjectValue.GetComponentInChildren<T>(false);
-        public T GetComponentInChildren<T>(bool includeInactive) => gameObjectValue.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => gameObjectValue.GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => gameObjectValue.GetComponentsInChildren<T>(includeInactive);
 
@@ -272,8 +271,6 @@ namespace UnityEngine
         internal const string Awake = "Awake", Update = "Update", LateUpdate = "LateUpdate", OnDestroy = "OnDestroy",
             OnDisable = "OnDisable", OnApplicationQuit = "OnApplicationQuit", OnApplicationFocus = "OnApplicationFocus";
         static readonly Dictionary<(Type, string), System.Reflection.MethodInfo> cache = new Dictionary<(Type, string), System.Reflection.MethodInfo>();
-
-        internal static bool Has(MonoBehaviour b, string message) => Find(b.GetType(), message) != null;
 
         static System.Reflection.MethodInfo Find(Type type, string message)
         {

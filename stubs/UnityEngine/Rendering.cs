@@ -9,10 +9,10 @@ namespace UnityEngine.Rendering
 
 namespace UnityEngine
 {
-    public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
-    public enum ParticleSystemSimulationSpace { Local, World, Custom }
-    public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5, Circle = 10, Edge = 12, Rectangle = 18 }
-    public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
+    public enum CameraClearFlags { Skybox = 1, SolidColor = 2 }
+    public enum ParticleSystemSimulationSpace { Local, World }
+    public enum ParticleSystemShapeType { Sphere = 0, Cone = 4, Box = 5 }
+    public enum ParticleSystemStopBehavior { StopEmittingAndClear }
 
     public class MaterialPropertyBlock
     {

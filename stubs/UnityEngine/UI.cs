@@ -38,8 +38,8 @@ namespace UnityEngine.UI
 
     public class Image : MaskableGraphic
     {
-        public enum Type { Simple, Sliced, Tiled, Filled }
-        public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
+        public enum Type { Simple, Sliced, Filled }
+        public enum FillMethod { Horizontal, Vertical, Radial360 }
         float fill = 1f;
         public Sprite sprite { get; set; }
         public Type type { get; set; }
@@ -242,7 +242,7 @@ namespace UnityEngine.UI
 
     public class ScrollRect : UIBehaviour
     {
-        public enum MovementType { Unrestricted, Elastic, Clamped }
+        public enum MovementType { Unrestricted, Elastic }
         public RectTransform content { get; set; }
         public RectTransform viewport { get; set; }
         public bool horizontal { get; set; } = true;
@@ -305,7 +305,7 @@ namespace UnityEngine.UI
     /// <summary>Sets its root canvas's scale factor from the screen size each frame.</summary>
     public class CanvasScaler : UIBehaviour
     {
-        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
+        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize }
         public enum ScreenMatchMode { MatchWidthOrHeight, Expand, Shrink }
         static readonly List<CanvasScaler> all = new List<CanvasScaler>();
         ScaleMode mode;
@@ -589,7 +589,7 @@ namespace UnityEngine.UI
 
     public class AspectRatioFitter : UIBehaviour, ILayoutController
     {
-        public enum AspectMode { None, WidthControlsHeight, HeightControlsWidth, FitInParent, EnvelopeParent }
+        public enum AspectMode { None, FitInParent, EnvelopeParent }
         AspectMode mode;
         float ratio = 1f;
         public AspectMode aspectMode { get => mode; set { mode = value; UpdateRect(); } }
