@@ -152,7 +152,7 @@ namespace SeltaVik
             for (int i = frames.Count > 0 ? frames[k].line : 0; i <= index; i++)
                 if (J.S(rows[i], "caption", "").Length > 0) text = J.S(rows[i], "caption", "");
             caption.text = text;
-            hint.text = (index + 1) + " / " + rows.Count + "    " + Controls.Label(Act.Confirm) + " NEXT    " + Controls.Label(Act.Back) + " SKIP";
+            hint.text = (index + 1) + " / " + rows.Count + "    " + (Controls.UsingPad ? Controls.PadLabel(Act.Confirm) : "Enter") + " NEXT    " + (Controls.UsingPad ? Controls.PadLabel(Act.Back) : "Esc") + " SKIP";
         }
 
         /// <summary>Typing takes at most 4 s; a line then holds until 5-12 s in all.</summary>
