@@ -15,18 +15,12 @@ namespace SeltaVik.Tests
             return run;
         }
 
-        static void Wrote(PlayerRun run, params string[] shots)
-        {
-            foreach (var shot in shots)
-                Assert.True(Directory.GetFiles(run.Out, shot + ".*").Length == 1, "no shot " + shot);
-        }
-
         [Fact]
         public void CaptureWritesItsShots()
         {
             var run = Ends("CAPTURE_PASS", "--capture");
             Assert.Equal(0, run.Code);
-            Wrote(run, "01_title", "02_hero_select", "03_chapter_card", "04_comic_con_explore", "05_nightfire_combat", "06_loot", "07_inventory",
+            run.Wrote("01_title", "02_hero_select", "03_chapter_card", "04_comic_con_explore", "05_nightfire_combat", "06_loot", "07_inventory",
                 "08_gaming_cafe", "09_purge_route", "10_arcade_crown", "11_build_farm", "12_inferno_protocol", "13_pause", "14_mission_district",
                 "15_skill_tree", "16_cutscene", "17_archive", "18_bleed_enemies", "19_mission_guide", "20_comic_deserted", "21_miniboss_levelup",
                 "22_mobile_inventory", "23_capital_refuge", "24_sam_relay", "25_lookout", "26_capital_restored");
@@ -38,8 +32,8 @@ namespace SeltaVik.Tests
             var run = Ends("POLISH_CAPTURE_PASS", "--polish-capture");
             Assert.Equal(0, run.Code);
             foreach (var size in new[] { "2560x1250", "1600x1000", "1280x720", "844x390", "640x360", "390x844" })
-                Wrote(run, "details_" + size, "details_bottom_" + size);
-            Wrote(run, "lighting_seltavik", "lighting_angela", "lighting_lyra", "player_occluded", "consolidated_feedback", "player_bursts");
+                run.Wrote("details_" + size, "details_bottom_" + size);
+            run.Wrote("lighting_seltavik", "lighting_angela", "lighting_lyra", "player_occluded", "consolidated_feedback", "player_bursts");
         }
 
         [Fact]

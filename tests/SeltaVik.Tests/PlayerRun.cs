@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
+using Xunit;
 
 namespace SeltaVik.Tests
 {
@@ -36,6 +37,20 @@ namespace SeltaVik.Tests
             var log = Path.Combine(run.Out, "test_log.txt");
             run.Log = File.Exists(log) ? File.ReadAllText(log) : "";
             return run;
+        }
+
+        // Starts the player with the flags and asserts exit 0 and the mode's PASS line in its log.
+        public static PlayerRun Passes(string signal, params string[] flags)
+        {
+            var run = Start(flags);
+            Assert.True(run.Code == 0 && run.Log.Contains(signal), "exit " + run.Code + "\n" + run.Log + run.Output);
+            return run;
+        }
+
+        public void Wrote(params string[] shots)
+        {
+            foreach (var shot in shots)
+                Assert.True(Directory.GetFiles(Out, shot + ".*").Length == 1, "no shot " + shot);
         }
     }
 }

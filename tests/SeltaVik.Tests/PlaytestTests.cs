@@ -7,36 +7,29 @@ namespace SeltaVik.Tests
     // The playtest bot plays each run kind through the game's own input path to its PASS line and exit 0.
     public class PlaytestTests
     {
-        static PlayerRun Passes(string signal, params string[] flags)
-        {
-            var run = PlayerRun.Start(flags);
-            Assert.True(run.Code == 0 && run.Log.Contains(signal), "exit " + run.Code + "\n" + run.Log + run.Output);
-            return run;
-        }
-
         [Fact]
         public void CampaignChapterPasses()
         {
-            var run = Passes("PLAYTEST_PASS", "--playtest", "--chapters", "1");
+            var run = PlayerRun.Passes("PLAYTEST_PASS", "--playtest", "--chapters", "1");
             Assert.Contains("CHAPTER 1 complete", run.Log);
         }
 
         [Fact]
         public void DeadnetRunClears()
         {
-            var run = Passes("DEADNET_PASS", "--playtest", "--deadnet", "--objective", "hunt");
+            var run = PlayerRun.Passes("DEADNET_PASS", "--playtest", "--deadnet", "--objective", "hunt");
             Assert.Contains("DEADNET cleared: depth 60 objective hunt", run.Log);
         }
 
         [Fact]
         public void ContractRunClears()
         {
-            var run = Passes("DEADNET_PASS", "--playtest", "--deadnet", "--contract", "bleed");
+            var run = PlayerRun.Passes("DEADNET_PASS", "--playtest", "--deadnet", "--contract", "bleed");
             Assert.Contains("CONTRACT bleed", run.Log);
         }
 
         [Fact]
-        public void SlamRunEnds() => Assert.Contains("SLAM ended", Passes("DEADNET_PASS", "--playtest", "--slam").Log);
+        public void SlamRunEnds() => Assert.Contains("SLAM ended", PlayerRun.Passes("DEADNET_PASS", "--playtest", "--slam").Log);
     }
 
     // A hero pushed inside a wall (a mini-boss arena clamps it there) walks back out instead of freezing.
