@@ -1241,9 +1241,9 @@ namespace SeltaVik {
         int rank = tree != null ? tree.CoreRank(index) : 0;
         if (rank >= 1) move.cost *= 0.9f;
         if (rank >= 2) switch (kind + index) {
-            case "inferno_arrow0": move.ricochets = 3; break;
-            case "inferno_arrow1": move.projectiles = 5; break;
-            case "inferno_arrow2": move.contacts = 5; break;
+            case "seltavik0": move.ricochets = 3; break;
+            case "seltavik1": move.projectiles = 5; break;
+            case "seltavik2": move.contacts = 5; break;
             case "angela0": move.jumps = 4; break;
             case "angela1": move.contacts = 2; break;
             case "angela2": move.projectiles = 5; break;
@@ -1288,7 +1288,7 @@ namespace SeltaVik {
         if (InMech) amount *= 1.25f;
         if (InProtocol) amount *= 1.20f;
         switch (kind + choice) {
-            case "inferno_arrow0":
+            case "seltavik0":
                 rapidLeft = move.arrows; rapidClock = 0; rapidAim = aim; rapidDamage = amount; rapidCritical = action.critical; rapidRicochets = move.ricochets; rapidReach = move.reach; break;
             case "angela0": CoreChain(aim, amount, move, action.critical); break;
             case "paladin0": case "paladin2": case "codebreaker0": case "codebreaker1": case "codebreaker2": CoreSweep(choice, aim, amount, move, action.critical); break;

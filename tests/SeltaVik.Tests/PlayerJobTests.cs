@@ -77,6 +77,24 @@ namespace SeltaVik.Tests
             Press(Key.F);
         }
 
+        // NightFire's Core (E) with Rapid Fire, aimed at a wolf, looses a salvo: the wolf takes more than one hit.
+        [Fact]
+        public void RapidFireLoosesASalvo()
+        {
+            NewGame();
+            game.hero.level = 2; game.hero.resource = 100;
+            var wolf = game.SpawnEnemy("wolf", game.hero.Position + new Vector2(160, 0));
+            wolf.maxHp = wolf.hp = 100000;
+            Vector2 at = game.cam.WorldToScreenPoint(wolf.Position);
+            InputSystem.QueueStateEvent(mouse, new MouseState { position = at });
+            InputSystem.QueueStateEvent(keyboard, new KeyboardState(Key.E));
+            Frames(1);
+            InputSystem.QueueStateEvent(keyboard, new KeyboardState());
+            int hits = 0; float last = wolf.hp;
+            for (int i = 0; i < 90; i++) { Frames(1); if (wolf.hp < last) hits++; last = wolf.hp; }
+            Assert.True(hits > 1, "hits " + hits);
+        }
+
         [Fact]
         public void SettingsAreSaved()
         {
