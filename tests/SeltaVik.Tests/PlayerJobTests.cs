@@ -161,6 +161,26 @@ namespace SeltaVik.Tests
             Assert.Contains(game.menus.GetComponentsInChildren<Text>(), t => t.text.Contains("Suggested upgrade"));
         }
 
+        // Sam's relay leads to the Breakline Lookout, whose Intel and Lounge posts open their panels.
+        [Fact]
+        public void LookoutIntelAndLounge()
+        {
+            NewGame();
+            Prefs.gateway["capital_found"] = true;
+            UseService("travel");
+            Click("TRAVEL TO CAPITAL REFUGE");
+            UseService("relay");
+            Click("TO THE BREAKLINE LOOKOUT");
+            Assert.Equal("lookout", game.HavenSite);
+            foreach (string post in new[] { "hub_intel", "hub_lounge" })
+                Assert.True(game.world.Reachable(game.hero.Position, game.pickups.First(p => p != null && p.key == post).Position), post);
+            UseService("intel");
+            Assert.Contains(game.menus.GetComponentsInChildren<Text>(), t => t.text == "BREAKLINE / TACTICAL INTEL");
+            Click("BACK");
+            UseService("lounge");
+            Assert.Contains(game.menus.GetComponentsInChildren<Text>(), t => t.text == "SWEATBOX / BREAK ROOM");
+        }
+
         [Fact]
         public void RecordsAndVault()
         {
