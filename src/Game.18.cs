@@ -41,7 +41,6 @@ namespace SeltaVik
             var carried = hero.Snapshot();
             var run = new SlamRun();
             run.rng = new System.Random(PerkReroll.StableHash(run.id));
-            InHaven = false;
             // BuildDeadnetStage builds from the run record it is handed; the Slam lends it its arena.
             var arena = SlamArena(run.rng.Next());
             deadnet = new DeadnetRun { layout = arena, seed = arena.seed };

@@ -50,6 +50,7 @@ namespace SeltaVik {
 
         void BuildDeadnetStage()
         {
+            InHaven = false;
             ClearLevel();
             stage = 5;
             levelRoot = new GameObject("Level").transform;

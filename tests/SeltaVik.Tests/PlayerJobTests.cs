@@ -216,6 +216,21 @@ namespace SeltaVik.Tests
             Assert.Equal(("seltavik", 123, encounter), (game.hero.kind, game.hero.gold, game.encounter));
         }
 
+        // A Deadnet run entered at Arlington Haven's gate leaves the safehouse: its pause menu has no safehouse transit.
+        [Fact]
+        public void DeadnetFromTheHavenLeavesIt()
+        {
+            NewGame();
+            Prefs.fullCampaignCompleted = true;
+            game.hero.level = 30;
+            UseService("deadnet");
+            Click("ENTER THE DEADNET");
+            Click("ENTER / STANDARD");
+            Assert.True(game.InDeadnet && !game.InHaven);
+            Press(Key.Escape);
+            Assert.DoesNotContain(game.menus.GetComponentsInChildren<Text>(), t => t.text == "SAFEHOUSE TRANSIT");
+        }
+
         [Fact]
         public void MainMenuFromTheDeadnetLeavesIt()
         {
