@@ -141,6 +141,9 @@ public partial class Game : MonoBehaviour
 		}
 		Destroy(tex);
 		if (videoEncoder == null) { System.IO.File.WriteAllBytes(path, data); yield break; }
+		// A frame still pending when the run ends (and CloseVideo has finished the file) is left out:
+		// a second encoder would overwrite the video.
+		if (videoProcess == null && bot.done) yield break;
 		if (videoProcess == null) {
 			// FFmpeg reads JPEGs from stdin as MJPEG and writes H.264 at 1280 px wide. The -2
 			// height keeps the aspect ratio with an even pixel count, as yuv420p needs.

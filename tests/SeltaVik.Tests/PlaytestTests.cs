@@ -1,4 +1,7 @@
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Text.RegularExpressions;
 using UnityEngine;
 using Xunit;
 
@@ -30,6 +33,18 @@ namespace SeltaVik.Tests
 
         [Fact]
         public void SlamRunEnds() => Assert.Contains("SLAM ended", PlayerRun.Passes("DEADNET_PASS", "--playtest", "--slam").Log);
+
+        // --record with Debian's ffmpeg: one encoder gets every recorded frame but the last, which is still pending
+        // when the run ends and is left out.
+        [Fact]
+        public void RecordedVideoHoldsItsFrames()
+        {
+            var video = Path.Combine(Directory.CreateTempSubdirectory("seltavik-video").FullName, "run.mp4");
+            var run = PlayerRun.Start("--playtest", "--chapters", "1", "--record", "1", "--ffmpeg", "ffmpeg", "--video", video);
+            int frames = int.Parse(Regex.Match(run.Log, @"RECORD: (\d+) frames").Groups[1].Value);
+            var probe = Process.Start(new ProcessStartInfo("ffprobe", "-v error -count_frames -select_streams v:0 -show_entries stream=nb_read_frames -of csv=p=0 " + video) { RedirectStandardOutput = true });
+            Assert.Equal((frames - 1).ToString(), probe.StandardOutput.ReadToEnd().Trim());
+        }
     }
 
     // A hero pushed inside a wall (a mini-boss arena clamps it there) walks back out instead of freezing.
