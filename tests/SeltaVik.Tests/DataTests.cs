@@ -85,6 +85,17 @@ namespace SeltaVik.Tests
             }
         }
 
+        // Ids the code names for a data file: the Deadnet filler rooms, the Comic-Con story events, Lyra's support routes.
+        [Fact]
+        public void EveryIdTheCodeNamesHasData()
+        {
+            var fillers = (string[])typeof(DeadnetGen).GetField("Fillers", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+            foreach (var room in fillers) Assert.True(DeadnetGen.Module(room).Count > 0, room);
+            foreach (var id in new[] { "rescue", "attendees", "exhibition", "signal", "sam" })
+                Assert.True(NarrativeCatalog.Event("comic69_" + id, "seltavik").Count > 0, id);
+            Assert.NotEmpty(NarrativeCatalog.Obj("lyra_support"));
+        }
+
         [Fact]
         public void StoryRowsPassTheStoryDataChecks() { Assert.Equal("", RunChecks("StoryDataChecks")); }
 
