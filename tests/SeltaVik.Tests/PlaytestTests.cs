@@ -18,6 +18,13 @@ namespace SeltaVik.Tests
         }
 
         [Fact]
+        public void FinalChapterKeepsItsPace()
+        {
+            var run = PlayerRun.Passes("FINALE_PACING_PASS", "--playtest", "--start-stage", "5", "--finale-pacing");
+            Assert.Contains("CHAPTER 6 complete", run.Log);
+        }
+
+        [Fact]
         public void DeadnetRunClears()
         {
             var run = PlayerRun.Passes("DEADNET_PASS", "--playtest", "--deadnet", "--objective", "hunt");
