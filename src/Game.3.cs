@@ -243,8 +243,8 @@ namespace SeltaVik
                 Drop(Scatter(120),"equipment",ItemCatalog.RollRarity(false,true,stage,hero.level),null,origin);
                 for(int i=0;i<2;i++)Drop(Scatter(150),"equipment",ItemCatalog.RollRarity(true,false,stage,hero.level),null,origin);
                 bossDefeated=true;world.SealArena(false);ImpactShake(1f);Toast(dead.displayName+" DEFEATED");
-                // "Arena clear" — no orphaned copies survive to shoot the Hero after the boss falls.
-                foreach(Foe other in new List<Foe>(Enemies()))if(other!=dead)other.TakeDamage(100000,dead.Position,false);
+                // "Arena clear" — no orphaned copies or rifts survive to hit the Hero after the boss falls.
+                foreach(Foe other in new List<Foe>(Enemies()))if(other!=dead)other.TakeDamage(100000,dead.Position,false);foreach(var z in zones)if(z!=null&&z.hostile)z.Expire();
             }
         }
 	        void CountKill()

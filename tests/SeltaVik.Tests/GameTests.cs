@@ -84,6 +84,22 @@ namespace SeltaVik.Tests
             Assert.Equal(1, game.hero.backpack.Count + EndgameAccount.Inbox.Count);
         }
 
+        // A campaign boss that falls in phase 3 takes its rifts with it, so none holds the way to the exit portal.
+        [Fact]
+        public void AFallenBossLeavesNoRifts()
+        {
+            var game = Play();
+            var zones = (System.Collections.Generic.List<DamageZone>)typeof(Game).GetField("zones", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(game);
+            var boss = game.SpawnEnemy("boss", game.hero.Position + new Vector2(400f, 0f), true);
+            boss.hp = boss.maxHp * .2f;
+            Frames(2);
+            Assert.Contains(zones, z => z != null && z.hostile && z.style == "rift");
+            boss.invincible = 0;
+            boss.TakeDamage(1e6f, boss.Position);
+            Frames(120);
+            Assert.DoesNotContain(zones, z => z != null && z.hostile);
+        }
+
         [Fact]
         public void VendorPricesRiseWithRarity()
         {
