@@ -68,7 +68,7 @@ namespace SeltaVik
         float streakClock, burstClock;
 
         static readonly HashSet<string> MissionRoles = new HashSet<string> { "relay", "terminal", "cache", "beacon", "uplink", "hunt" };
-        static readonly HashSet<string> NodeRoles = new HashSet<string> { "relay", "terminal", "cache", "beacon", "uplink", "routing", "evidence", "rescue_path", "intercept" };
+        static readonly HashSet<string> NodeRoles = new HashSet<string> { "relay", "terminal", "cache", "beacon", "uplink", "routing", "evidence", "rescue_path", "intercept", "sabotage" };
         int nodesTotal;
         float killXpCredit;
         int chapterSeed;

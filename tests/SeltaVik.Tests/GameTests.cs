@@ -100,6 +100,21 @@ namespace SeltaVik.Tests
             Assert.DoesNotContain(zones, z => z != null && z.hostile);
         }
 
+        // Chapter 4's sabotage beat, resumed and started as play starts it, places its nodes and counts them in the objective.
+        [Fact]
+        public void SabotagePlacesItsNodes()
+        {
+            var game = Play();
+            var beats = J.Arr(CampaignGen.Compose(3, game.SeedFor(3)), "beats");
+            Prefs.stage = 3;
+            Prefs.encounter = beats.FindIndex(b => J.S(J.Obj(b), "role") == "sabotage");
+            game.ContinueGame();
+            game.menus.PendingContinue();
+            Frames(3);
+            Assert.Equal("Clear sector 9 / 0 OF 3", game.objective);
+            Assert.Equal(3, game.pickups.FindAll(p => p != null && p.kind == "node").Count);
+        }
+
         [Fact]
         public void VendorPricesRiseWithRarity()
         {
