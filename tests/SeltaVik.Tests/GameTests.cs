@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using UnityEngine;
@@ -89,7 +90,7 @@ namespace SeltaVik.Tests
         public void AFallenBossLeavesNoRifts()
         {
             var game = Play();
-            var zones = (System.Collections.Generic.List<DamageZone>)typeof(Game).GetField("zones", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(game);
+            var zones = (List<DamageZone>)typeof(Game).GetField("zones", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(game);
             var boss = game.SpawnEnemy("boss", game.hero.Position + new Vector2(400f, 0f), true);
             boss.hp = boss.maxHp * .2f;
             Frames(2);
