@@ -77,7 +77,7 @@ namespace SeltaVik
             var perpendicular = new List<int>();
             // Candidates stop before the last three main rooms so loops never touch the event,
             // approach or boss rooms.
-            for (int i = 1; i < mainLength - 3; i++) perpendicular.Add(i);
+            for (int i = 1; i < mainLength - 4; i++) perpendicular.Add(i);
             int startOffset = Range(0, perpendicular.Count - 1);
             for (int n = 0; n < perpendicular.Count; n++)
             {

@@ -68,6 +68,7 @@ namespace SeltaVik.Tests
             {
                 var layout = DeadnetGen.Compose(t * 7919 + 13, 1 + t % 120);
                 Assert.Empty(DeadnetGen.Validate(layout));
+                Assert.Equal("event_room", layout.rooms[layout.objectiveRoom].id);
                 kinds.Add(Game.ObjectiveKind(layout.objective));
             }
             Assert.Equal(6, kinds.Count);
