@@ -217,7 +217,7 @@ namespace SeltaVik
             // Negative values show as zero, and time rounds up, so 0.2 seconds left still reads as
             // one second.
             int s = Mathf.CeilToInt(Mathf.Max(0f, seconds));
-            return (s / TransmuteCost).ToString("00") + ":" + (s % TransmuteCost).ToString("00");
+            return (s / 60).ToString("00") + ":" + (s % 60).ToString("00");
         }
 
         public string DeadnetTitle()
