@@ -119,7 +119,7 @@ public class Pickup : MonoBehaviour {
             }
             // These characters get a fresh frame each tick so their idle animation plays; other
             // people only change sprite when they flip facing.
-            if(kind=="service" && (person.StartsWith("hero:") || person=="sam")) { visual.sprite=ServiceSprite(facingBack);FitVisual(); }
+            if(kind=="service" && person.StartsWith("hero:")) { visual.sprite=ServiceSprite(facingBack);FitVisual(); }
             visual.transform.localPosition=new Vector3(bob.x,lift+bob.y+bobY);
             // Gold and equipment spin 540 degrees during the arc, toward the side they came from,
             // and end upright at landing.
