@@ -171,9 +171,9 @@ namespace SeltaVik
         // A longer reach earns a proportionally longer flight.
         public void SetReach(float reach)
         {
-            // Lifetime equals reach over speed: 430 units/s for variant 2, 750 otherwise, matching
-            // Tick. For example a reach of 320 gives about 0.43 s.
-            lifetime = Mathf.Max(0.1f, reach / (variant == 2 ? 430f : 750f));
+            // Lifetime equals reach over speed: 430 units/s for variant 2, 300 for other hostile
+            // shots, 750 otherwise, matching Tick. For example a reach of 320 gives about 0.43 s.
+            lifetime = Mathf.Max(0.1f, reach / (variant == 2 ? 430f : hostile ? 300f : 750f));
         }
 
         /// <summary>
