@@ -76,7 +76,7 @@ namespace SeltaVik
             if (mode == "orbit" || mode == "ward" || mode == "pulse") transform.position = (Vector3)owner.Position;
             var center = (Vector2)transform.position;
             bool pulseReady = tick <= 0f;
-            foreach (var foe in game.Enemies())
+            foreach (var foe in new List<Foe>(game.Enemies()))
             {
                 // Terrain blocks field effects.
                 if (Vector2.Distance(foe.Position, center) > radius || !game.world.ClearSight(center, foe.Position)) continue;

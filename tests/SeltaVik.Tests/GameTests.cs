@@ -101,6 +101,20 @@ namespace SeltaVik.Tests
             Assert.DoesNotContain(zones, z => z != null && z.hostile);
         }
 
+        // A field pulse that fells the boss clears the arena and goes on ticking.
+        [Fact]
+        public void AFieldPulseThatFellsTheBossEndsItsTick()
+        {
+            var game = Play();
+            Vector2 at = game.hero.Position + new Vector2(120f, 0f);
+            var boss = game.SpawnEnemy("boss", at, true);
+            var minion = game.SpawnEnemy("wolf", at);
+            boss.invincible = minion.invincible = 0;
+            boss.hp = 1;
+            Assert.True(SkillField.Create(game, game.hero, at, "gravity", 1e6f, 300f).Tick(.1f));
+            Assert.True(boss.dead && minion.dead);
+        }
+
         // Chapter 4's sabotage beat, resumed and started as play starts it, places its nodes and counts them in the objective.
         [Fact]
         public void SabotagePlacesItsNodes()
