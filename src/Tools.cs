@@ -63,7 +63,8 @@ namespace SeltaVik
             {
                 SkipWhite(s,ref i);if(i>=s.Length)break;if(s[i]==']'){i++;break;}
                 if(s[i]==','){i++;continue;}
-                a.Add(ReadValue(s,ref i));
+                int p=i;var v=ReadValue(s,ref i);if(i==p){i++;continue;}
+                a.Add(v);
             }
             return a;
         }

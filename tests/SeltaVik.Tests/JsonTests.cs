@@ -23,6 +23,7 @@ namespace SeltaVik.Tests
             Assert.Equal(2.0, d["a"]);
             Assert.Equal(new List<object> { 1.0, 2.0 }, d["b"]);
             Assert.Equal("x", Json.Parse("\"x") as string);
+            Assert.Equal(new List<object> { 1.0 }, Json.Parse("[1}"));
         }
 
         [Fact]
