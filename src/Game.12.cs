@@ -339,7 +339,7 @@ namespace SeltaVik
         readonly List<DamageZone> zones = new List<DamageZone>();
         readonly List<Spark> sparks = new List<Spark>();
         readonly List<Afterimage> echoes = new List<Afterimage>();
-        readonly List<Foe> enemyCache = new List<Foe>();
+        List<Foe> enemyCache = new List<Foe>();
         readonly Dictionary<Vector2Int, List<Foe>> enemyCells = new Dictionary<Vector2Int, List<Foe>>();
         int enemyFrame = -1;
         List<object> beats = new List<object>();

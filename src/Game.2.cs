@@ -741,11 +741,12 @@ namespace SeltaVik
 
         public List<Foe> Enemies()
         {
-            // The list and 64-unit cells are rebuilt once per frame; further calls that frame
-            // share the same list, so callers must not modify it.
+            // The list and 64-unit cells are rebuilt once per frame, the list as a new one so a
+            // kill inside a loop over the old one does not break that loop; further calls that
+            // frame share the same list, so callers must not modify it.
             if (enemyFrame == Time.frameCount) return enemyCache;
             enemyFrame = Time.frameCount;
-            enemyCache.Clear();
+            enemyCache = new List<Foe>();
             foreach (List<Foe> cell in enemyCells.Values) cell.Clear();
             foreach (Foe foe in foes)
             {
