@@ -152,14 +152,14 @@ namespace SeltaVik
         Sprite fadeFrom;
         float fadeTime, blendAlpha;
         const float FadeLength = 0.05f;
-        int hashSeed = -1;
+        int phaseSeed = -1;
 
-        float GetInstanceHash()
+        float PhaseOffset()
         {
             // Random phase from 0 to 6.28 radians, picked once, so actors breathe and pulse out of
             // step.
-            if (hashSeed < 0) hashSeed = Random.Range(0, 628);
-            return hashSeed * 0.01f;
+            if (phaseSeed < 0) phaseSeed = Random.Range(0, 628);
+            return phaseSeed * 0.01f;
         }
 
         protected void SwapSprites(SpriteSet set, float scale)
@@ -210,7 +210,7 @@ namespace SeltaVik
             // gives release 0.25.
             attackLength = Mathf.Max(length, FadeLength);
             attackAnim = attackLength;
-            releaseFraction = Mathf.Clamp(windup / attackLength, FadeLength, 0.85f);
+            releaseFraction = Mathf.Clamp(windup / attackLength, 0.05f, 0.85f);
             visualDirection = V.DirIndex(attackFacing);
             UpdateAnimation(0);
         }
@@ -367,7 +367,7 @@ namespace SeltaVik
             // Framerate-independent easing toward the target lean, at a rate of about 12 per
             // second.
             leanAngle = animatedStride ? 0 : Mathf.Lerp(leanAngle, targetLean, 1 - Mathf.Exp(-12 * Time.deltaTime));
-            float breath = dead || attackAnim > 0 ? 0 : Mathf.Sin(Time.time * (boss ? 1.6f : 2.4f) + GetInstanceHash()) * 0.012f;
+            float breath = dead || attackAnim > 0 ? 0 : Mathf.Sin(Time.time * (boss ? 1.6f : 2.4f) + PhaseOffset()) * 0.012f;
             body.transform.localRotation = Quaternion.Euler(0, 0, downed + leanAngle);
             float dt = Time.deltaTime;
             impactPunch = Mathf.MoveTowards(impactPunch, 0, dt * 7f);
@@ -393,7 +393,7 @@ namespace SeltaVik
             if (legs != null)
             {
                 // Overlays are hidden once the body is nearly transparent.
-                legs.enabled = legsSprite != null && bodyColor.a > FadeLength;
+                legs.enabled = legsSprite != null && bodyColor.a > 0.05f;
                 if (legs.enabled) { legs.sprite = legsSprite; legs.sortingOrder = depth; legs.color = bodyColor; }
             }
             if (glow != null)
@@ -401,18 +401,18 @@ namespace SeltaVik
                 // With a split body, the glow uses the same upper crop as the body so it stays
                 // aligned.
                 var lit = fullFrame != null ? Crop(sprites.Emissive(fullFrame), splitHip, false) : sprites.Emissive(body.sprite);
-                glow.enabled = lit != null && bodyColor.a > FadeLength;
+                glow.enabled = lit != null && bodyColor.a > 0.05f;
                 if (glow.enabled)
                 {
                     glow.sprite = lit; glow.flipX = body.flipX;
                     glow.sortingOrder = Depth.Of(Position.y) + 1;
-                        float pulse = 0.82f + 0.18f * Mathf.Sin(Time.time * 3.1f + GetInstanceHash() * 9f);
+                        float pulse = 0.82f + 0.18f * Mathf.Sin(Time.time * 3.1f + PhaseOffset() * 9f);
                     glow.color = new Color(1, 1, 1, Mathf.Clamp01(glowStrength * pulse * bodyColor.a));
                 }
             }
             if (blend != null)
             {
-                blend.enabled = blendSprite != null && blendAlpha > 0.01f && bodyColor.a > FadeLength;
+                blend.enabled = blendSprite != null && blendAlpha > 0.01f && bodyColor.a > 0.05f;
                 if (blend.enabled)
                 {
                     blend.sprite = blendSprite; blend.flipX = body.flipX;

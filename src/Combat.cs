@@ -273,8 +273,8 @@ namespace SeltaVik
                 else if (style == "volley")
                     for (int i = 0; i < pieces.Count; i++)
                     {
-                        var a2 = pieces[i];
-                        a2.enabled = true;
+                        var arrow = pieces[i];
+                        arrow.enabled = true;
                         // A stream, not a burst: each arrow has its own place in the
                         // cycle, so they keep landing while the zone lasts. The
                         // constants below only have to scatter them.
@@ -282,12 +282,12 @@ namespace SeltaVik
                         var dir = V.FromAngle(i * 2.399f);
                         var basePoint = dir * radius * Mathf.Sqrt((i + 1) / 9f) * 0.8f;
                         var drop = (1f - m) * 230f;
-                        a2.transform.localPosition = new Vector3(basePoint.x + 25f, basePoint.y + drop);
-                        a2.transform.localRotation = Quaternion.Euler(0, 0, -104.4f);
-                        Art.Fit(a2, new Vector2(105f, 26f));
+                        arrow.transform.localPosition = new Vector3(basePoint.x + 25f, basePoint.y + drop);
+                        arrow.transform.localRotation = Quaternion.Euler(0, 0, -104.4f);
+                        Art.Fit(arrow, new Vector2(105f, 26f));
                         // Arrows fade in and out with sin(m * pi), so they are invisible at the
                         // top and bottom of each drop.
-                        a2.color = Color.white.A(Mathf.Sin(m * Mathf.PI));
+                        arrow.color = Color.white.A(Mathf.Sin(m * Mathf.PI));
                     }
                 else if (style == "nova" && pieces.Count > 0)
                 {

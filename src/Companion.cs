@@ -78,7 +78,7 @@ namespace SeltaVik
 
         public void Tick(float dt)
         {
-            Vector2 p = (Vector2)transform.position, origin = p;
+            Vector2 p = transform.position, origin = p;
             art.enabled = shadow.enabled = !hero.dead;
             if (hero.dead) return;
             cooldown = Mathf.Max(0f, cooldown - dt); biteTime = Mathf.Max(0f, biteTime - dt);

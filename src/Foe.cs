@@ -658,7 +658,7 @@ namespace SeltaVik
                     for (int i = 0; i < 3; i++) game.Zone(hero.Position + V.FromAngle(i * 2.1f + seed) * Random.Range(40f, 120f), 78, d * 1.3f, 1.6f, .25f, true, "nova", "frost");
                     break;
                 case "plagued":
-                    game.Zone(hero.Position + (Vector2)Random.insideUnitCircle * 40, 90, d * .5f, .7f, 4.5f, true, "rift", "poison");
+                    game.Zone(hero.Position + Random.insideUnitCircle * 40, 90, d * .5f, .7f, 4.5f, true, "rift", "poison");
                     break;
                 case "mortar":
                     if (gap > 180) for (int i = 0; i < 3; i++) game.Zone(hero.Position + V.FromAngle(i * 2.1f) * (i == 0 ? 0 : 95), 70, d * 1.1f, 1.1f + i * .2f, .25f, true, "meteor", null);
@@ -882,7 +882,7 @@ namespace SeltaVik
         {
             DamageZone zone=game.Zone(at,radius,damage,.05f,duration,true,duration>1?"rift":"slam");
             // Only zones recorded here are expired by CleanupMiniBoss.
-            ownedZones.Add(zone); // Only boss-owned hazards are cleaned after phase changes/resets.
+            ownedZones.Add(zone); // Only boss-owned hazards are cleaned after a reset or death.
         }
         void Fire(Vector2 direction,float damage)
         {
@@ -1165,7 +1165,7 @@ namespace SeltaVik
             attackKind=(attacks-1)%4;
             // Once the system conflict has triggered, the dragon reads its attack order from data
             // instead of cycling 0-3.
-            if(conflict){List<object> recovery=J.Arr(Rules,"dragon_conflict_pattern");attackKind=J.I(recovery[(attacks-1)%recovery.Count]);}
+            if(conflict){List<object> pattern=J.Arr(Rules,"dragon_conflict_pattern");attackKind=J.I(pattern[(attacks-1)%pattern.Count]);}
             float cost=new[]{24f,26f,24f,42f}[attackKind];
             if(stamina<cost)return Exhausted("FURNACE VENTING / STRIKE NOW",2.8f);
             stamina-=cost;timer=new[]{1.15f,1.35f,1f,2f}[attackKind];game.Toast(DragonAttacks[attackKind]);return true;

@@ -280,8 +280,8 @@ namespace SeltaVik {
         strideLength = footprint * 1.65f * 0.84f;
         SetupVisuals(kind, SpriteLibrary.Get(kind).scale);
         // Clears the outline color on the body renderer.
-        MaterialPropertyBlock no = new MaterialPropertyBlock(); no.SetColor("_OutlineColor", Color.clear);
-        body.SetPropertyBlock(no);
+        MaterialPropertyBlock outlineBlock = new MaterialPropertyBlock(); outlineBlock.SetColor("_OutlineColor", Color.clear);
+        body.SetPropertyBlock(outlineBlock);
         footMarker = Art.Renderer(transform, "FootMarker", Art.Tile(4), Art.AdditiveMat, -30980);
         footMarker.color = V.A(stats.accent, 0.35f); Art.Fit(footMarker, new Vector2(60, 27));
         ApplyStyle();
@@ -765,7 +765,7 @@ namespace SeltaVik {
     private int perkShots, perkCasts;
     private void ApplyReleasePerks(int slot, Vector2 aim, Vector2 target, float strength) {
         if (kind == "seltavik") {
-            int barrage = perks.TryGetValue("ember_barrage", out int quick) ? quick : 0;
+            int barrage = perks.TryGetValue("ember_barrage", out int rank) ? rank : 0;
             // Ember barrage adds two side arrows every third basic shot at rank 1, every second at
             // rank 2.
             if (slot == -1 && barrage > 0 && ++perkShots >= (barrage == 2 ? 2 : 3)) {
@@ -850,7 +850,7 @@ namespace SeltaVik {
     /// </summary>
     public void GainXp(int amount) {
         if (amount <= 0 || level >= 30) return;
-        float scaled = xpFraction + amount * 1f * GameData.OpeningXpMultiplier(level);
+        float scaled = xpFraction + amount * GameData.XpMultiplier * GameData.OpeningXpMultiplier(level);
         int whole = Mathf.FloorToInt(scaled); xpFraction = scaled - whole;
         int before = level; xp += whole;
         while (level < 30 && xp >= GameData.XpNeeded(level)) {
@@ -1049,11 +1049,11 @@ namespace SeltaVik {
         hp = maxHp * 0.25f; invincible = 2; game.Toast("PHOENIX CORE • Lethal damage intercepted"); return true;
     }
     /// <summary>
-    /// Places an item in the first free spot in the 4-column backpack; false when it is full.
+    /// Places an item in the first free spot in the 4-row backpack; false when it is full.
     /// </summary>
     public bool AddItem(Item item) {
         ItemCatalog.BindPerk(item, kind);
-        Vector2Int space = ItemCatalog.FindSpace(backpack, item, 4);
+        Vector2Int space = ItemCatalog.FindSpace(backpack, item, BackpackRows);
         if (space.x < 0) return false;
         item.at = space; backpack.Add(item); return true;
     }
@@ -1083,7 +1083,7 @@ namespace SeltaVik {
         Item item = ItemById(uid);
         if (item == null || (destination != "backpack" && destination != "stash")) return false;
         var list = destination == "backpack" ? backpack : stash;
-        if (!ItemCatalog.Fits(list, item, at, destination == "backpack" ? 4 : 10, uid)) return false;
+        if (!ItemCatalog.Fits(list, item, at, destination == "backpack" ? BackpackRows : StashRows, uid)) return false;
         Remove(uid); item.at = at; list.Add(item);
         RecalculateEquipment(); game.SaveLoadout(false);
         return true;
@@ -1111,18 +1111,18 @@ namespace SeltaVik {
             // Changes are made on a copy of the source grid so that running out of space for the
             // displaced item or off-hand leaves the inventory untouched.
             List<Item> working = new List<Item>(source == "backpack" ? backpack : stash);
-            int columns = source == "backpack" ? 4 : 10;
+            int rows = source == "backpack" ? BackpackRows : StashRows;
             working.RemoveAll(i => i.uid == uid);
             Item displaced; equipped.TryGetValue(slot, out displaced);
             Item offhand;
             // A staff is two-handed, so the off-hand item goes into the grid as well.
             if (item.kind == "staff" && equipped.TryGetValue("offhand", out offhand)) {
-                Vector2Int place = ItemCatalog.FindSpace(working, offhand, columns);
+                Vector2Int place = ItemCatalog.FindSpace(working, offhand, rows);
                 if (place.x < 0) { game.Toast("No room for the off-hand item"); return false; }
                 offhand.at = place; working.Add(offhand);
             }
             if (displaced != null) {
-                Vector2Int space = ItemCatalog.FindSpace(working, displaced, columns);
+                Vector2Int space = ItemCatalog.FindSpace(working, displaced, rows);
                 if (space.x < 0) { game.Toast("No room to swap that item"); return false; }
                 displaced.at = space; working.Add(displaced);
             }
@@ -1136,13 +1136,13 @@ namespace SeltaVik {
     public bool QuickTransfer(string uid) {
         Item item = ItemById(uid); if (item == null) return false;
         string target = Source(uid) == "stash" ? "backpack" : "stash";
-        Vector2Int at = ItemCatalog.FindSpace(target == "backpack" ? backpack : stash, item, target == "backpack" ? 4 : 10);
+        Vector2Int at = ItemCatalog.FindSpace(target == "backpack" ? backpack : stash, item, target == "backpack" ? BackpackRows : StashRows);
         return at.x >= 0 && MoveItem(uid, target, at);
     }
     public bool Unequip(string uid) {
         Item item = ItemById(uid);
         if (item == null) return false;
-        Vector2Int at = ItemCatalog.FindSpace(backpack, item, 4);
+        Vector2Int at = ItemCatalog.FindSpace(backpack, item, BackpackRows);
         if (at.x < 0) { game.Toast("Backpack is full"); return false; }
         return MoveItem(uid, "backpack", at);
     }
@@ -1210,7 +1210,7 @@ namespace SeltaVik {
         foreach (string slot in new List<string>(equipped.Keys)) {
             Item item = equipped[slot];
             if (ItemCatalog.Compatible(item, kind)) continue;
-            Vector2Int at = ItemCatalog.FindSpace(stash, item, 10);
+            Vector2Int at = ItemCatalog.FindSpace(stash, item, StashRows);
             if (at.x >= 0) { item.at = at; stash.Add(item); equipped.Remove(slot); }
         }
         RecalculateEquipment(); hp = maxHp;
@@ -1354,7 +1354,7 @@ namespace SeltaVik {
         int order = -30970;
         wardRing = Art.Renderer(transform, "WardRing", Art.Tile(IsPaladin ? 4 : 5), Art.AdditiveMat, order);
         Art.Fit(wardRing, new Vector2(150, 72)); wardRing.enabled = false;
-        Sprite sheet = IsPaladin ? Art.Cell("characters/paladin/gear_gold_v2", StashRows, 4, 3) : IsLyra ? Art.Cell("characters/lyra/tech_icons", 4, 4, 2) : null;
+        Sprite sheet = IsPaladin ? Art.Cell("characters/paladin/gear_gold_v2", 10, 4, 3) : IsLyra ? Art.Cell("characters/lyra/tech_icons", 4, 4, 2) : null;
         wardVisual = Art.Renderer(transform, "Ward", sheet, Art.AdditiveMat);
         wardVisual.transform.localPosition = new Vector3(0, 62); if (sheet != null) Art.Fit(wardVisual, new Vector2(150, 150)); wardVisual.enabled = false;
         if (IsPaladin) {
@@ -1431,10 +1431,10 @@ namespace SeltaVik {
                 game.Burst(Position + new Vector2(0, 61) + aim * 30, 40, neon, 0.3f, 3, 0); break;
             case 1:
                 int count = mech ? 4 : branch == 1 ? 3 : 2;
-                float drone = strength * (branch == 1 ? 1.9f : 3.4f) * (mech ? 1.3f : 1) * (1f + 0.25f * Perk("drone_network"));
+                float droneDamage = strength * (branch == 1 ? 1.9f : 3.4f) * (mech ? 1.3f : 1) * (1f + 0.25f * Perk("drone_network"));
                 for (int i = 0; i < count; i++) {
                     Vector2 offset = count == 1 ? Vector2.zero : V.Rotated(aim, (i - (count - 1) * 0.5f) * 0.7f) * 40;
-                    LaunchDrone(target + offset * 1.5f, drone, 2f + i * 0.16f, branch == 1 ? 2 : 1, offset);
+                    LaunchDrone(target + offset * 1.5f, droneDamage, 2f + i * 0.16f, branch == 1 ? 2 : 1, offset);
                 }
                 if (branch == 2) { wardTime = Mathf.Max(wardTime, 3); wardStrength = 0.7f; }
                 if (branch == 0) LyraPulse(target, 95, strength * 0.65f);

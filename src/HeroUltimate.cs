@@ -87,7 +87,7 @@ namespace SeltaVik {
                 if (branch == 0) { foe.burning = Mathf.Max(foe.burning, 4f); Mark(foe); }
                 else if (branch == 1) Mark(foe);
             }
-            else if (Vector2.Distance(foe.Position, (Vector2)transform.position) < 260f) {
+            else if (Vector2.Distance(foe.Position, transform.position) < 260f) {
                 if (branch == 1) charges = Mathf.Min(12, charges + 1);
                 else if (branch == 2) { Mark(foe); SkillField.Chill(foe, 2f); }
             }
@@ -155,7 +155,7 @@ namespace SeltaVik {
                             game.Burst(foe.Position + new Vector2(0, 55), 95f, V.Hex("ffb453"), .65f, 2, 0f);
                             if (mastery) foreach (var other in new List<Foe>(game.Enemies())) if (other != foe && Vector2.Distance(other.Position, foe.Position) < 110 && game.world.ClearSight(foe.Position, other.Position)) other.TakeDamage(strength * .6f, foe.Position, false, "fire");
                         } else {
-                            var direction = (foe.Position - (Vector2)hero.Position).normalized;
+                            var direction = (foe.Position - hero.Position).normalized;
                             game.Shoot(hero.Position + direction * 25f, direction, strength * (3f + .4f * pair.Value) * (mastery ? 1.25f : 1f), false, 1, true, hero.kind);
                         }
                     }

@@ -207,8 +207,8 @@ namespace SeltaVik
                 visual.localPosition = new Vector3(originOffset.x * lerp, 61f + originOffset.y * lerp, 0);
             }
             Vector2 before = position;
-            float distance = variant == 2 ? 430 : hostile ? 300 : 750;
-            Vector2 intended = before + direction * distance * dt;
+            float speed = variant == 2 ? 430 : hostile ? 300 : 750;
+            Vector2 intended = before + direction * speed * dt;
             position = game.world.Sweep(before, intended, 0);
             // Sweep stopping short of the intended point means terrain blocked the step.
             bool terrainHit = (position - intended).sqrMagnitude > 0.01f;
@@ -224,19 +224,19 @@ namespace SeltaVik
             if (lifetime <= 0) { Retire(); return; }
 
             // Variant 3 gets 29 extra units of contact radius.
-            float travel = variant == 3 ? 29f : 0f;
+            float extraRadius = variant == 3 ? 29f : 0f;
             contacts.Clear();
             float stepDistance = Vector2.Distance(before, position);
             if (hostile)
             {
                 Hero player = game.hero;
                 if (player != null && !player.dead && !hit.Contains(player))
-                    TryContact(player, 26f + travel, before, stepDistance);
+                    TryContact(player, 26f + extraRadius, before, stepDistance);
             }
             else
                 foreach (Foe candidate in game.Enemies())
                     if (!hit.Contains(candidate))
-                        TryContact(candidate, candidate.HitRadius + travel, before, stepDistance);
+                        TryContact(candidate, candidate.HitRadius + extraRadius, before, stepDistance);
             // Hits are strictly sorted by actual travelled distance before use.
             // A secondary actor cannot skip an earlier body because enumeration
             // found it first.
@@ -261,9 +261,9 @@ namespace SeltaVik
                     {
                         // Refreshing keeps the larger of the old burn damage and the new one, and
                         // always resets burn time to 4 s.
-                        float bonus = f.burning > 0 ? f.burnDamage : 1;
+                        float previousBurn = f.burning > 0 ? f.burnDamage : 1;
                         f.burning = 4f;
-                        f.burnDamage = Mathf.Max(bonus, damage * (skillTag == "primary" ? .08f : .14f));
+                        f.burnDamage = Mathf.Max(previousBurn, damage * (skillTag == "primary" ? .08f : .14f));
                         f.emberHits = 0;
                     }
                     if (skillTag == "primary") game.hero.OnPrimaryHit(f);

@@ -73,7 +73,7 @@ namespace SeltaVik
             life -= dt;
             tick -= dt;
             // Orbit, ward and pulse fields follow the owner each frame.
-            if (mode == "orbit" || mode == "ward" || mode == "pulse") transform.position = (Vector3)owner.Position;
+            if (mode == "orbit" || mode == "ward" || mode == "pulse") transform.position = owner.Position;
             var center = (Vector2)transform.position;
             bool pulseReady = tick <= 0f;
             foreach (var foe in new List<Foe>(game.Enemies()))
