@@ -215,8 +215,9 @@ namespace SeltaVik
         public static Color Darken(this Color c, float amount) => new Color(c.r * (1 - amount), c.g * (1 - amount), c.b * (1 - amount), c.a);
         public static float MoveToward(float a, float b, float delta) => Mathf.MoveTowards(a, b, delta);
         /// <summary>
-        /// If a equals b the division is by zero, and the result depends on how Clamp01 treats the
-        /// non-finite value.
+        /// If a equals b the division is by zero: x above a gives +Infinity, which Clamp01 turns
+        /// into 1 (result 1), x below a gives -Infinity, turned into 0 (result 0), and x equal to a
+        /// gives NaN, which Clamp01 passes through, so the result is NaN.
         /// </summary>
         public static float Smoothstep(float a, float b, float x) { float t = Mathf.Clamp01((x - a) / (b - a)); return t * t * (3 - 2 * t); }
         /// <summary>

@@ -10,8 +10,8 @@ namespace SeltaVik
     {
         public List<Foe> NearbyEnemies(Vector2 pos)
         {
-            // Enemies() is called first, which presumably keeps enemyCells current before the
-            // lookup.
+            // Enemies() is called first, which rebuilds enemyCells if they are stale this frame,
+            // before the lookup.
             Enemies(); nearby.Clear();
             // The cells are 64 units wide. The loop scans the 3x3 block around pos, so every foe
             // within 64 units is found, and some up to about two cells away. The returned list is
@@ -68,12 +68,12 @@ namespace SeltaVik
         public Foe TrackedBoss()
         {
             if(boss!=null&&!boss.dead)return boss;
-            Foe Near=null;
+            Foe nearest=null;
             // With no live story boss, the target is the mini-boss or elite nearest the hero. This
             // reads hero.Position without a null check.
-            foreach(Foe f in Enemies())if((GameData.IsMiniBoss(f.kind)||f.elite)&&(Near==null||
-                (f.Position-hero.Position).sqrMagnitude<(Near.Position-hero.Position).sqrMagnitude))Near=f;
-            return Near;
+            foreach(Foe f in Enemies())if((GameData.IsMiniBoss(f.kind)||f.elite)&&(nearest==null||
+                (f.Position-hero.Position).sqrMagnitude<(nearest.Position-hero.Position).sqrMagnitude))nearest=f;
+            return nearest;
         }
         int EnemyLevel(bool isBoss)
         {
@@ -175,7 +175,7 @@ namespace SeltaVik
                     // The hero's existing xp is taken off, and one extra point makes sure level 30
                     // is reached.
                     for(int l=hero.level;l<30;l++)missing+=GameData.XpNeeded(l);
-                    hero.GainXp(Mathf.CeilToInt((missing-hero.xp)/1f)+1);
+                    hero.GainXp(missing-hero.xp+1);
                     Toast("BREAKLINE VETERAN • promoted to level "+hero.level+" for the endgame");
                 }
                 // The run ends with the credits, then Overclock is unlocked.

@@ -13,8 +13,8 @@ namespace SeltaVik
         {
             if (Lift() != null) return;
             // Clamped so a missing or out-of-range entry_zone still picks a real zone.
-            int zi = Mathf.Clamp(J.I(beat, "entry_zone"), 0, world.zones.Count - 1);
-            Vector2 center = world.NearestWalkable(Iso.World(world.zones[zi].at + new Vector2(1f, 1f)));
+            int zoneIndex = Mathf.Clamp(J.I(beat, "entry_zone"), 0, world.zones.Count - 1);
+            Vector2 center = world.NearestWalkable(Iso.World(world.zones[zoneIndex].at + new Vector2(1f, 1f)));
             Vector2 serviceLift = center;
             // Place the lift in clear sight of the zone, away from unopened pickups.
             for (int n = 0; n < 96; n++)
@@ -56,9 +56,9 @@ namespace SeltaVik
             var beat = Beat;
             if (beat == null) return;
             Prefs.districtMission = J.S(beat, "mission_id");
-            int zi = J.I(beat, "zone");
+            int zoneIndex = J.I(beat, "zone");
             // Unlike entry_zone elsewhere, zone is used unclamped here and must index a real zone.
-            hero.Position = world.NearestWalkable(Iso.World(world.zones[zi].at) + new Vector2(-150f, 0f));
+            hero.Position = world.NearestWalkable(Iso.World(world.zones[zoneIndex].at) + new Vector2(-150f, 0f));
             companion?.Teleport(hero.Position);
             SnapCamera();
             lift.opened = true;
@@ -110,15 +110,15 @@ namespace SeltaVik
                 if (NeedsEntry(beat))
                 {
                     var lift = Lift();
-                    int zi = Mathf.Clamp(J.I(beat, "entry_zone"), 0, world.zones.Count - 1);
-                    return lift != null ? lift.Position : Iso.World(world.zones[zi].at);
+                    int zoneIndex = Mathf.Clamp(J.I(beat, "entry_zone"), 0, world.zones.Count - 1);
+                    return lift != null ? lift.Position : Iso.World(world.zones[zoneIndex].at);
                 }
                 // Nodes become the target only once the interception team is dead, matching
                 // UseNode's refusal while enemies remain.
                 if (encounterActive && nodesTotal > 0 && Enemies().Count == 0)
                 {
                     Pickup best = null;
-                    float bd = float.MaxValue;
+                    float bestDistance = float.MaxValue;
                     foreach (var p in pickups)
                     {
                         if (p == null || p.kind != "node" || p.opened || hero == null) continue;
@@ -127,7 +127,7 @@ namespace SeltaVik
                         // used.
                         if (role == "routing" && p.index != nodesDone.Count) continue; // sequential circuit
                         float d = Vector2.Distance(p.Position, hero.Position);
-                        if (d < bd) { bd = d; best = p; }
+                        if (d < bestDistance) { bestDistance = d; best = p; }
                     }
                     if (best != null) return best.Position;
                 }
@@ -406,10 +406,10 @@ namespace SeltaVik
             {
                 // Tries the offset rotated by the golden angle and shrunk by 1/30 per step, down
                 // to 20% at step 23, until a walkable cell inside the spawn room is found.
-                Vector2 world_p = zoneCenter + V.Rotated(offset, n * 2.39996f) * (1f - n / 30f);
-                var cell = Iso.Cell(world_p);
-                if (world.Walkable(world_p) && CampaignGen.Contains(room, cell.x, cell.y))
-                    return world_p;
+                Vector2 candidate = zoneCenter + V.Rotated(offset, n * 2.39996f) * (1f - n / 30f);
+                var cell = Iso.Cell(candidate);
+                if (world.Walkable(candidate) && CampaignGen.Contains(room, cell.x, cell.y))
+                    return candidate;
             }
             return world.NearestWalkable(zoneCenter);
         }
@@ -513,7 +513,7 @@ namespace SeltaVik
             if (!J.B(chapter, "short_con") || J.S(beat, "role") != "traverse")
             {
                 hero.hp = Mathf.Min(hero.maxHp, hero.hp + 65f);
-                hero.resource = Game.SurgeTarget;
+                hero.resource = 100f;
             }
             role = "" ;
             nodesTotal = 0;

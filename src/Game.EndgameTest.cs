@@ -30,38 +30,38 @@ namespace SeltaVik
             var v1Backpack = new List<object>();
             var legacy = new List<System.ValueTuple<string, int, int>>();
             int expectedRefund = 0;
-            // Builds five Legendary items with calibration 1 to 5. Even mi gives a bow, odd mi
-            // gives a hood.
-            for (int mi = 1; mi <= 5; mi++)
+            // Builds five Legendary items with calibration 1 to 5. Even calibration gives a bow,
+            // odd calibration gives a hood.
+            for (int calibration = 1; calibration <= 5; calibration++)
             {
-                Item clean = Gear(mi % 2 == 0 ? "bow" : "hood", 3, "seltavik", 30);
+                Item clean = Gear(calibration % 2 == 0 ? "bow" : "hood", 3, "seltavik", 30);
                 // The clean life roll is clamped to at least 1. It is the value migration must
                 // restore, so a zero roll would make the "original roll" check meaningless.
                 int hp0 = Mathf.Max(1, clean.health);
                 clean.health = hp0;
                 // Calibration inflated stored stats by 2% per step, so the stored copy carries
                 // spread 1.02 to 1.10 on life, power, armor and haste.
-                float spread = 1.0f + mi * 0.02f;
+                float spread = 1.0f + calibration * 0.02f;
                 Item stored = Item.FromData(clean.ToData());
                 stored.health = Mathf.RoundToInt(hp0 * spread);
                 stored.power *= spread; stored.armor *= spread; stored.haste *= spread;
-                stored.calibration = mi;
+                stored.calibration = calibration;
                 // A version 1 save has no tier or invested fields. Removing them makes the entry
                 // look like old data.
                 var sdata = stored.ToData(); sdata.Remove("tier"); sdata.Remove("invested");
                 v1Backpack.Add(sdata);
                 int invested = 0;
-                // Invested is 40 × (1 + 2 + … + mi). For example, mi = 3 gives 40 + 80 + 120 =
-                // 240.
-                for (int s = 0; s < mi; s++) invested += 40 * (s + 1);
-                // Calibration maps to tier (mi + 1) / 2 with integer division: 1→1, 2→1, 3→2, 4→2,
-                // 5→3.
-                int exp = (mi + 1) / 2;
+                // Invested is 40 × (1 + 2 + … + calibration). For example, calibration = 3 gives
+                // 40 + 80 + 120 = 240.
+                for (int s = 0; s < calibration; s++) invested += 40 * (s + 1);
+                // Calibration maps to tier (calibration + 1) / 2 with integer division: 1→1, 2→1,
+                // 3→2, 4→2, 5→3.
+                int expectedTier = (calibration + 1) / 2;
                 // The refund is what was invested beyond the cost of the matching tier. It never
                 // goes below zero, so a tier costing more than the old calibration is not charged
                 // back.
-                expectedRefund += Mathf.Max(0, invested - GearTiers.CostTo(stored, exp));
-                legacy.Add((stored.uid, exp, hp0));
+                expectedRefund += Mathf.Max(0, invested - GearTiers.CostTo(stored, expectedTier));
+                legacy.Add((stored.uid, expectedTier, hp0));
             }
             // A Great (rarity 2) item cannot take tiers, so its calibration of 3 must survive as
             // legacy calibration instead of converting.
@@ -168,7 +168,7 @@ namespace SeltaVik
                                 && Mathf.Abs(it.EffArmor - arm0 * (1f + m)) < 0.0001f
                                 && Mathf.Abs(it.EffHaste - hst0 * (1f + m)) < 0.00001f
                                 && it.EffHealth == Mathf.RoundToInt(hp0 * (1f + m)),
-                                kind + " tier " + step + " is +" + Mathf.RoundToInt(m * SurgeTarget) + "% of the unupgraded base stats");
+                                kind + " tier " + step + " is +" + Mathf.RoundToInt(m * 100f) + "% of the unupgraded base stats");
                         }
                         string final;
                         // A fourth upgrade must fail and give a reason naming the final tier.
@@ -349,7 +349,7 @@ namespace SeltaVik
             KillAll();
             yield return Frames(2);
             // Copies the enemy list before destroying, because the loop removes from foes.
-            // enemyFrame = -1 presumably forces the enemy cache to rebuild.
+            // enemyFrame = -1 makes the next Enemies() call rebuild the cache.
             foreach (var e in new List<Foe>(Enemies())) { foes.Remove(e); Destroy(e.gameObject); }
             enemyFrame = -1;
             // Clears the uplink and forces wave 3 so SlamRoundComplete takes the round-end path.
@@ -475,10 +475,10 @@ namespace SeltaVik
             {
                 // The seeds 13 + 7919t use a prime stride to spread them out. Depth cycles 1 to
                 // 120.
-                DeadnetLayout lay = DeadnetGen.Make(t * 7919 + 13, 1 + (t % 120));
-                if (lay == null) { rejected++; continue; }
-                string kd = ObjectiveKind(lay.objective);
-                int c; kindCounts[kd] = kindCounts.TryGetValue(kd, out c) ? c + 1 : 1;
+                DeadnetLayout layout = DeadnetGen.Make(t * 7919 + 13, 1 + (t % 120));
+                if (layout == null) { rejected++; continue; }
+                string kind = ObjectiveKind(layout.objective);
+                int c; kindCounts[kind] = kindCounts.TryGetValue(kind, out c) ? c + 1 : 1;
             }
             {
                 string mix = "";
@@ -714,9 +714,9 @@ namespace SeltaVik
             foreach (DamageZone zone in zones)
                 if (zone != null) zone.Expire();
             yield return Frames(2);
-            for (int z = 0; z < 5; z++)
+            for (int z = 0; z < TelegraphBudget; z++)
                 Zone(hero.Position + V.FromAngle(z) * 120f, 60f, 1f, 1.5f, 0.3f, true, "slam", null);
-            Check(!HazardFits(hero.Position), "telegraph budget blocks ambient hazards at " + 5 + " nearby warnings");
+            Check(!HazardFits(hero.Position), "telegraph budget blocks ambient hazards at " + TelegraphBudget + " nearby warnings");
             foreach (DamageZone zone in zones)
                 if (zone != null) zone.Expire();
             slam.task = "flawless";

@@ -401,7 +401,7 @@ namespace SeltaVik
             {
                 // Chest zones beyond this stage's zone count are skipped rather than throwing.
                 if (zone < world.zones.Count)
-                    Drop(Iso.World(world.zones[zone].at) + new Vector2(SurgeTarget, -25f), "chest", 0, null, null);
+                    Drop(Iso.World(world.zones[zone].at) + new Vector2(100f, -25f), "chest", 0, null, null);
             }
             if (stage > 0) Drop(hero.Position + new Vector2(80f, -15f), "health", 0, null, null);
             SetupCampaignExtras();
@@ -706,7 +706,7 @@ namespace SeltaVik
             foreach (Pickup pickup in pickups)
             {
                 if (pickup == null || !pickup.Interactive) continue;
-                float distance = (mouse - (pickup.Position + new Vector2(0f, pickup.kind == "portal" ? ForgeSetCost : 25))).sqrMagnitude;
+                float distance = (mouse - (pickup.Position + new Vector2(0f, pickup.kind == "portal" ? 80 : 25))).sqrMagnitude;
                 if (distance < bestDistance)
                 {
                     bestDistance = distance;

@@ -28,7 +28,7 @@ public partial class Game : MonoBehaviour
 		startEncounter = Mathf.Max(0, IntArg(args, "--encounter", 0));
 		slamTest = Array.Exists(args, a => a == "--slam");
 		deadnetDepth = Array.Exists(args, a => a == "--deadnet") || slamTest
-			? Mathf.Max(1, IntArg(args, "--depth", TransmuteCost)) : 0;
+			? Mathf.Max(1, IntArg(args, "--depth", 60)) : 0;
 		deadnetEntry = Array.Exists(args, a => a == "--entry");
 		bot.finalePacing = Array.Exists(args, a => a == "--finale-pacing")
 			&& deadnetDepth <= 0;
@@ -87,14 +87,14 @@ public partial class Game : MonoBehaviour
 	// ------------- recording -------------
 	void RecordFrame() {
 		if (!recording || bot.done) return;
-		bool deadnetLive = deadnetDepth > 0 ? (deadnet != null || slam != null)
+		bool fightLive = deadnetDepth > 0 ? (deadnet != null || slam != null)
 			: (encounterActive && Enemies().Count > 0);
 		if (!recordStarted) {
 			recordWarmup += Time.unscaledDeltaTime;
 			if (stage != 0 || mode != GameMode.Play || hero == null) {
 				// Off the very first play screen, capture waits until fighting is live or 240
 				// unscaled seconds have passed, so the video does not open on loading or menus.
-				if (!deadnetLive && recordWarmup < 240) return;
+				if (!fightLive && recordWarmup < 240) return;
 			}
 			recordStarted = true;
 			// A capture framerate of 30 makes game time advance 1/30 s per rendered frame however
@@ -178,7 +178,7 @@ public partial class Game : MonoBehaviour
 		else BoostForStart();
 		// Unrecorded runs advance eight fixed bot steps per rendered frame for speed. Recording
 		// drops to one step so each saved frame matches one step of play.
-		int steps = recordStarted ? 1 : 8;
+		int steps = recordStarted ? 1 : BotStepsPerFrame;
 		for (int i = 0; i < steps; i++) {
 			if (mode == GameMode.StageCard) { menus.PendingContinue(); continue; }
 			if (mode == GameMode.Complete) { FinishPlaytest(true); return; }
@@ -238,8 +238,8 @@ public partial class Game : MonoBehaviour
 				bot.timeouts++;
 				Log($"  TIMEOUT chapter {stage+1} encounter {encounter} role {role} " +
 					$"active {encounterActive} enemies {Enemies().Count} at {Iso.Cell(hero.Position)}");
-				var beatPickup = pickups.Find(pp => pp != null && pp.kind == "mission");
-				Log($"    objective {Iso.Cell(ObjectivePosition())} pending {missionPending} done {missionDone} waves {wavesLeft} terminal {(beatPickup == null ? "none" : Iso.Cell(beatPickup.Position) + " d=" + Vector2.Distance(beatPickup.Position, hero.Position).ToString("0"))} near {(NearInteractable() != null ? NearInteractable().kind : "none")} sight {beatPickup != null && world.ClearSight(hero.Position, beatPickup.Position)}");
+				var terminal = pickups.Find(pp => pp != null && pp.kind == "mission");
+				Log($"    objective {Iso.Cell(ObjectivePosition())} pending {missionPending} done {missionDone} waves {wavesLeft} terminal {(terminal == null ? "none" : Iso.Cell(terminal.Position) + " d=" + Vector2.Distance(terminal.Position, hero.Position).ToString("0"))} near {(NearInteractable() != null ? NearInteractable().kind : "none")} sight {terminal != null && world.ClearSight(hero.Position, terminal.Position)}");
 				foreach (var fd in foes) if (fd != null && !fd.dead) Log($"    foe {fd.kind} at {Iso.Cell(fd.Position)}");
 				// After a timeout, every foe is killed and open mission or node pickups are
 				// collected, so the run moves on and the timeout is still counted as a failure.
@@ -354,7 +354,7 @@ public partial class Game : MonoBehaviour
 			autoAim = target.Position;
 			io.attack = true;
 			float dist = Vector2.Distance(h.Position, target.Position);
-			Vector2 toT = (target.Position - h.Position).normalized;
+			Vector2 toTarget = (target.Position - h.Position).normalized;
 			// Skill preference for this hero: pick the first unlocked, ready slot
 			// we can afford.
 			bool melee = h.stats.melee;
@@ -377,8 +377,8 @@ public partial class Game : MonoBehaviour
 				if (dist > 75f + target.HitRadius) io.move = PathDirection(target.Position);
 			} else {
 				if (dist < 170f) {
-					Vector2 side = V.Orthogonal(toT);
-					Vector2 strafe = (-toT + side * 0.6f).normalized;
+					Vector2 side = V.Orthogonal(toTarget);
+					Vector2 strafe = (-toTarget + side * 0.6f).normalized;
 					// If the strafe point 60 units out is blocked, plain sideways steps are tried,
 					// first to one side and then the other.
 					if (!world.Walkable(h.Position + strafe * 60f)) strafe = side;
@@ -390,7 +390,7 @@ public partial class Game : MonoBehaviour
 			// Disengage with movement dodge when crowded
 			if (dist < (melee ? 25f : 120f) && Hero.SkillUnlocked(h.level, 2) &&
 				h.cooldowns[2] <= 0 && h.resource >= h.stats.costs[2]) {
-				io.move = (-toT + V.Orthogonal(toT)).normalized;
+				io.move = (-toTarget + V.Orthogonal(toTarget)).normalized;
 				io.pressed.Add(Act.Skill3);
 			}
 		} else {
@@ -399,7 +399,7 @@ public partial class Game : MonoBehaviour
 			// Once a terminal mission is open, hunting the opening group again
 			// makes no progress. Stand on that node until its channel claims it,
 			// then resume the encounter objective.
-			var beat = pickups.Find(p => p != null && p.kind == "mission");
+			var terminal = pickups.Find(p => p != null && p.kind == "mission");
 			var exit = PortalPickup();
 			Foe threat = null;
 			if (encounterActive)
@@ -407,7 +407,7 @@ public partial class Game : MonoBehaviour
 					if (threat == null || (f.Position - h.Position).sqrMagnitude < (threat.Position - h.Position).sqrMagnitude)
 						threat = f;
 			Vector2 goal;
-			if (beat != null) goal = beat.Position;
+			if (terminal != null) goal = terminal.Position;
 			else if (threat != null)
 				goal = threat.Position;
 			else if (encounter >= beats.Count && exit != null) goal = exit.Position;
@@ -423,11 +423,11 @@ public partial class Game : MonoBehaviour
 				!world.ClearSight(h.Position, ObjectivePosition())
 				? PathDirection(ObjectivePosition()) : Vector2.zero;
 		if (h.hp < h.maxHp * 0.6f && h.potions <= 1) {
-			Pickup nearest = null; float nd = 600;
+			Pickup nearest = null; float nearestDistance = 600;
 			foreach (var p in pickups) {
 				if (p == null || p.opened || p.kind != "health") continue;
 				float d = Vector2.Distance(h.Position, p.Position);
-				if (d < nd && world.ClearSight(h.Position, p.Position)) { nearest = p; nd = d; }
+				if (d < nearestDistance && world.ClearSight(h.Position, p.Position)) { nearest = p; nearestDistance = d; }
 			}
 			if (nearest != null) io.move = PathDirection(nearest.Position);
 		}

@@ -64,10 +64,10 @@ public partial class Game : MonoBehaviour {
             Check(upgradeTypes.Count == 3, heroKind + " has three distinct style Cores");
         }
 
-        for (int cls = 0; cls < 6; cls++) {
-            for (int slot = 0; slot < 5; slot++) {
-                Check(ItemCatalog.Eligible(slot, 4) > 0 &&
-                    ItemCatalog.MinimumRarity(cls, 4) > 0,
+        for (int stage = 0; stage < 6; stage++) {
+            for (int rarity = 0; rarity < 5; rarity++) {
+                Check(ItemCatalog.Eligible(rarity, 4) > 0 &&
+                    ItemCatalog.MinimumRarity(stage, 4) > 0,
                     "No grey generated gear at level 4");
             }
         }
@@ -79,8 +79,8 @@ public partial class Game : MonoBehaviour {
             GameData.OpeningXpMultiplier(4) == 1.10f && GameData.OpeningXpMultiplier(5) == 1.10f &&
             GameData.OpeningXpMultiplier(6) == 1.00f && GameData.OpeningXpMultiplier(30) == 1.00f,
             "Modest opening XP boost tapers completely at level six");
-        // The arguments are level 10 and encounter indices 0 to 2: the first two keep 3 fodder and
-        // the third has 4.
+        // The arguments are an enemy count of 10 and stages 0 to 2: stages 0 and 1 keep 30% (3
+        // fodder) and stage 2 keeps 40% (4).
         Check(GameData.CampaignFodderCount(10, 0) == 3 && GameData.CampaignFodderCount(10, 1) == 3 &&
             GameData.CampaignFodderCount(10, 2) == 4,
             "Early ambient spawns eased; later supplemental packs unchanged");
@@ -157,7 +157,7 @@ public partial class Game : MonoBehaviour {
         var seen = new HashSet<string>();
         var kinds = new List<string> { "seltavik", "angela", "lyra", "lyra_mech",
             "paladin", "codebreaker" };
-        foreach (var kind in GameData.Profiles.Values) kinds.Add(((FoeProfile)kind).sprite);
+        foreach (var profile in GameData.Profiles.Values) kinds.Add(profile.sprite);
         foreach (string kind in kinds) {
             // Several enemy profiles can share one sprite, so each sheet is audited once.
             if (!seen.Add(kind)) continue;
@@ -189,7 +189,7 @@ public partial class Game : MonoBehaviour {
             for (int slot = 0; slot < 5; slot++) {
                 // The resource is refilled and busy states are drained before each cast, so a
                 // failure points to the ability rather than to cost or animation lock.
-                hero.resource = SurgeTarget;
+                hero.resource = 100f;
                 while (hero.Busy) yield return null;
                 hero.facing = Vector2.right;
                 Check(hero.Cast(slot), heroKind + " casts slot " + slot);
@@ -229,11 +229,11 @@ public partial class Game : MonoBehaviour {
                 // Slot 2 is cast after slot 3, and slot 4 last, so the ultimate fires after the
                 // other spells.
                 foreach (int slot in new[] { 0, 1, 3, 2, 4 }) {
-                    hero.resource = SurgeTarget;
+                    hero.resource = 100f;
                     hero.cooldowns[slot] = 0f;
                     while (hero.Busy) yield return null;
-                    var nearest = Enemies();
-                    autoAim = nearest.Count > 0 ? nearest[0].Position
+                    var enemies = Enemies();
+                    autoAim = enemies.Count > 0 ? enemies[0].Position
                         : hero.Position + Vector2.right * 200f;
                     hero.facing = (autoAim.Value - hero.Position).normalized;
                     Check(hero.Cast(slot), heroKind + " " + hero.tree.BranchName(branch) +
@@ -244,7 +244,7 @@ public partial class Game : MonoBehaviour {
                 // recast.
                 yield return Seconds(1.1f);
                 while (hero.Busy) yield return null;
-                hero.resource = SurgeTarget;
+                hero.resource = 100f;
                 if (hero.ultimate != null || hero.InMech || hero.InProtocol) {
                     hero.cooldowns[4] = 0f;
                     Check(hero.Cast(4), heroKind + " " + hero.tree.BranchName(branch) +
@@ -256,7 +256,7 @@ public partial class Game : MonoBehaviour {
                     // Each Core attack option is selected in turn; attackTimer is zeroed so timing
                     // cannot block the attack.
                     hero.tree.sustained = model;
-                    hero.resource = SurgeTarget;
+                    hero.resource = 100f;
                     hero.attackTimer = 0f;
                     while (hero.Busy) yield return null;
                     Check(hero.CoreAttack(), heroKind + " fires Core " +
@@ -418,7 +418,7 @@ public partial class Game : MonoBehaviour {
                 }
                 // Clear the encounter; a finale boss is also checked for its
                 // healing thresholds and the Deadcode Void.
-                var mini = boss != null && boss.IsFinale ? boss : null;
+                var finale = boss != null && boss.IsFinale ? boss : null;
                 bool sawVoid = false;
                 int observedFinaleTier = -1;
                 // The clear loop is capped at 900 steps of 0.05 seconds, about 45 seconds, so a
@@ -427,29 +427,29 @@ public partial class Game : MonoBehaviour {
                     // The healing check runs once per finale tier, only after a form transition
                     // has settled (finaleNext below zero), so each form is measured from full hp
                     // exactly once.
-                    if (mini != null && !mini.dead && mini.finaleNext < 0 && mini.finaleTier != observedFinaleTier) {
-                        CheckFinaleHealingThresholds(mini);
-                        observedFinaleTier = mini.finaleTier;
+                    if (finale != null && !finale.dead && finale.finaleNext < 0 && finale.finaleTier != observedFinaleTier) {
+                        CheckFinaleHealingThresholds(finale);
+                        observedFinaleTier = finale.finaleTier;
                     }
                     KillAll();
-                    if (mini != null && FindAnyObjectByType<DeadcodeVoid>() != null) sawVoid = true;
+                    if (finale != null && FindAnyObjectByType<DeadcodeVoid>() != null) sawVoid = true;
                     // A mode change, such as the boss death opening a cutscene or card, ends the
                     // loop before objectives are touched outside play.
                     if (mode != GameMode.Play) break;
-                    var objective = pickups.Find(p => p != null && (p.kind == "mission" || p.kind == "node") && !p.opened);
+                    var objectivePickup = pickups.Find(p => p != null && (p.kind == "mission" || p.kind == "node") && !p.opened);
                     // Objectives are collected only once no enemies remain; the hero is moved onto
                     // them first so the pickup happens in range.
-                    if (objective != null && Enemies().Count == 0) {
-                        hero.Position = objective.Position;
-                        objective.Collect();
+                    if (objectivePickup != null && Enemies().Count == 0) {
+                        hero.Position = objectivePickup.Position;
+                        objectivePickup.Collect();
                     }
                     yield return Seconds(0.05f);
                 }
                 Check(encounter == e + 1, "chapter " + (s + 1) + " encounter " + e +
                     " clears (role " + role + ")");
                 if (s == 0) CheckDesertedComicCon("after encounter " + e);
-                if (mini != null) Check(mini.finaleTier == 2, "the finale reaches Deadcode Incarnate before it falls");
-                if (mini != null) Check(sawVoid, "the Deadcode Void replaces the boardroom for the forced fusion");
+                if (finale != null) Check(finale.finaleTier == 2, "the finale reaches Deadcode Incarnate before it falls");
+                if (finale != null) Check(sawVoid, "the Deadcode Void replaces the boardroom for the forced fusion");
                 // A failed encounter stops the chapter, because later encounters depend on this
                 // one advancing the counter.
                 if (encounter != e + 1) break;

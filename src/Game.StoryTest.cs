@@ -9,7 +9,7 @@ namespace SeltaVik
 {
     public partial class Game : MonoBehaviour
     {
-        /// <summary>STORY-001: every story row has a known speaker, fits its panel and can be reached;
+        /// <summary>Every story row has a known speaker, fits its panel and can be reached;
         /// every decision has its trigger and follow-ups; every hero's key scenes resolve to keyframes.</summary>
         void StoryDataChecks()
         {
@@ -137,7 +137,7 @@ namespace SeltaVik
         IEnumerator StoryWalk(string heroKind)
         {
             storyTrace.Clear();
-            NewGame(heroKind);                                  // BETA-1.2: every hero in turn
+            NewGame(heroKind);                                  // every hero in turn
             yield return Frames(2);
             menus.PendingContinue.Invoke();                     // the prologue overlays the opening phase
             yield return Frames(3);
@@ -157,20 +157,20 @@ namespace SeltaVik
                 for (int i = 0; i < beats.Count; i++)
                 {
                     hero.godMode = true;                         // this walk tests content, not survival
-                    // Up to three objective pickups are lifted per encounter. A null from Lift
-                    // ends the loop early, so encounters with fewer pickups are fine.
-                    for (int cache = 0; cache < 3; cache++)
+                    // Up to three service lifts are taken on the way to one objective; a null
+                    // from Lift means no lift is left and ends the loop.
+                    for (int hop = 0; hop < 3; hop++)
                     {
                         hero.Position = world.NearestWalkable(ObjectivePosition());
                         yield return Frames(3);
-                        var pick = Lift();
-                        if (pick == null) break;
-                        pick.Collect();                          // the capstone walks like any pickup
+                        var lift = Lift();
+                        if (lift == null) break;
+                        lift.Collect();                          // the capstone walks like any pickup
                         yield return Frames(2);
                     }
                     if (!encounterActive) { hero.Position = world.NearestWalkable(ObjectivePosition()); yield return Frames(3); }
                     if (mode == GameMode.Pause) Resume();
-                    bool escalated = false;                                 // BETA-1.9: WARDEN’s finale, watched first
+                    bool escalated = false;                                 // WARDEN’s finale, watched first
                     // The loop is capped at 900 ticks of 0.05 seconds each, and it ends early once
                     // the encounter counter moves past i. If the counter still has not reached i +
                     // 1 after the loop, the chapter is reported as stuck.
@@ -195,7 +195,7 @@ namespace SeltaVik
                         var rest = pickups.Find(p => p != null && (p.kind == "mission" || p.kind == "node") && !p.opened);
                         // Remaining mission or node caches are only collected once no enemies are
                         // left, moving the hero onto the cache first.
-                        if (rest != null && Enemies().Count == 0) { hero.Position = rest.Position; rest.Collect(); }  // FST-005e: caches
+                        if (rest != null && Enemies().Count == 0) { hero.Position = rest.Position; rest.Collect(); }  // caches
                         yield return Seconds(0.05f);
                     }
                     if (encounter != i + 1)
@@ -255,12 +255,12 @@ namespace SeltaVik
                 Check(storyTrace.Contains("event:stage_" + s), heroKind + " hears the chapter " + (s + 1) + " opening");
             foreach (var key in new[] { "event:begin_0_7", "event:comic69_signal", "event:begin_1_3", "event:clear_1_3", "event:ranked_tyrant_defeat",
                                         "event:begin_2_11", "event:begin_3_11", "event:begin_5_11", "finale:transition_1", "finale:transition_2", "event:finale_escalate_2", "event:finale_escalate_3" })
-                Check(storyTrace.Contains(key), heroKind + " reaches " + key);      // CHR-002: nothing skipped mid-boss
+                Check(storyTrace.Contains(key), heroKind + " reaches " + key);      // nothing skipped mid-boss
             Log("TEST: " + heroKind + " walk reached " + storyTrace.Count + " story keys (" + expectedBeats + " arc beats expected)");
             Log("  STORY TRACE " + heroKind + ": " + string.Join(" ", storyTrace.Where(k => k.StartsWith("arc:") || k.StartsWith("cinema:") || k.StartsWith("decision:")).OrderBy(k => k)));
         }
 
-        /// <summary>STORY-001.3: a scene interrupted by quit or death resumes where it was, already
+        /// <summary>A scene interrupted by quit or death resumes where it was, already
         /// seen lines stay seen, and an open decision waits before the credits move on.</summary>
         IEnumerator StoryInterruptionChecks()
         {
@@ -310,7 +310,7 @@ namespace SeltaVik
                 if (cutscene != null) cutscene.Skip();
                 yield return Frames(2);
 
-                // STORY-001.3: nothing cast against an open panel, and the credits do not open on it.
+                // Nothing cast against an open panel, and the credits do not open on it.
                 if (ForcedChoice("nf_console").Length > 0) { Log("TEST: decision panel check skipped (forced choice)"); yield break; }
                 StoryArcs.Flags.Clear();
                 // The seen marker is removed first so EmitArc actually offers the decision again.
@@ -336,23 +336,23 @@ namespace SeltaVik
             Log("TEST: story interruption checks");
         }
 
-        /// <summary>STORY-001.4: every party member has something to say at every asked stage, and the
+        /// <summary>Every party member has something to say at every asked stage, and the
         /// refuge news names only what has happened by then.</summary>
         IEnumerator StoryHubChecks()
         {
             foreach (var asker in new[] { "seltavik", "angela", "paladin", "lyra", "codebreaker" })
-                foreach (int stage in new[] { 3, 4, 5, 6 })
+                foreach (int askedStage in new[] { 3, 4, 5, 6 })
                 {
-                    bool memory = stage == 6;
+                    bool memory = askedStage == 6;
                     foreach (var member in new[] { "seltavik", "angela", "paladin", "lyra", "codebreaker" })
                     {
                         if (member == asker) continue;
                         // The codebreaker only has talk from stage 4 onward, or in memory mode at
                         // stage 6, so earlier stages skip it.
-                        if (member == "codebreaker" && stage < 4 && !memory) continue;
+                        if (member == "codebreaker" && askedStage < 4 && !memory) continue;
                         // Stage 6 stands for memory mode, and the stage passed in is capped at 5.
-                        var lines = StoryArcs.HubTalk(member, Mathf.Min(stage, 5), memory, asker);
-                        Check(lines.Count > 0, member + " has lookout talk for " + asker + " at stage " + stage);
+                        var lines = StoryArcs.HubTalk(member, Mathf.Min(askedStage, 5), memory, asker);
+                        Check(lines.Count > 0, member + " has lookout talk for " + asker + " at stage " + askedStage);
                     }
                 }
             yield return null;
@@ -408,7 +408,7 @@ namespace SeltaVik
             // units in pixels is the row of the hero's body centre. For example, a 1080-pixel
             // screen with an orthographic size of 5.4 gives 100 pixels per unit and row 540 - 4000
             // = -3460 before clamping.
-            int rowBC = Mathf.RoundToInt(Screen.height / 2f - 40f * ppu);
+            int bodyRow = Mathf.RoundToInt(Screen.height / 2f - 40f * ppu);
             int cw = Mathf.Min(360, tex.width), ch = Mathf.Min(380, tex.height);
             // The crop is centred horizontally and clamped into the texture, so a window narrower
             // than 360 pixels still yields a valid rectangle starting at 0.
@@ -416,7 +416,7 @@ namespace SeltaVik
             // The crop's bottom edge is clamped so a crop that would run past the bottom or top of
             // the capture is shifted back inside it; cw and ch are already capped at the texture
             // size, so the upper bound is never negative.
-            int cy0 = Mathf.Clamp(rowBC - TransmuteCost, 0, tex.height - ch);
+            int cy0 = Mathf.Clamp(bodyRow - 60, 0, tex.height - ch);
             var crop = new Texture2D(cw, ch, TextureFormat.RGB24, false);
             crop.SetPixels(tex.GetPixels(cx0, cy0, cw, ch, 0)); crop.Apply();
             if (walkFrame == 0)
@@ -442,7 +442,7 @@ namespace SeltaVik
                 yield return null;
                 if (hero.WalkingPose)
                 {
-                    var foot = Mathf.Abs(hero.VisualFootHeight);                // BETA-1.13
+                    var foot = Mathf.Abs(hero.VisualFootHeight);
                     // A NaN foot height fails this check, because comparisons with NaN are false.
                     // Mathf.Max would not carry a NaN into the running maximum.
                     Check(!float.IsNaN(foot) && foot <= 0.15f, heroKind + " " + walkScenario + " frame " + walkFrame + " feet planted: " + foot);
@@ -457,7 +457,7 @@ namespace SeltaVik
             }
         }
 
-        /// <summary>BETA-1.5: drive the deployed presentation itself and capture each hero's walk: moving
+        /// <summary>Drive the deployed presentation itself and capture each hero's walk: moving
         /// while attacking, an eight-direction ring in the open refuge, motion effects off, the transformed
         /// form, start/stop, a turn, and click travel in the lookout.</summary>
         IEnumerator WalkCapture()
@@ -471,23 +471,23 @@ namespace SeltaVik
             // The fixed capture frame rate makes game time advance 1/30 of a second per frame
             // whatever the render speed, so frame counts stand for fixed durations.
             Time.captureFramerate = 30; zoomOverride = 230f;            // zoomed body, steady frames
-            var bot = new BotInput();
+            var input = new BotInput();
             foreach (var heroKind in heroes)
             {
-                NewGame(heroKind);                                  // BETA-1.6: every hero, the new body
+                NewGame(heroKind);                                  // every hero, the new body
                 yield return Frames(2);
                 menus.PendingContinue.Invoke();                     // past the prologue, into the world
                 yield return Frames(4);
                 hero.godMode = true;
                 walkFrame = 0; groundedFrames = 0; maxFootError = 0;
-                Controls.Bot = bot;
+                Controls.Bot = input;
                 // The aim point is held 400 units from the hero while it walks sideways, so the
                 // attack and move animations run together.
                 autoAim = hero.Position + new Vector2(0, 400);      // attack and move together
-                bot.attack = true; walkScenario = "E_attack_move"; bot.move = Vector2.right;
+                input.attack = true; walkScenario = "E_attack_move"; input.move = Vector2.right;
                 yield return WalkFrames(heroKind, 36);              // two strides; bottom row stays fixed
-                bot.move = Vector2.left; yield return WalkFrames(heroKind, 36);
-                bot.attack = false; bot.move = Vector2.zero; autoAim = null;
+                input.move = Vector2.left; yield return WalkFrames(heroKind, 36);
+                input.attack = false; input.move = Vector2.zero; autoAim = null;
                 yield return Frames(20);                             // stopped on a ready frame
                 // The capital gateway flag is set so EnterHaven can open the capital refuge.
                 Prefs.gateway["capital_found"] = true;
@@ -503,28 +503,28 @@ namespace SeltaVik
                     // of the eight rings begins from a standing pose.
                     hero.Position = origin;
                     SnapCamera();
-                    bot.move = Vector2.zero;
+                    input.move = Vector2.zero;
                     yield return Frames(6);
                     // The angle steps by π/4, so k = 0 to 7 covers the eight compass directions
                     // starting at +x.
-                    bot.move = FromAngle(k * Mathf.PI / 4f);
+                    input.move = FromAngle(k * Mathf.PI / 4f);
                     yield return WalkFrames(heroKind, 30);
                 }
                 hero.Position = origin;
-                bot.move = Vector2.zero;
+                input.move = Vector2.zero;
                 yield return Frames(6);
-                // BETA-1.10: the low-motion path: capture the body itself, stepping right, then stopped.
+                // The low-motion path: capture the body itself, stepping right, then stopped.
                 walkScenario = "F_motion_off";
                 Prefs.motionEffects = false;
                 hero.Position = origin;
-                bot.move = Vector2.right;
+                input.move = Vector2.right;
                 yield return WalkFrames(heroKind, 36);
-                bot.move = Vector2.zero;
+                input.move = Vector2.zero;
                 yield return WalkFrames(heroKind, 12);              // stopped on a ready frame
                 Prefs.motionEffects = true;
                 if (heroKind == "lyra" || heroKind == "paladin")
                 {
-                    // BETA-1.7: the form has its own body now, so its walk is captured too.
+                    // The form has its own body now, so its walk is captured too.
                     hero.level = 30; hero.RecalculateEquipment();
                     hero.resource = 100f; hero.cooldowns[4] = 0f;
                     while (hero.Busy) yield return null;
@@ -536,18 +536,18 @@ namespace SeltaVik
                     for (int k = 0; k < 8; k++)
                     {
                         hero.Position = origin;
-                        bot.move = FromAngle(k * Mathf.PI / 4f);
+                        input.move = FromAngle(k * Mathf.PI / 4f);
                         yield return WalkFrames(heroKind, 12);
                     }
-                    bot.move = Vector2.zero;
+                    input.move = Vector2.zero;
                     Check(hero.InMech || hero.InProtocol, heroKind + " form remains active through eight directions");
                     yield return Frames(12);
                 }
                 walkScenario = "B_start_stop";                      // stepping on and back off the spot
                 for (int k = 0; k < 3; k++)
                 {
-                    bot.move = Vector2.right; yield return WalkFrames(heroKind, 10);
-                    bot.move = Vector2.zero; yield return WalkFrames(heroKind, 8);
+                    input.move = Vector2.right; yield return WalkFrames(heroKind, 10);
+                    input.move = Vector2.zero; yield return WalkFrames(heroKind, 8);
                 }
                 hero.Position = origin;
                 walkScenario = "C_turn_circle";                     // a lap, turning through every angle
@@ -555,16 +555,16 @@ namespace SeltaVik
                 {
                     // The 90 steps of 2π/90 turn the heading by 4 degrees per frame, one full lap
                     // in all.
-                    bot.move = FromAngle(k * Mathf.PI * 2f / 90f);
+                    input.move = FromAngle(k * Mathf.PI * 2f / 90f);
                     yield return WalkFrames(heroKind, 1);
                 }
-                bot.move = Vector2.zero; yield return Frames(6);
+                input.move = Vector2.zero; yield return Frames(6);
                 SwitchHaven("lookout"); yield return Frames(4);
                 Check(InHaven && HavenSite == "lookout", heroKind + " click fixture entered the separate lookout");
                 origin = hero.Position;
                 // The bot is detached so its held input does not override the click movement.
                 Controls.Bot = null;                                // a click is a press and release, not Space held down
-                // BETA-1.11: point-and-click as its own walk group — a traversable floor cell far from the
+                // Point-and-click as its own walk group — a traversable floor cell far from the
                 // hero, walked to through the same TryMove path, sampled unaccelerated for its whole length.
                 bool scheme = Prefs.clickToMove; Prefs.clickToMove = true;
                 hero.Position = origin;

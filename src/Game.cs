@@ -190,9 +190,9 @@ namespace SeltaVik
                 }
                 // In point-click mode, ticking the hero with keys held must leave the position
                 // within 0.1 units.
-                Vector2 pointerPose = hero.Position;
+                Vector2 startPosition = hero.Position;
                 hero.Tick(.1f);
-                Check(Vector2.Distance(hero.Position, pointerPose) < .1f,
+                Check(Vector2.Distance(hero.Position, startPosition) < .1f,
                     "Point-click keyboard input does not move the hero");
 
                 Prefs.clickToMove = false;
