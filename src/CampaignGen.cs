@@ -50,7 +50,7 @@ namespace SeltaVik
             Dictionary<string, object> c = (Dictionary<string, object>)Json.Clone(source);
             List<object> authoredMissions = J.Arr(Missions[stage]);
             int m = BaseZones(stage);
-            List<string> formations = J.Strings(J.Get(c, "roster"));
+            List<string> roster = J.Strings(J.Get(c, "roster"));
             c["expansion_rooms"] = new List<object>();
             c["expansion_missions"] = authoredMissions;
             List<object> rooms = J.Arr(c, "expansion_rooms");
@@ -91,7 +91,7 @@ namespace SeltaVik
                     List<object> enemies = new List<object>();
                     string role = J.S(step, "role", "");
                     if (CombatRoles.Contains(role))
-                        for (int q = 0; q < J.I(step, "count", 5); q++) enemies.Add(formations[(q + mi + w) % formations.Count]);
+                        for (int q = 0; q < J.I(step, "count", 5); q++) enemies.Add(roster[(q + mi + w) % roster.Count]);
                     beats.Add(new Dictionary<string, object>
                     {
                         ["zone"] = m + mi * 3 + J.I(step, "sector", 0),
@@ -146,7 +146,7 @@ namespace SeltaVik
             if (stage == 0) FrontloadXp(beats);
             // Reward density is source enemies over expanded enemies, so more enemies after
             // expansion lower it. The stage 0 value is fixed at 1.
-            c["reward_density"] = (float)(stage == 0 ? 1f : EnemyCount(source) / (float)Mathf.Max(1, EnemyCount(c)));
+            c["reward_density"] = stage == 0 ? 1f : EnemyCount(source) / (float)Mathf.Max(1, EnemyCount(c));
             return c;
         }
 
@@ -176,8 +176,6 @@ namespace SeltaVik
             List<object> missionLabels = J.Arr(data, "district_labels");
             List<string> districtNames = J.Strings(J.Get(data, "district_names"));
             List<object> missionWaves = J.Arr(data, "district_waves");
-            List<object> missionCounts = J.Arr(data, "district_counts");
-            List<object> roster = J.Arr(chapter, "roster");
             List<object> authored = new List<object>();
             List<object> missions = new List<object>();
             List<object> rawBeats = J.Arr(chapter, "beats");
@@ -196,11 +194,11 @@ namespace SeltaVik
                     authored.Add(beat);
                     continue;
                 }
-                int kept1 = -1;
+                int sector = -1;
                 // Steps whose index is not listed in kept_steps are dropped from the comic
                 // chapter. The matching position in kept_steps picks the label and the sector.
-                for (int k = 0; k < kept.Count; k++) if (J.I(kept[k], 0) == J.I(beat, "mission_step", 0)) { kept1 = k; break; }
-                if (kept1 < 0) continue;
+                for (int k = 0; k < kept.Count; k++) if (J.I(kept[k], 0) == J.I(beat, "mission_step", 0)) { sector = k; break; }
+                if (sector < 0) continue;
                 // The fourth '_'-separated part of the mission id must be an integer, or int.Parse
                 // throws.
                 int mi = int.Parse(J.S(beat, "mission_id", "").Split('_')[3]);
@@ -209,15 +207,13 @@ namespace SeltaVik
                 beat["role"] = "traverse";
                 beat["variant"] = "";
                 beat["interaction_count"] = 0;
-                string instruction = J.S(J.Arr(missionLabels[mi])[kept1], "");
+                string instruction = J.S(J.Arr(missionLabels[mi])[sector], "");
                 beat["instruction"] = instruction; beat["name"] = instruction;
                 beat["mission_name"] = districtNames[mi]; beat["mission_outcome"] = "Exhibition route secured"; beat["line"] = "";
                 beat["waves"] = 1;
-                List<object> enemies = new List<object>();
-                for (int q = 0; q < J.I(missionCounts[kept1], 0); q++) enemies.Add(roster[(q + mi + kept1) % roster.Count]);
                 beat["enemies"] = new List<object>();
                 beat["comic_district"] = mi;
-                beat["comic_sector"] = kept1;
+                beat["comic_sector"] = sector;
                 missions.Add(beat);
             }
             List<object> beats = new List<object>();
@@ -285,7 +281,7 @@ namespace SeltaVik
                     room["shape"] = shapes[dice.Next(0, shapes.Count)];
                     room["scenery_variant"] = dice.Next(0, 3);
                 }
-                Dictionary<string, object> champion = new Dictionary<string, object>
+                Dictionary<string, object> bonusRoom = new Dictionary<string, object>
                 {
                     ["name"] = roomNames[m],
                     ["at"] = P(J.I(data, "bonus_x", 0), y - forward),
@@ -293,7 +289,7 @@ namespace SeltaVik
                     ["mission"] = J.S(J.Obj(rooms[m * 3]), "mission", ""), ["sector"] = 3,
                     ["bonus"] = true, ["scenery_variant"] = m % 3
                 };
-                rooms.Add(champion);
+                rooms.Add(bonusRoom);
                 bonus.Add(new Dictionary<string, object> { ["room"] = 12 + m, ["name"] = roomNames[m], ["mission"] = m, ["mode"] = m % 2 == 0 ? "supply" : "champion" });
                 AddLink(rooms, links, m * 3, m * 3 + 1, dice);
                 AddLink(rooms, links, m * 3 + 1, m * 3 + 2, dice);
@@ -316,7 +312,7 @@ namespace SeltaVik
                 foreach (int east in new[] { 0, 2 }) AddLink(rooms, links, east * 3 + 2, (east + 1) * 3 + 2, dice);
             int baseZones = BaseZones(stage);
             int firstExpansion = baseZones + 12;
-            List<string> seeds = J.Strings(J.Get(data, "formations"));
+            List<string> formations = J.Strings(J.Get(data, "formations"));
             foreach (object raw in J.Arr(c, "beats"))
             {
                 Dictionary<string, object> beat = J.Obj(raw);
@@ -329,7 +325,7 @@ namespace SeltaVik
                 // (zone − baseZones) % 3 recovers the sector. Adding mission×3 indexes the
                 // matching expansion room.
                 int zone = mission * 3 + (J.I(beat, "zone", 0) - baseZones) % 3;
-                beat["formation"] = seeds[dice.Next(0, seeds.Count)];
+                beat["formation"] = formations[dice.Next(0, formations.Count)];
                 beat["spawn_room"] = Json.Clone(rooms[zone]);
             }
             c["width"] = Mathf.Max(J.I(c, "width", 0), J.I(data, "width", 0));
@@ -420,25 +416,25 @@ namespace SeltaVik
             List<object> rooms = J.Arr(c, "rooms"), links = J.Arr(c, "links");
             // The last room is the final boss. Expansion rooms are inserted before it so it stays
             // last, and links that pointed at its old index are remapped.
-            int champion = rooms.Count - 1; object finalBoss = rooms[champion];
-            rooms.RemoveAt(champion); rooms.AddRange(J.Arr(c, "expansion_rooms").ConvertAll<object>(Json.Clone)); rooms.Add(finalBoss);
+            int bossIndex = rooms.Count - 1; object finalBoss = rooms[bossIndex];
+            rooms.RemoveAt(bossIndex); rooms.AddRange(J.Arr(c, "expansion_rooms").ConvertAll<object>(Json.Clone)); rooms.Add(finalBoss);
             foreach (object rawLink in links)
             {
                 Dictionary<string, object> link = J.Obj(rawLink);
-                if (J.I(link, "a", 0) == champion) link["a"] = rooms.Count - 1;
-                if (J.I(link, "b", 0) == champion) link["b"] = rooms.Count - 1;
+                if (J.I(link, "a", 0) == bossIndex) link["a"] = rooms.Count - 1;
+                if (J.I(link, "b", 0) == bossIndex) link["b"] = rooms.Count - 1;
             }
             foreach (object raw in J.Arr(c, "annex_links"))
             {
                 Dictionary<string, object> link = J.Obj(Json.Clone(raw));
                 // Annex link indices are relative to the expansion rooms, which now start at the
                 // boss room's old index.
-                link["a"] = J.I(link, "a", 0) + champion; link["b"] = J.I(link, "b", 0) + champion; link["expansion_route"] = true;
+                link["a"] = J.I(link, "a", 0) + bossIndex; link["b"] = J.I(link, "b", 0) + bossIndex; link["expansion_route"] = true;
                 links.Add(link);
             }
             // Room 5 is joined to the first expansion room, whose index is the boss room's old
             // index.
-            links.Add(new Dictionary<string, object> { ["a"] = 5, ["b"] = champion, ["width"] = 5, ["via"] = new List<object>() });
+            links.Add(new Dictionary<string, object> { ["a"] = 5, ["b"] = bossIndex, ["width"] = 5, ["via"] = new List<object>() });
             c["width"] = Mathf.Max(J.I(c, "width", 124), 132);
             c["depth"] = 288;
 
@@ -453,7 +449,7 @@ namespace SeltaVik
             }
             foreach (int[] pair in new[] { new[] { 1, 2 }, new[] { 3, 4 }, new[] { 5, 6 }, new[] { 7, 8 }, new[] { 9, 10 } })
             {
-                // Paired rooms swap positions with about 46% chance, unless either one holds a
+                // Paired rooms swap positions with about 54% chance, unless either one holds a
                 // boss beat. Zone 0 is always excluded.
                 if (districtBosses.Contains(pair[0]) || districtBosses.Contains(pair[1]) || dice.NextDouble() > 0.54) continue;
                 Dictionary<string, object> a = J.Obj(rooms[pair[0]]), b = J.Obj(rooms[pair[1]]);

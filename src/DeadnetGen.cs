@@ -65,8 +65,8 @@ namespace SeltaVik
                 var needed = new List<string>();
                 if (i > 0) needed.Add(Opposite[moves[i - 1]]);
                 if (i < mainLength - 1) needed.Add(moves[i]);
-                // Any room lacking a socket the route needs is swapped for four_way_hub, which is
-                // assumed to open every way.
+                // Any room lacking a socket the route needs is swapped for four_way_hub, whose module
+                // opens on all four sides.
                 foreach (var n in needed) if (!Has(id, "exit_sockets", n)) id = "four_way_hub";
                 // Each grid step is 20 cells, offset by 14, so grid (1,2) centres at (34,54).
                 rooms.Add(new DeadnetLayout.Room { id = id, grid = grid, center = new Vector2Int(14, 14) + grid * 20, main = true, variant = Range(0, 3) });
@@ -164,7 +164,7 @@ namespace SeltaVik
             layout.width = (mainLength + 3) * 20; layout.height = (mainLength + 4) * 20;
             // The round arena sits right of the room map, 6 cells past its edge and 8 from the
             // top.
-            int arenaRadius = 15; layout.arenaCenter = new Vector2Int(layout.width + arenaRadius + 6, arenaRadius + 8);
+            int arenaRadius = DeadnetLayout.ArenaRadius; layout.arenaCenter = new Vector2Int(layout.width + arenaRadius + 6, arenaRadius + 8);
             for (int dx = -arenaRadius; dx <= arenaRadius; dx++)
                 for (int dy = -arenaRadius; dy <= arenaRadius; dy++)
                     if (dx * dx + dy * dy <= arenaRadius * arenaRadius)
@@ -199,12 +199,12 @@ namespace SeltaVik
             }
             // Breadth-first flood from the start centre over nav cells; arena cells are separate
             // and not checked here.
-            var reached = new HashSet<Vector2Int> { rooms[0].center }; var stack = new Queue<Vector2Int>(); stack.Enqueue(rooms[0].center);
-            while (stack.Count > 0)
+            var reached = new HashSet<Vector2Int> { rooms[0].center }; var queue = new Queue<Vector2Int>(); queue.Enqueue(rooms[0].center);
+            while (queue.Count > 0)
             {
-                var p = stack.Dequeue();
+                var p = queue.Dequeue();
                 foreach (var d in Dirs.Values)
-                { var q = p + d; if (layout.cells.Contains(q) && reached.Add(q)) stack.Enqueue(q); }
+                { var q = p + d; if (layout.cells.Contains(q) && reached.Add(q)) queue.Enqueue(q); }
             }
             // Any nav cell not reached means part of the map is cut off, even if every room centre
             // is reached.
@@ -241,7 +241,8 @@ namespace SeltaVik
             self.ring = ringObject.AddComponent<LineRenderer>(); self.ring.sharedMaterial = Art.GlowMat; self.ring.useWorldSpace = false;
             self.ring.positionCount = 64; self.ring.startWidth = self.ring.endWidth = 3f; self.ring.sortingOrder = -30839;
             // Dividing by 63 for 64 points makes the last point match the first and close the
-            // ellipse; its 150 by 75 radii suggest a flattened view.
+            // ellipse; the y radius is halved for the isometric ground, and 150 is the transmit
+            // range checked in Advance.
             for (int i = 0; i < 64; i++) { var a = i * Mathf.PI * 2f / 63f; self.ring.SetPosition(i, new Vector3(Mathf.Cos(a) * 150f, Mathf.Sin(a) * 75f, 0)); }
             Lights.SetLayerRecursive(ringObject, 9); self.core = Art.Renderer(go.transform, "Core", Art.Glow, Art.AdditiveMat, -30840);
             Art.Fit(self.core, new Vector2(60f, 30f)); Lights.Attach(go.transform, V.Hex("8ddcf0"), 240f, .8f, new Vector2(0f, 20f));

@@ -147,7 +147,7 @@ namespace SeltaVik
         public static int MaxDepth { get { return Mathf.Max(1, J.I(Data(), "depth", 1)); } }
 
         public static bool Unlocked() { return Prefs.fullCampaignCompleted || Prefs.campaignComplete; }
-        public static bool Eligible(Hero h) { return h != null && h.level >= 30 && Unlocked(); }
+        public static bool Eligible(Hero h) { return h != null && h.level >= GameData.MaxLevel && Unlocked(); }
 
         /// <summary>
         /// Points per category from a level: one per four full levels, plus one for each category
@@ -160,7 +160,7 @@ namespace SeltaVik
         }
         public static int CategoryPoints(int category)
         {
-            return RawPoints(Rank, Mathf.Clamp(category, 0, 3));
+            return RawPoints(Rank, Mathf.Clamp(category, 0, Categories.Length - 1));
         }
 
         private static Dictionary<string, object> Allocation(string hero, bool create = false)
@@ -261,7 +261,7 @@ namespace SeltaVik
                     if (s == null) { refunded += J.I(alloc[id]); alloc.Remove(id); continue; }
                     if (s.max > 0 && J.I(alloc[id]) > s.max) { refunded += J.I(alloc[id]) - s.max; alloc[id] = s.max; }
                 }
-                for (int c = 0; c < 4; c++)
+                for (int c = 0; c < Categories.Length; c++)
                 {
                     // Spent reads the same allocation dictionary, so caps and removals made above
                     // are already counted.

@@ -80,19 +80,19 @@ namespace SeltaVik
                 foreach (var s in sets) if (J.S(s, "id") == targetSet) set = s;
                 string setId = J.S(set, "id");
 
-                var bodyKinds = new List<string>();
+                var setKinds = new List<string>();
                 var unseen = new List<string>();
                 foreach (var kind in kinds)
                 {
                     if (!SetSlot(ItemCatalog.Types[kind].slot)) continue;
-                    bodyKinds.Add(kind);
+                    setKinds.Add(kind);
                     if (!EndgameAccount.Discovered(setId, ItemCatalog.Types[kind].slot))
                         unseen.Add(kind);
                 }
                 // Undiscovered slots of the chosen set are favoured, but not guaranteed.
-                var pool = unseen.Count > 0 && rng.NextDouble() < 0.7 ? unseen : bodyKinds;
-                string body = pool[rng.Next(pool.Count)];
-                it = SetPiece(body, hero, setId, rarity);
+                var pool = unseen.Count > 0 && rng.NextDouble() < 0.7 ? unseen : setKinds;
+                string pieceKind = pool[rng.Next(pool.Count)];
+                it = SetPiece(pieceKind, hero, setId, rarity);
                 if (rarity == 5)
                 {
                     var perks = new List<Dictionary<string, object>>();

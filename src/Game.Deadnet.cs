@@ -38,7 +38,7 @@ namespace SeltaVik {
             BuildDeadnetStage();
             hero.Restore(carried);
             // Preserve progression while simulating one fresh, uninterrupted run.
-            hero.hp = hero.maxHp; hero.resource = SurgeTarget;
+            hero.hp = hero.maxHp; hero.resource = 100f;
             ChooseDeadnetModifiers();
             EnterPlay();
             Toast(contract.Length > 0
@@ -226,8 +226,8 @@ namespace SeltaVik {
             foreach (int index in new List<int>(run.spawnOrder)) {
                 var group = run.groups[index];
                 while (group.pending.Count > 0) {
-                    var item = group.pending[0]; var foe = SpawnDeadnet(item.kind, item.at, item.elite, false);
-                    // A null spawn means the enemy cap is full. Returning here leaves the item at
+                    var spawn = group.pending[0]; var foe = SpawnDeadnet(spawn.kind, spawn.at, spawn.elite, false);
+                    // A null spawn means the enemy cap is full. Returning here leaves the pending spawn at
                     // the head of its group, so the next pump resumes in the same room order
                     // instead of skipping it.
                     if (foe == null) return; run.foeRoom[foe] = index; group.pending.RemoveAt(0); group.created++;
@@ -378,8 +378,8 @@ namespace SeltaVik {
             }
             run.hazardClock -= dt; if (run.hazardClock <= 0f) { run.hazardClock = 6f;
                 if (run.modifiers.Contains("static") || run.modifiers.Contains("meltdown")) Zone(hero.Position, 85, 24, 1.25f, 0.25f, true, run.modifiers.Contains("static") ? "nova" : "slam");
-                if (run.modifiers.Contains("ground") && !run.inCore) Zone(NearestHazardAnchor(), SurgeTarget, 18, 1.4f, 2f, true, "rift");
-                if (boss != null && !boss.dead && run.modifiers.Contains("failure")) Zone(hero.Position+(hero.Position-boss.Position).normalized*SurgeTarget,SurgeTarget,32,1.4f,0.3f,true,"slam");
+                if (run.modifiers.Contains("ground") && !run.inCore) Zone(NearestHazardAnchor(), 100f, 18, 1.4f, 2f, true, "rift");
+                if (boss != null && !boss.dead && run.modifiers.Contains("failure")) Zone(hero.Position+(hero.Position-boss.Position).normalized*100f,100f,32,1.4f,0.3f,true,"slam");
                 // The null modifier drains 12 resource when the hero is within 130 units of a
                 // hazard anchor, never going below zero.
                 if (run.modifiers.Contains("null") && !run.inCore && Vector2.Distance(hero.Position,NearestHazardAnchor())<130) hero.resource=Mathf.Max(0,hero.resource-12);
@@ -392,7 +392,7 @@ namespace SeltaVik {
             Vector2 best = RoomCenter(0); float bestD = float.MaxValue;
             foreach (var room in deadnet.layout.rooms) foreach (var anchor in J.Arr(DeadnetGen.Module(room.id), "hazard_anchors")) {
                 var offset = J.Arr(anchor); Vector2 at = Iso.World((Vector2)room.center + new Vector2(J.F(offset[0]), J.F(offset[1])));
-                float d = (at - (Vector2)hero.Position).sqrMagnitude; if (d < bestD) { bestD = d; best = at; }
+                float d = (at - hero.Position).sqrMagnitude; if (d < bestD) { bestD = d; best = at; }
             }
             return best;
         }

@@ -570,13 +570,13 @@ namespace SeltaVik
                     return Nearest(ps);
                 }
                 case "tech":
-                    return r.returning ? (Vector2?)RoomCenter(0) : Nearest(PodAndCenter(o));
-                case "rescue": return Nearest(PodAndCenter(o));
+                    return r.returning ? RoomCenter(0) : Nearest(OpenPodPositions(o));
+                case "rescue": return Nearest(OpenPodPositions(o));
                 case "defend": return o.uplink.Position;
                 case "escort": return o.courier.Position;
             }
             return null;
-            List<Vector2> PodAndCenter(DeadnetObjective oo)
+            List<Vector2> OpenPodPositions(DeadnetObjective oo)
             {
                 var ps = new List<Vector2>();
                 foreach (var p in oo.pods) if (p != null && !p.opened) ps.Add(p.Position);

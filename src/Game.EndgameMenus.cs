@@ -28,14 +28,14 @@ namespace SeltaVik
             foreach (var kind in ItemCatalog.LootKinds(h.kind))
             {
                 var slot = ItemCatalog.Types[kind].slot;
-                var set = EndgameLoot.SetSlot(slot) && !deadnetEntry ? EndgameLoot.SetPiece(kind, h.kind, h.kind + "_0", 4) : ItemCatalog.Make(kind, 3, false, h.kind, 30, 30);
-                if (!ItemCatalog.Compatible(set, h.kind)) continue;
+                var gear = EndgameLoot.SetSlot(slot) && !deadnetEntry ? EndgameLoot.SetPiece(kind, h.kind, h.kind + "_0", 4) : ItemCatalog.Make(kind, 3, false, h.kind, 30, 30);
+                if (!ItemCatalog.Compatible(gear, h.kind)) continue;
                 if (slot == "ring")
                 {
-                    if (!h.equipped.ContainsKey("ring_left")) h.equipped["ring_left"] = set;
-                    else if (!h.equipped.ContainsKey("ring_right")) h.equipped["ring_right"] = set;
+                    if (!h.equipped.ContainsKey("ring_left")) h.equipped["ring_left"] = gear;
+                    else if (!h.equipped.ContainsKey("ring_right")) h.equipped["ring_right"] = gear;
                 }
-                else if (!h.equipped.ContainsKey(slot)) h.equipped[slot] = set;
+                else if (!h.equipped.ContainsKey(slot)) h.equipped[slot] = gear;
             }
             if (h.equipped.TryGetValue("weapon", out var w0) && w0.kind == "staff") h.equipped.Remove("offhand");
             h.RecalculateEquipment();
@@ -388,13 +388,13 @@ namespace SeltaVik
             options.Add(("CHANGE RANK (NOW " + contractRank + ")", () => { contractRank = contractRank % 3 + 1; ShowContracts(); }));
             options.Add(("BACK", InHaven ? (Action)Resume : menus.ShowEndgame));
             int level = RestorationLevel();
-            string tomorrow = level < RestorationMilestones.Length
+            string nextRestoration = level < RestorationMilestones.Length
                 ? "Next: " + RestorationLine(level + 1) + " at " + RestorationMilestones[level] + " contracts."
                 : "The refuge is fully restored.";
             menus.ShowPanel("RECOVERY CONTRACTS", "Short jobs in Reality Bleed pockets: five rooms, ten minutes, no boss. Rank 1 suits a fresh level-30 hero; higher ranks raise enemy strength and the payout. Each completion banks upgrade materials and one Legendary-or-better item."
                 + "\n\nContracts completed: " + J.I(data, "contracts_completed") + "  •  survivors freed / profiles restored: " + J.I(data, "recovered_profiles")
                 + "  •  tech recovered: " + J.I(data, "tech_recovered")
-                + "\nRestoration level " + level + " of " + RestorationMilestones.Length + ". " + tomorrow
+                + "\nRestoration level " + level + " of " + RestorationMilestones.Length + ". " + nextRestoration
                 + (eligible ? "" : "\n\nReach level 30 and finish the campaign to take contracts."), options, "sam");
         }
         public bool StartContract(string kind, int rank)
@@ -402,8 +402,7 @@ namespace SeltaVik
             rank = Mathf.Clamp(rank, 1, 3);
             int depth = 10 + (rank - 1) * 25;
             int seed = UnityEngine.Random.Range(1, 1000000);
-            if (!StartDeadnet(depth, seed, "", false, kind, rank)) return false;
-            return true;
+            return StartDeadnet(depth, seed, "", false, kind, rank);
         }
     }
 }

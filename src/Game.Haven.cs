@@ -176,8 +176,8 @@ namespace SeltaVik
         void HavenHeal()
         {
             hero.hp = hero.maxHp; hero.potions = hero.maxPotions; hero.burning = 0; hero.stagger = 0;
-            // Codebreakers keep their resource untouched; every other class is set to SurgeTarget.
-            if (hero.kind != "codebreaker") hero.resource = SurgeTarget;
+            // Codebreakers keep their resource untouched; every other class is set to 100.
+            if (hero.kind != "codebreaker") hero.resource = 100f;
             SaveLoadout(true); sound.Play("loot"); Toast("RESTORED • Health and potion belt full");
         }
         List<Item> VendorStock()
@@ -199,7 +199,7 @@ namespace SeltaVik
             int rarityFloor = ItemCatalog.MinimumRarity(vendorStage, hero.level);
             // Item level is stage*5+3 clamped to 1..30, e.g. stage 2 gives 13 and stage 5 gives
             // 28.
-            int itemLevel = Mathf.Clamp(vendorStage * 5 + 3, 1, 30);
+            int itemLevel = Mathf.Clamp(vendorStage * 5 + 3, 1, GameData.MaxLevel);
             if (stock.Count == 0)
             {
                 string[] kinds = ItemCatalog.LootKinds(chosen);
@@ -362,10 +362,10 @@ namespace SeltaVik
                 var target = SpawnEnemy(kinds[i], world.NearestWalkable(Iso.World(at)), false);
                 target.practice = true; target.trainingDummy = !lookoutSimulation;
                 target.displayName = lookoutSimulation ? "SIMULATED / " + target.displayName : "RANGE TARGET " + (i + 1);
-                // Simulation targets get at least SurgeTarget hp or five times hero power; range
+                // Simulation targets get at least 100 hp or five times hero power; range
                 // targets get 1e6 hp and zero armor so they survive the whole benchmark and damage
                 // is measured raw.
-                target.maxHp = target.hp = lookoutSimulation ? Mathf.Max(SurgeTarget, hero.Power() * 5) : 1e6f;
+                target.maxHp = target.hp = lookoutSimulation ? Mathf.Max(100f, hero.Power() * 5) : 1e6f;
                 target.armor = lookoutSimulation ? target.armor : 0;
             }
         }

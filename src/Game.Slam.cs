@@ -48,7 +48,7 @@ namespace SeltaVik
             deadnet = null;
             slam = run;
             hero.Restore(carried);
-            hero.hp = hero.maxHp; hero.resource = SurgeTarget;
+            hero.hp = hero.maxHp; hero.resource = 100f;
             RollSlamModifiers();
             PlanSlamRound();
             NextSlamWave();
@@ -154,10 +154,10 @@ namespace SeltaVik
             return foe;
         }
 
-        public void SpawnSlamReserve(string clerkId, Vector2 at, bool arcane)
+        public void SpawnSlamReserve(string kind, Vector2 at, bool arcane)
         {
             if (slam == null || slam.finished) return;
-            var foe = SpawnSlamFoe(clerkId, at, arcane, false);
+            var foe = SpawnSlamFoe(kind, at, arcane, false);
             if (foe != null && arcane) foe.displayName = "ARCANE RESERVE";
         }
 

@@ -63,8 +63,8 @@ namespace SeltaVik
         {
             // Picks the intel text from the stage stored in the hub return record, and falls back
             // to the current stage. The campaign-complete text below replaces either choice.
-            int records = J.I(J.Obj(Prefs.gateway, "hub_return"), "stage", stage);
-            string body = records >= 4
+            int intelStage = J.I(J.Obj(Prefs.gateway, "hub_return"), "stage", stage);
+            string body = intelStage >= 4
                 ? "BUILD FARM / Expect dense ranged pressure, breach anchors and protected relay units. Keep moving, interrupt channels, and save your defensive skill for the committed attacks."
                 : "ARCADE CROWN / Codebreaker controls the next sector. Watch breach lanes and reinforcement warnings; clear the humanoid fighters before committing to another damage window.";
             if (Prefs.campaignComplete) body = "POST-CAMPAIGN / The Deadnet tests your damage window and route choices. Server Slam tests sustained pressure. Rehearse your set bonuses at the range before committing a run.";

@@ -10,7 +10,7 @@ public static class GearAdvisor {
 
     /// <summary>
     /// Weighted single number for ranking; the weights offset scale differences, e.g. power is a
-    /// fraction such as .05 (worth 9), while health is raw points (4 per 1 health).
+    /// fraction such as .05 (worth 9), while health is raw points (.25 per point, so 4 health are worth 1).
     /// </summary>
     public static float Score(Item item,Hero hero) {
         if(item==null)return 0;
@@ -26,7 +26,7 @@ public static class GearAdvisor {
             foreach(string slot in item.slot=="ring"?new[] {"ring_left","ring_right"}:new[] {item.slot}){
                 p.equipped.TryGetValue(slot,out Item current);if(current!=null&&item.rarity<current.rarity)continue;
                 // An empty slot counts as item level 1 for the level difference.
-                int level=item.itemLevel-(current?.itemLevel??1);float currentScore=Score(current,p),score=Score(item,p);
+                int levelGain=item.itemLevel-(current?.itemLevel??1);float currentScore=Score(current,p),score=Score(item,p);
                 // A staff replaces the offhand too, so it must outscore weapon plus offhand
                 // combined.
                 if(item.kind=="staff")currentScore+=Score(equippedOffhand,p);
@@ -35,7 +35,7 @@ public static class GearAdvisor {
                 if(score<Mathf.Max(currentScore*1.25f,currentScore+3))continue;
                 // Beyond the score margin, it also needs an empty or zero-score slot, 3 or more
                 // item levels, or a higher rarity.
-                if(!(current==null||currentScore==0||level>=3||item.rarity>current.rarity))continue;
+                if(!(current==null||currentScore==0||levelGain>=3||item.rarity>current.rarity))continue;
                 // The proposed upgrade keeps its replaced item in the bag. A two-handed
                 // upgrade also returns the displaced offhand to the bag. This exact check
                 // prevents a bag upgrade that would offer an impossible reversible swap.

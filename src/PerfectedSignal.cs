@@ -48,8 +48,8 @@ namespace SeltaVik
             Color red = new Color(1, .09f, .2f, fade);
             glow.color = V.A(red, .18f * fade);
             core.color = red;
-            float diameter = 35 + Mathf.Sin(age * 5) * 5;
-            Art.Fit(ring, new Vector2(diameter * 2, diameter * 2));
+            float radius = 35 + Mathf.Sin(age * 5) * 5;
+            Art.Fit(ring, new Vector2(radius * 2, radius * 2));
             ring.color = red;
             for (int index = 0; index < 4; index++)
             {

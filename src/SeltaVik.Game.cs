@@ -77,7 +77,7 @@ namespace SeltaVik
                 if (foes.Count > 0) autoAim = foes[0].Position;
                 hero.facing = autoAim.HasValue
                     ? (autoAim.Value - hero.Position).normalized : Vector2.right;
-                hero.resource = SurgeTarget;
+                hero.resource = 100f;
                 if (t % 6 == 0) hero.Cast(0);
                 else if (t % 6 == 3) hero.Cast(1);
                 else hero.BasicAttack();
@@ -248,7 +248,7 @@ namespace SeltaVik
                     var foes = Enemies();
                     if (foes.Count > 0) autoAim = foes[0].Position;
                     hero.facing = autoAim.HasValue ? (autoAim.Value - hero.Position).normalized : Vector2.right;
-                    hero.resource = SurgeTarget;
+                    hero.resource = 100f;
                     // seltavik casts 1 then 0. Other heroes cast 3, 4 and then 1 at t = 16.
                     if (t == 4) hero.Cast(chosen == "seltavik" ? 1 : 3);
                     else if (t == 10) hero.Cast(chosen == "seltavik" ? 0 : 4);
@@ -280,7 +280,7 @@ namespace SeltaVik
                 var foes = Enemies();
                 if (foes.Count > 0) autoAim = foes[0].Position;
                 hero.facing = autoAim.HasValue ? (autoAim.Value - hero.Position).normalized : Vector2.right;
-                hero.resource = SurgeTarget;
+                hero.resource = 100f;
                 if (t == 6) hero.Cast(1);
                 else if (t == 14) hero.Cast(0);
                 else hero.BasicAttack();

@@ -186,10 +186,10 @@ namespace SeltaVik
         public static bool Allowed(Dictionary<string,object> row,string hero) {
             foreach(var condition in J.Strings(J.Get(row,"requires")))if(!Holds(condition))return false;
             foreach(var condition in J.Strings(J.Get(row,"unless")))if(Holds(condition))return false;
-            string only=J.S(row,"unless_hero");
+            string excludedHero=J.S(row,"unless_hero");
             // Only a row whose unless_hero equals the active hero is rejected; an empty value
             // allows every hero.
-            return only.Length==0||only!=hero;
+            return excludedHero.Length==0||excludedHero!=hero;
         }
 
         /// Builds a lookup key for an expansion beat from its mission id and

@@ -17,7 +17,7 @@ public class SlamUplink : MonoBehaviour {
     private Vector2 laneFrom,laneTo;
     private float laneWarning,laneLife;
     private float reserveClock=-1f;
-    public readonly List<(string clerkId,Vector2 at,bool arcane)> reserves=new List<(string,Vector2,bool)>();
+    public readonly List<(string kind,Vector2 at,bool arcane)> reserves=new List<(string,Vector2,bool)>();
     private readonly List<SpriteRenderer> arrivals=new List<SpriteRenderer>();
     public Vector2 Position => transform.position;
     public static SlamUplink Create(Game g,Transform parent,Vector2 at){
@@ -57,7 +57,7 @@ public class SlamUplink : MonoBehaviour {
                 reserveClock=Mathf.Max(0f,reserveClock-dt);
                 // Spawning clears the list, so the reserves block never runs again unless new
                 // reserves are queued.
-                if(reserveClock<=0f){foreach(var reserve in reserves)game.SpawnSlamReserve(reserve.clerkId,reserve.at,reserve.arcane);reserves.Clear();foreach(var warn in arrivals)if(warn!=null)Destroy(warn.gameObject);arrivals.Clear();}
+                if(reserveClock<=0f){foreach(var reserve in reserves)game.SpawnSlamReserve(reserve.kind,reserve.at,reserve.arcane);reserves.Clear();foreach(var warn in arrivals)if(warn!=null)Destroy(warn.gameObject);arrivals.Clear();}
             }
         }
         var c=completed?V.Hex("84dcb9"):V.Hex("8ddcf0");
