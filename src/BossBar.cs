@@ -23,7 +23,7 @@ namespace SeltaVik
         RectTransform root, frame, fillArea, trailArea, sheen;
         Image crest, fillGlow;
         Text title, subtitle, phase;
-        readonly List<Image> caps = new();      // the glowing cores of the diamond caps at each end of the bar
+        readonly List<Image> capCores = new();      // the glowing cores of the diamond caps at each end of the bar
         readonly List<RectTransform> traces = new();
         readonly List<(Image icon, Image tick, Image back)> markers = new();
         readonly List<(RectTransform shard, Image bit, float phase)> shards = new();
@@ -67,10 +67,10 @@ namespace SeltaVik
                 for (int x = 0; x < w; x++)
                 {
                     // 0 at the bottom row, 1 at the top, because texture rows run bottom up.
-                    float dent = (float)y / (h - 1);
-                    float nn = Mathf.PerlinNoise(x * 0.09f, y * 0.35f) * 0.5f + Mathf.PerlinNoise(x * 0.021f, y * 0.05f) * 0.5f;
-                    float light = Mathf.Pow(Mathf.Sin(dent * Mathf.PI), 0.35f);   // a convex metal bar: brighter up the middle
-                    float v = Mathf.Lerp(0.16f, 0.5f, nn) * Mathf.Lerp(0.55f, 1.15f, light);
+                    float rowFraction = (float)y / (h - 1);
+                    float noise = Mathf.PerlinNoise(x * 0.09f, y * 0.35f) * 0.5f + Mathf.PerlinNoise(x * 0.021f, y * 0.05f) * 0.5f;
+                    float light = Mathf.Pow(Mathf.Sin(rowFraction * Mathf.PI), 0.35f);   // a convex metal bar: brighter up the middle
+                    float v = Mathf.Lerp(0.16f, 0.5f, noise) * Mathf.Lerp(0.55f, 1.15f, light);
                     // darkened rows at top and bottom
                     if (y < 2 || y > h - 3) v *= 0.45f;
                     // Row h - 3 is the third row from the top and overrides the darkening test
@@ -109,12 +109,12 @@ namespace SeltaVik
             for (int y = 0; y < h; y++)
                 for (int x = 0; x < w; x++)
                 {
-                    float dent = (float)y / (h - 1);
+                    float rowFraction = (float)y / (h - 1);
                     // dark maroon at the bottom, brightening to a strong red towards the top
                     float bubble = Mathf.PerlinNoise(x * 0.045f, y * 0.3f);
                     var cold = new Color(0.42f, 0.02f, 0.02f);
                     var hot = new Color(0.82f, 0.09f, 0.05f);
-                    var color = Color.Lerp(cold, hot, Mathf.SmoothStep(0f, 1f, dent * 1.25f));
+                    var color = Color.Lerp(cold, hot, Mathf.SmoothStep(0f, 1f, rowFraction * 1.25f));
                     // bright orange blotches where the noise is high, and a pale glow along the top rows
                     if (bubble > 0.62f) color = Color.Lerp(color, new Color(1f, 0.50f, 0.12f), (bubble - 0.62f) * 2.2f);
                     // Only the top four rows are tinted, rising from 0.1625 to 0.65 of the pale
@@ -257,7 +257,7 @@ namespace SeltaVik
                 UI.Fill(core.rectTransform, 12);
                 var coreGlow = UI.Image(cap.transform, Art.Glow, new Color(0.3f, 0.85f, 1f, 0.7f), "CoreGlow");
                 UI.Fill(coreGlow.rectTransform, -6);
-                caps.Add(core);
+                capCores.Add(core);
             }
 
             subtitle = UI.Text(root, "", 15, V.Hex("e6c98f"), TextAnchor.MiddleCenter, false, "Affixes");
@@ -317,14 +317,14 @@ namespace SeltaVik
             frame.sizeDelta = new Vector2(width + 12, (boss ? BarHeight : 14) + 12);
 
             // caps at the ends of the bar, and the connector lines beside them
-            foreach (var cap in caps)
+            foreach (var core in capCores)
             {
-                var box = (RectTransform)cap.transform.parent;
+                var cap = (RectTransform)core.transform.parent;
                 // Sign of the current x keeps each cap on its own side; the y centres the cap on
                 // the frame, whose top sits at -86 and whose height is the bar height plus 12.
-                box.anchoredPosition = new Vector2(Mathf.Sign(box.anchoredPosition.x) * (width * 0.5f + 8), -86 - ((boss ? BarHeight : 14) + 12) * 0.5f);
-                box.localScale = Vector3.one * (boss ? 1f : 0.75f);
-                cap.color = new Color(0.25f, 0.85f, 1, 0.75f + 0.25f * Mathf.Sin(time * 3));
+                cap.anchoredPosition = new Vector2(Mathf.Sign(cap.anchoredPosition.x) * (width * 0.5f + 8), -86 - ((boss ? BarHeight : 14) + 12) * 0.5f);
+                cap.localScale = Vector3.one * (boss ? 1f : 0.75f);
+                core.color = new Color(0.25f, 0.85f, 1, 0.75f + 0.25f * Mathf.Sin(time * 3));
             }
             for (int i = 0; i < traces.Count; i++)
             {
@@ -339,11 +339,10 @@ namespace SeltaVik
             fillArea.anchorMax = new Vector2(fraction, 1);
             trailArea.anchorMax = new Vector2(trail, 1);
 
-            float travel = width;
             // The sheen sweeps from 120 px before the left edge to 120 px past the right, moving
             // 160 px per second, so it enters and leaves fully off the fill.
-            sheen.anchoredPosition = new Vector2(Mathf.Repeat(time * 160, travel + 240) - 120, 0);
-            fillGlow.rectTransform.anchoredPosition = new Vector2(fraction * travel, 0);
+            sheen.anchoredPosition = new Vector2(Mathf.Repeat(time * 160, width + 240) - 120, 0);
+            fillGlow.rectTransform.anchoredPosition = new Vector2(fraction * width, 0);
             // At the full flash of 0.18 the alpha is 0.45 + 0.45 = 0.9; at rest it sits at 0.45.
             fillGlow.color = new Color(1f, 0.6f, 0.2f, 0.45f + flash * 2.5f);
             // Colour channels above 1 overbrighten the fill during the flash; flash * 4 reaches
@@ -353,12 +352,9 @@ namespace SeltaVik
             for (int i = 0; i < markers.Count; i++)
             {
                 var (icon, tick, plaque) = markers[i];
-                // This local hides the field of the same name; it only means the badges show for
-                // bosses.
-                bool shown = boss;
-                tick.gameObject.SetActive(shown);
-                plaque.gameObject.SetActive(shown);
-                if (shown)
+                tick.gameObject.SetActive(boss);
+                plaque.gameObject.SetActive(boss);
+                if (boss)
                 {
                     // Index i here must match the order markers were built from PotionMarks.
                     plaque.rectTransform.anchoredPosition = new Vector2((BossBar.PotionMarks[i] - 0.5f) * width, -126);
@@ -384,7 +380,7 @@ namespace SeltaVik
                 rt.sizeDelta = new Vector2(size, size);
                 // Sparks start 6 px past the leading edge and drift right and upward as life goes
                 // from 0 to 1.
-                rt.anchoredPosition = new Vector2(fraction * travel + 6 + life * (14 + i % 4 * 6), (seed - 0.6f) * 26 + life * 18);
+                rt.anchoredPosition = new Vector2(fraction * width + 6 + life * (14 + i % 4 * 6), (seed - 0.6f) * 26 + life * 18);
                 img.color = new Color(1f, 0.45f + i % 3 * 0.12f, 0.12f, lit ? (1 - life) * 0.9f : 0);
             }
         }

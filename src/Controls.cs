@@ -168,7 +168,7 @@ namespace SeltaVik
                 case Act.Pause: return "View";
                 case Act.Potion: return "D-pad ↑";
                 case Act.SkillTree: return "D-pad →";
-                // Actions with no pad binding, such as Dash, ForceAttack and LootLabels, get an
+                // Actions with no pad binding, such as ForceAttack and LootLabels, get an
                 // empty label.
                 default: return "";
             }
@@ -302,7 +302,7 @@ namespace SeltaVik
         private static Vector2 lastMouse;
     }
 
-    /// <summary>Butler's intent box. Names what the hero should try this frame.</summary>
+    /// <summary>The playtest bot's intent box. Names what the hero should try this frame.</summary>
     public class BotInput
     {
         public Vector2 move;

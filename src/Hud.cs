@@ -266,30 +266,30 @@ namespace SeltaVik
             // ── portrait ─────────────────────────────────────────────────────────────────────
             portraitAccent = UI.Image(bottom, Art.Disc, V.Hex("718fa0"), "PortraitAccent");
             UI.Place(portraitAccent.rectTransform, new Vector2(0.5f, 0f), new Vector2(0, 73), new Vector2(94, 94), new Vector2(0.5f, 0f));
-            var portait = UI.Image(bottom, Art.Chrome(3), Color.white, "PortraitFrame");
-            UI.Place(portait.rectTransform, new Vector2(0.5f, 0f), new Vector2(0, 73), new Vector2(94, 94), new Vector2(0.5f, 0f));
-            var portraitMask = UI.Image(portait.transform, Art.Disc, Color.white, "Mask");
+            var portraitFrame = UI.Image(bottom, Art.Chrome(3), Color.white, "PortraitFrame");
+            UI.Place(portraitFrame.rectTransform, new Vector2(0.5f, 0f), new Vector2(0, 73), new Vector2(94, 94), new Vector2(0.5f, 0f));
+            var portraitMask = UI.Image(portraitFrame.transform, Art.Disc, Color.white, "Mask");
             UI.Fill(portraitMask.rectTransform, 13f);
             // The disc mask clips the face to a circle while the disc itself stays visible.
             portraitMask.gameObject.AddComponent<Mask>().showMaskGraphic = true;
             face = UI.Image(portraitMask.transform, null, Color.white, "Face");
             UI.Fill(face.rectTransform, -6f); face.preserveAspect = true;
-            var badge = UI.Image(portait.transform, Art.Disc, new Color(0.07f, 0.05f, 0.04f, .97f), "LevelBadge");
+            var badge = UI.Image(portraitFrame.transform, Art.Disc, new Color(0.07f, 0.05f, 0.04f, .97f), "LevelBadge");
             UI.Place(badge.rectTransform, new Vector2(1f, 0f), new Vector2(-2f, 4f), new Vector2(28, 28), new Vector2(1f, 0f));
             UI.Outlined(badge, V.A(UI.Gold, .85f), 1.5f);
             levelText = UI.Text(badge.transform, "1", 16, UI.Gold, TextAnchor.MiddleCenter, true, "Text");
             UI.Fill(levelText.rectTransform);
             levelBadge = badge.gameObject;
-            var astra = UI.Image(portait.transform, OverclockBadgeArt.Body, Color.white, "OverclockBadge");
-            UI.Place(astra.rectTransform, new Vector2(1, 0f), new Vector2(24, -20), new Vector2(64, 67), new Vector2(1, 0f));
-            overclockArt = UI.Image(astra.transform, OverclockBadgeArt.Glow, Color.white, "Glow");
+            var overclockBody = UI.Image(portraitFrame.transform, OverclockBadgeArt.Body, Color.white, "OverclockBadge");
+            UI.Place(overclockBody.rectTransform, new Vector2(1, 0f), new Vector2(24, -20), new Vector2(64, 67), new Vector2(1, 0f));
+            overclockArt = UI.Image(overclockBody.transform, OverclockBadgeArt.Glow, Color.white, "Glow");
             UI.Fill(overclockArt.rectTransform);
-            var expand = UI.Text(astra.transform, "OVERCLOCK", 9, new Color(.91f, .93f, .95f), TextAnchor.MiddleCenter, true);
-            UI.Place(expand.rectTransform, new Vector2(.5f, 1), new Vector2(0, -33), new Vector2(58, 11));
-            overclockRank = UI.Text(astra.transform, "0", 19, Color.white, TextAnchor.MiddleCenter, true, "Text");
+            var overclockCaption = UI.Text(overclockBody.transform, "OVERCLOCK", 9, new Color(.91f, .93f, .95f), TextAnchor.MiddleCenter, true);
+            UI.Place(overclockCaption.rectTransform, new Vector2(.5f, 1), new Vector2(0, -33), new Vector2(58, 11));
+            overclockRank = UI.Text(overclockBody.transform, "0", 19, Color.white, TextAnchor.MiddleCenter, true, "Text");
             UI.Place(overclockRank.rectTransform, new Vector2(.5f, 0), new Vector2(0, 9), new Vector2(44, 21));
             overclockRank.resizeTextForBestFit = true; overclockRank.resizeTextMinSize = 9; overclockRank.resizeTextMaxSize = 19;
-            overclockBadge = astra.gameObject;
+            overclockBadge = overclockBody.gameObject;
             overclockBadge.SetActive(false);
             heroName = UI.Text(bottom, "", 15, UI.Gold, TextAnchor.MiddleCenter, true, "HeroName");
             UI.Place(heroName.rectTransform, new Vector2(0.5f, 0f), new Vector2(0, 169), new Vector2(240, 22));
@@ -328,9 +328,9 @@ namespace SeltaVik
             var surgePanel = UI.PanelBox(root, new Color(.03f, .02f, .05f, .92f), "SurgeMeter");
             surgePanel.raycastTarget = false;
             surgeBar = UI.Place(surgePanel.rectTransform, new Vector2(1, 1), new Vector2(-14, -436), new Vector2(266, 40));
-            var surgeRoute = UI.Image(surgeBar, Art.Square, V.Hex("8f6bff"), "KillFill");
-            surgeRoute.raycastTarget = false;
-            surgeFill = surgeRoute.rectTransform;
+            var surgeKillImage = UI.Image(surgeBar, Art.Square, V.Hex("8f6bff"), "KillFill");
+            surgeKillImage.raycastTarget = false;
+            surgeFill = surgeKillImage.rectTransform;
             surgeFill.anchorMin = Vector2.zero; surgeFill.anchorMax = new Vector2(0, 1); surgeFill.offsetMin = new Vector2(3, 3); surgeFill.offsetMax = new Vector2(-3, -3);
             // upper lane = remaining time
             surgeTimeImage = UI.Image(surgeBar, Art.Square, V.A(V.Hex("ffd27a"), .55f), "TimeFill");
@@ -375,12 +375,12 @@ namespace SeltaVik
             bossName = UI.Text(bossBar, "", 22, V.Hex("f3d6a3"), TextAnchor.UpperCenter, true);
             UI.Place(bossName.rectTransform, new Vector2(0.5f, 1f), Vector2.zero, new Vector2(540, 28));
             UI.Outlined(bossName, new Color(0, 0, 0, .9f), 2f);
-            var stageBarImage = UI.Bar(bossBar, new Color(.08f, .02f, .02f, .94f), new Color(.78f, .1f, .08f), out bossFill, "Life");
-            UI.Place(stageBarImage.rectTransform, new Vector2(.5f, 0), new Vector2(0, 6), new Vector2(520, 18), new Vector2(.5f, 0));
-            UI.Outlined(stageBarImage, V.A(UI.Gold, .75f), 2f);
+            var bossLifeBar = UI.Bar(bossBar, new Color(.08f, .02f, .02f, .94f), new Color(.78f, .1f, .08f), out bossFill, "Life");
+            UI.Place(bossLifeBar.rectTransform, new Vector2(.5f, 0), new Vector2(0, 6), new Vector2(520, 18), new Vector2(.5f, 0));
+            UI.Outlined(bossLifeBar, V.A(UI.Gold, .75f), 2f);
             foreach (var x in new[] { .65f, .3f })
             {
-                var notch = UI.Image(stageBarImage.transform, Art.Square, new Color(1, .85f, .5f, .8f), "Phase");
+                var notch = UI.Image(bossLifeBar.transform, Art.Square, new Color(1, .85f, .5f, .8f), "Phase");
                 notch.rectTransform.anchorMin = notch.rectTransform.anchorMax = new Vector2(x, .5f);
                 notch.rectTransform.sizeDelta = new Vector2(2, 22);
                 bossNotches.Add(notch.gameObject);
@@ -495,14 +495,14 @@ namespace SeltaVik
             // height to layout units.
             float lineHeight = bannerLine.cachedTextGeneratorForLayout.GetPreferredHeight(bannerLine.text, lineSettings) / bannerLine.pixelsPerUnit;
             // The line sits under the title. In full size this is 8 + 40 + 4 = 52 units down.
-            float desired = topPadding + titleHeight + 4f;
-            UI.Place(bannerLine.rectTransform, new Vector2(0.5f, 1), new Vector2(0, -desired),
+            float lineY = topPadding + titleHeight + 4f;
+            UI.Place(bannerLine.rectTransform, new Vector2(0.5f, 1), new Vector2(0, -lineY),
                      new Vector2(textWidth, lineHeight), new Vector2(0.5f, 1));
 
             float perkWidth = cardWidth - (compact ? 20f : 32f);
             var perkSettings = bannerPerks.GetGenerationSettings(new Vector2(perkWidth, 0f));
             float perkHeight = bannerPerks.cachedTextGeneratorForLayout.GetPreferredHeight(bannerPerks.text, perkSettings) / bannerPerks.pixelsPerUnit;
-            float secondY = desired + lineHeight + 5f;
+            float secondY = lineY + lineHeight + 5f;
             UI.Place(bannerPerks.rectTransform, new Vector2(0.5f, 1), new Vector2(0, -secondY),
                      new Vector2(perkWidth, perkHeight), new Vector2(0.5f, 1));
             // The card height follows its content. In full size, with a 26-unit line and 22-unit
@@ -583,8 +583,7 @@ namespace SeltaVik
             // A different hero resets the advice, so a recommendation never carries over between
             // heroes.
             if (hero != adviceHero) { adviceHero = hero; adviceCheck = 3f; recommendation = null; }
-            var hud = this;
-            if (hud.game.mode != GameMode.Play || hero.dead) { upgradeButton.gameObject.SetActive(false); return; }
+            if (game.mode != GameMode.Play || hero.dead) { upgradeButton.gameObject.SetActive(false); return; }
             adviceCheck -= dt;
             // Advice is recomputed every 2 s, not every frame.
             if (adviceCheck <= 0f) { adviceCheck = 2f; recommendation = GearAdvisor.Best(hero); }
@@ -665,29 +664,29 @@ namespace SeltaVik
             levelText.text = hero.level.ToString();
             heroName.text = hero.stats.name;
             int need = GameData.XpNeeded(hero.level);
-            bool cycled = EndgameAccount.Eligible(hero);
-            levelBadge.SetActive(!cycled);
-            overclockBadge.SetActive(cycled);
+            bool overclocked = EndgameAccount.Eligible(hero);
+            levelBadge.SetActive(!overclocked);
+            overclockBadge.SetActive(overclocked);
             // While the endgame account is eligible, the XP bar tracks overclock XP against its
             // own target.
-            if (cycled)
+            if (overclocked)
             { // endgame: the overclock badge replaces the level badge and the XP bar tracks overclock XP
-                var class_ = ClassGlow(hero.kind);
-                overclockArt.color = class_;
+                var glow = ClassGlow(hero.kind);
+                overclockArt.color = glow;
                 overclockRank.text = EndgameAccount.Rank.ToString();
-                overclockRank.color = Color.Lerp(class_, Color.white, .38f);
+                overclockRank.color = Color.Lerp(glow, Color.white, .38f);
                 heroLine.text = hero.stats.role + "  /  OVERCLOCK " + EndgameAccount.Rank;
                 xpFill.fillAmount = Mathf.Clamp01(EndgameAccount.Xp / (float)EndgameAccount.Needed());
-                xpFill.color = class_;
+                xpFill.color = glow;
                 xpText.text = "OVERCLOCK " + EndgameAccount.Rank + " / " + EndgameAccount.Xp + " XP";
             }
             else
             {
                 heroLine.text = hero.stats.role + "  /  LEVEL " + hero.level;
                 // At level 30 the bar is full and no XP figure is shown.
-                xpFill.fillAmount = hero.level >= 30 ? 1f : hero.xp / (float)need;
+                xpFill.fillAmount = hero.level >= GameData.MaxLevel ? 1f : hero.xp / (float)need;
                 xpFill.color = new Color(.3f, .6f, 1f);
-                xpText.text = hero.level >= 30 ? "LEVEL 30 / MAX LEVEL" : "XP " + hero.xp + " / " + need;
+                xpText.text = hero.level >= GameData.MaxLevel ? "LEVEL 30 / MAX LEVEL" : "XP " + hero.xp + " / " + need;
             }
             potionText.text = hero.potions.ToString();
             // With no potions left the cooldown overlay covers the whole slot.
@@ -695,7 +694,7 @@ namespace SeltaVik
             goldText.text = hero.gold + " Gold";
             statusText.text = StatusLine(hero);
             // Archetype transform clocks: countdowns, not the action's cost gauge.
-            float transform = hero.InMech ? hero.mechTime : hero.InProtocol ? hero.protocolTime : 0f;
+            float transformTime = hero.InMech ? hero.mechTime : hero.InProtocol ? hero.protocolTime : 0f;
             // Each slot shows its cooldown sweep; locked slots are grey and unaffordable ones blue.
             for (int i = 0; i < 6; i++)
             {
@@ -722,10 +721,10 @@ namespace SeltaVik
                     ? (cd >= 1f ? Mathf.CeilToInt(cd).ToString() : cd.ToString("0.0")) : "";
                 // While a transform runs, the ultimate slot shows the transform's remaining whole
                 // seconds with no sweep. Its highlight pulses between 0 and 0.4.
-                if (skill == 4 && transform > 0f)
+                if (skill == 4 && transformTime > 0f)
                 { // the active transform's remaining time replaces the ultimate's cooldown
                     shades[i].fillAmount = 0f;
-                    cooldownTexts[i].text = Mathf.CeilToInt(transform).ToString();
+                    cooldownTexts[i].text = Mathf.CeilToInt(transformTime).ToString();
                     readyFlash[i] = .2f + .2f * Mathf.Sin(pulse * 6f); // active
                 }
                 // Only reached with skill >= 0, because the attack slot is never locked.
@@ -1006,14 +1005,14 @@ namespace SeltaVik
             }
             int skill = shown - 1;
             // An equipped branch supplies its own name and description.
-            int key = SkillTree.RowForSlot(skill);
+            int row = SkillTree.RowForSlot(skill);
             // Slot 0 is the basic attack (skill -1), which has no branch.
             int tipBranch = hero.tree != null && skill >= 0 ? hero.tree.EquippedBranch(skill) : -1;
-            bool showsLeaf = tipBranch >= 0 && key >= 0;
+            bool showsLeaf = tipBranch >= 0 && row >= 0;
             string title = shown == 0 ? PrimaryName(hero.kind)
-                : showsLeaf ? hero.tree.Title(tipBranch, key)
+                : showsLeaf ? hero.tree.Title(tipBranch, row)
                 : skill == 4 && HeroUltimate.Names.ContainsKey(hero.kind) ? HeroUltimate.Title(hero) : hero.stats.skills[shown - 1];
-            string copy = showsLeaf ? hero.tree.Description(tipBranch, key)
+            string copy = showsLeaf ? hero.tree.Description(tipBranch, row)
                 : hero.stats.skillCopy[shown];
             string foot = shown == 0
                 ? (hero.kind == "paladin" ? "Free. Hits restore 5 conviction, the third strike 12."

@@ -415,34 +415,33 @@ namespace SeltaVik
         {
             // The tooltip describes only a hovered item; an empty cell hides it even while
             // something is carried.
-            var shown = item ?? heldItem;
             if (item == null) { tooltip.gameObject.SetActive(false); return; }
             tooltip.gameObject.SetActive(true);
-            string hex = ColorUtility.ToHtmlStringRGB(ItemCatalog.Colors[shown.rarity]);
-            string txt = $"<size=21><color=#{hex}>{shown.name}</color></size>\n" +
-                $"<color=#a59c8b>{ItemCatalog.RarityNames[shown.rarity]} {shown.slot.ToUpperInvariant()}  •  Item level {shown.itemLevel}</color>\n";
-            if (shown.tier > 0 || GearTiers.Eligible(shown))
+            string hex = ColorUtility.ToHtmlStringRGB(ItemCatalog.Colors[item.rarity]);
+            string txt = $"<size=21><color=#{hex}>{item.name}</color></size>\n" +
+                $"<color=#a59c8b>{ItemCatalog.RarityNames[item.rarity]} {item.slot.ToUpperInvariant()}  •  Item level {item.itemLevel}</color>\n";
+            if (item.tier > 0 || GearTiers.Eligible(item))
             {
-                txt += $"<color=#ffcf6a>{GearTiers.TierName(shown.tier)}" +
-                    (shown.tier > 0 ? $"  (+{Mathf.RoundToInt(GearTiers.Bonus(shown.tier) * 100)}% base stats)" : "  (forge upgradable)") + "</color>\n";
+                txt += $"<color=#ffcf6a>{GearTiers.TierName(item.tier)}" +
+                    (item.tier > 0 ? $"  (+{Mathf.RoundToInt(GearTiers.Bonus(item.tier) * 100)}% base stats)" : "  (forge upgradable)") + "</color>\n";
             }
-            else if (shown.legacyCalibration > 0)
+            else if (item.legacyCalibration > 0)
             {
                 // Legacy calibration is shown only for items with no tier and no forge
                 // eligibility, at 2% per point.
-                txt += $"<color=#a59c8b>Legacy calibration +{shown.legacyCalibration * 2}% (included)</color>\n";
+                txt += $"<color=#a59c8b>Legacy calibration +{item.legacyCalibration * 2}% (included)</color>\n";
             }
-            if (shown.power > 0) txt += $"+{shown.EffPower * 100:0.#}% power\n";
-            if (shown.health > 0) txt += $"+{shown.EffHealth} life\n";
-            if (shown.armor > 0) txt += $"+{shown.EffArmor:0.##} armor\n";
-            if (shown.haste > 0) txt += $"-{shown.EffHaste * 100:0.#}% cooldowns, faster attacks\n";
-            foreach (var kv in ItemCatalog.Attributes(shown)) txt += $"+{kv.Value} {kv.Key}\n";
-            var perk = ItemCatalog.PerkOf(shown, hero.kind);
+            if (item.power > 0) txt += $"+{item.EffPower * 100:0.#}% power\n";
+            if (item.health > 0) txt += $"+{item.EffHealth} life\n";
+            if (item.armor > 0) txt += $"+{item.EffArmor:0.##} armor\n";
+            if (item.haste > 0) txt += $"-{item.EffHaste * 100:0.#}% cooldowns, faster attacks\n";
+            foreach (var kv in ItemCatalog.Attributes(item)) txt += $"+{kv.Value} {kv.Key}\n";
+            var perk = ItemCatalog.PerkOf(item, hero.kind);
             if (perk != null) txt += $"<color=#ff9234>{perk.name}</color>\n{string.Join("\n", perk.lines)}\n";
-            if (!string.IsNullOrEmpty(shown.setId))
+            if (!string.IsNullOrEmpty(item.setId))
             {
-                int worn = EndgameLoot.Counts(hero.equipped.Values, hero.kind).TryGetValue(shown.setId, out var count) ? count : 0;
-                var setLines = EndgameLoot.Lines(shown);
+                int worn = EndgameLoot.Counts(hero.equipped.Values, hero.kind).TryGetValue(item.setId, out var count) ? count : 0;
+                var setLines = EndgameLoot.Lines(item);
                 txt += $"<color=#cc73ff>{setLines[0]}  ({worn}/5)</color>\n";
                 for (int i = 1; i < setLines.Count; i++)
                 {
@@ -454,17 +453,17 @@ namespace SeltaVik
                 }
             }
 
-            string req = ItemCatalog.Requirement(shown);
-            txt += (ItemCatalog.Compatible(shown, hero.kind) ? "<color=#a59c8b>" : "<color=#ff6a5a>") + req + "</color>";
+            string req = ItemCatalog.Requirement(item);
+            txt += (ItemCatalog.Compatible(item, hero.kind) ? "<color=#a59c8b>" : "<color=#ff6a5a>") + req + "</color>";
             var t = targets[hover];
-            if (t.area != "equip" && ItemCatalog.Compatible(shown, hero.kind))
+            if (t.area != "equip" && ItemCatalog.Compatible(item, hero.kind))
             {
-                txt += "\n\n<size=13>" + GearCompare.RichSummary(hero, shown) + "</size>";
-                if (shown.slot == "ring")
+                txt += "\n\n<size=13>" + GearCompare.RichSummary(hero, item) + "</size>";
+                if (item.slot == "ring")
                 {
                     // Rings are also compared against the second ring slot: ring_left if it is
                     // filled, otherwise ring_right.
-                    txt += "\n<size=13><color=#a59c8b>OTHER RING SLOT</color>\n" + GearCompare.RichSummary(hero, shown, hero.equipped.ContainsKey("ring_left") ? "ring_left" : "ring_right") + "</size>";
+                    txt += "\n<size=13><color=#a59c8b>OTHER RING SLOT</color>\n" + GearCompare.RichSummary(hero, item, hero.equipped.ContainsKey("ring_left") ? "ring_left" : "ring_right") + "</size>";
                 }
             }
             tooltipText.text = txt;

@@ -254,7 +254,7 @@ public class Menus : MonoBehaviour {
         // Continue is offered only after a run exists. It then takes focus over New Game, and the
         // buttons below shift down 92 px.
         if (Prefs.hasRun) { string hero = GameData.Classes[Prefs.chosenClass].name; primary=Choice(root,"CONTINUE",y,game.ContinueGame); Text saved=UI.Text(root,hero+"  /  "+GameData.StageNames[Prefs.stage]+"  /  Checkpoint saved",15,UI.Muted,TextAnchor.MiddleCenter); UI.Place(saved.rectTransform,new Vector2(.5f,1),new Vector2(0,y-58),new Vector2(600,20)); UI.Shadowed(saved,1.5f); y-=92; }
-        Button resume=Choice(root,"NEW GAME",y,ShowSelect); primary=primary??resume; Choice(root,"SETTINGS",y-66,()=>ShowSettings(false)); Choice(root,"QUIT",y-132,Application.Quit);
+        Button newGame=Choice(root,"NEW GAME",y,ShowSelect); primary=primary??newGame; Choice(root,"SETTINGS",y-66,()=>ShowSettings(false)); Choice(root,"QUIT",y-132,Application.Quit);
         Text credit=UI.Text(root,"Deadcode: Burn the System  •  Unity edition",13,UI.Muted,TextAnchor.LowerCenter); UI.Place(credit.rectTransform,new Vector2(.5f,0),new Vector2(0,14),new Vector2(600,20));
         Focus(primary);
     }
@@ -282,8 +282,7 @@ public class Menus : MonoBehaviour {
             for (int s=0;s<5;s++) sk=sk+(s==4?"<color=#ffb35c>":"") + h.skills[s] + (s==4?"</color>":"") + (s<4?"  •  ":"");
             Text skills=UI.Text(card.transform,sk,15,UI.Paper,TextAnchor.UpperCenter); UI.Place(skills.rectTransform,new Vector2(.5f,1),new Vector2(0,-420),new Vector2(340,56));
             for (int s=0;s<6;s++) { Image icon=UI.Image(card.transform,Art.Ability(id,s),Color.white,"Icon",false); icon.preserveAspect=true; UI.Place(icon.rectTransform,new Vector2(.5f,1),new Vector2(-145+s*58,-484),new Vector2(50,50)); }
-            string chosenKey=id;
-            Button pick=UI.Button(card.transform,locked?"FINISH THE CAMPAIGN":"PLAY "+h.name.ToUpperInvariant(),()=>{if(!locked) game.NewGame(chosenKey);},locked?18:22);
+            Button pick=UI.Button(card.transform,locked?"FINISH THE CAMPAIGN":"PLAY "+h.name.ToUpperInvariant(),()=>{if(!locked) game.NewGame(id);},locked?18:22);
             // The pick button is the last child when this runs. The shade goes just before it, so
             // it darkens the card but not the disabled button's label.
             if (locked) { pick.interactable=false; Image shade=UI.Image(card.transform,Art.Square,new Color(0,0,0,.55f),"Locked"); UI.Fill(shade.rectTransform); shade.transform.SetSiblingIndex(card.transform.childCount-2); }

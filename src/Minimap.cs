@@ -111,7 +111,7 @@ namespace SeltaVik {
         if (painted[i] || !world.IsExplored(x, z) || world.IsSolid(x, z)) continue;
         painted[i] = true;
         changed = true;
-        Vector2 memento = MapPixel(Iso.World(x, z));
+        Vector2 centre = MapPixel(Iso.World(x, z));
         Color32 colour = world.IsSolid(x + 1, z) || world.IsSolid(x - 1, z) || world.IsSolid(x, z + 1)
           || world.IsSolid(x, z - 1) ? wall : ground;
         for (int row = -2; row <= 2; row++) {
@@ -119,7 +119,7 @@ namespace SeltaVik {
           // tiles.
           int half = 4 - Mathf.Abs(row) * 2;
           for (int column = -half; column <= half; column++) {
-            int px = Mathf.RoundToInt(memento.x) + column, py = Mathf.RoundToInt(memento.y) + row;
+            int px = Mathf.RoundToInt(centre.x) + column, py = Mathf.RoundToInt(centre.y) + row;
             // Stamps near the edge are clipped rather than wrapping into the next row.
             if (px >= 0 && py >= 0 && px < texture.width && py < texture.height) pixels[py * texture.width + px] = colour;
           }

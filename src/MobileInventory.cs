@@ -116,7 +116,7 @@ namespace SeltaVik
             {
                 int index=i;
                 var button=Btn(surface,tabs[i],bx+i*bw/3,by,bw/3-4,44,delegate{tab=index;notice="";Refresh();});
-                if(i==tab){((Shadow)button.GetComponent<Image>().GetComponent<Outline>()).effectColor=Selected;}
+                if(i==tab){button.GetComponent<Outline>().effectColor=Selected;}
             }
             var view=At(UI.Rect(surface,"BagView"),bx+4,by+48,bw-8,bh-52);
             view.gameObject.AddComponent<RectMask2D>();
@@ -242,13 +242,13 @@ namespace SeltaVik
             // The layout group plus the size fitter let the content grow to the wrapped text
             // height, which is what makes long details scroll.
             content.gameObject.AddComponent<ContentSizeFitter>().verticalFit=ContentSizeFitter.FitMode.PreferredSize;
-            float ringGap=(width-56)/2;
-            ringLeft=Btn(inspector,"Replace LEFT ring",12,top-100,ringGap,44,()=>{destination="ring_left";UpdateDetails();},16);
-            ringRight=Btn(inspector,"Replace RIGHT ring",20+ringGap,top-100,ringGap,44,()=>{destination="ring_right";UpdateDetails();},16);
-            float arrowGap=(width-64)/3;
-            inspectorEquip=Btn(inspector,"EQUIP",12,top-52,arrowGap,44,EquipSelected);
-            inspectorTransfer=Btn(inspector,"STASH",20+arrowGap,top-52,arrowGap,44,TransferSelected);
-            Btn(inspector,"DROP",28+2*arrowGap,top-52,arrowGap,44,DropSelected);
+            float ringWidth=(width-56)/2;
+            ringLeft=Btn(inspector,"Replace LEFT ring",12,top-100,ringWidth,44,()=>{destination="ring_left";UpdateDetails();},16);
+            ringRight=Btn(inspector,"Replace RIGHT ring",20+ringWidth,top-100,ringWidth,44,()=>{destination="ring_right";UpdateDetails();},16);
+            float actionWidth=(width-64)/3;
+            inspectorEquip=Btn(inspector,"EQUIP",12,top-52,actionWidth,44,EquipSelected);
+            inspectorTransfer=Btn(inspector,"STASH",20+actionWidth,top-52,actionWidth,44,TransferSelected);
+            Btn(inspector,"DROP",28+2*actionWidth,top-52,actionWidth,44,DropSelected);
             // The inspector survives a rebuild only if it was open and the selected item still
             // exists, so after a drop (selected cleared) it stays closed.
             inspector.gameObject.SetActive(inspecting&&hero.ItemById(selected)!=null);
@@ -272,11 +272,11 @@ namespace SeltaVik
             equipButton.interactable=transferButton.interactable;
             foreach(var pair in frames)
             {
-                var held=hero.ItemById(pair.Key);
+                var tileItem=hero.ItemById(pair.Key);
                 // Unselected frames go back to their rarity colour, or to dim gold if the uid no
                 // longer resolves to an item.
                 pair.Value.effectColor=pair.Key==selected?Selected:
-                    (held!=null?V.Darken(ItemCatalog.Colors[held.rarity],.25f):V.A(UI.Gold,.55f));
+                    (tileItem!=null?V.Darken(ItemCatalog.Colors[tileItem.rarity],.25f):V.A(UI.Gold,.55f));
                 pair.Value.effectDistance=pair.Key==selected?new Vector2(3,-3):new Vector2(1.5f,-1.5f);
             }
             bool ring=item!=null&&item.slot=="ring";
@@ -315,7 +315,7 @@ namespace SeltaVik
             foreach(var pair in ItemCatalog.Attributes(item)){text+="\n"+char.ToUpperInvariant(pair.Key[0])+pair.Key.Substring(1)+" +"+pair.Value;}
             var perk=ItemCatalog.PerkOf(item,hero.kind);
             if(perk!=null){text+="\n<color=#ff9234>"+perk.name+"</color>: "+string.Join(" / ",perk.lines);}
-            foreach(var fuse in EndgameLoot.Lines(item)){text+="\n<color=#cc73ff>"+fuse+"</color>";}
+            foreach(var setLine in EndgameLoot.Lines(item)){text+="\n<color=#cc73ff>"+setLine+"</color>";}
             // Only unequipped gear gets a comparison to what it would displace
             if(!equipped){text+="\n\n"+GearCompare.RichSummary(hero,item,ring?destination:"");}
             details.text=text;

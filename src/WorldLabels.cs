@@ -191,11 +191,11 @@ namespace SeltaVik
                     n.drift += n.velocity * dt;
                 }
                 if (n.age >= n.life) { n.active = false; n.text.gameObject.SetActive(false); continue; }
-                var cur = n.critical ? 1.35f : n.heavy ? 1.2f : 1.1f;
+                var popScale = n.critical ? 1.35f : n.heavy ? 1.2f : 1.1f;
                 float t = Mathf.Clamp01(n.age / 0.12f);
                 // Starts enlarged (1.35 for a crit) and eases out cubically to 1 within the first
                 // 0.12 s, giving a pop on impact.
-                n.text.rectTransform.localScale = Vector3.one * Mathf.Lerp(cur, 1f, 1f - Mathf.Pow(1f - t, 3f));
+                n.text.rectTransform.localScale = Vector3.one * Mathf.Lerp(popScale, 1f, 1f - Mathf.Pow(1f - t, 3f));
                 var screen = UI.WorldToCanvas(canvas, cam, n.origin + n.drift);
                 var hero = game.hero;
                 if (hero != null)
@@ -227,8 +227,8 @@ namespace SeltaVik
                 var bar = bars[used++];
                 bar.root.gameObject.SetActive(true);
                 // Height above the foe's position in world units; bosses sit higher.
-                float typical = a.boss ? 230 : 145;
-                bar.root.anchoredPosition = UI.WorldToCanvas(canvas, cam, a.Position + new Vector2(0, typical));
+                float barRise = a.boss ? 230 : 145;
+                bar.root.anchoredPosition = UI.WorldToCanvas(canvas, cam, a.Position + new Vector2(0, barRise));
                 bar.fill.fillAmount = a.hp / a.maxHp;
                 bar.level.text = (a.elite ? "ELITE  " : "") + "LV " + a.level;
             }
@@ -333,10 +333,10 @@ namespace SeltaVik
             }
             var size = canvas.rect.size;
             bool mobile = TouchHud.Instance != null && TouchHud.Instance.Active;
-            float right = -size.x / 2 + 64f, top = size.y / 2 - 100f;
+            float left = -size.x / 2 + 64f, top = size.y / 2 - 100f;
             // Safe rectangle keeps the waypoint clear of HUD edges. Touch layouts reserve less,
             // and minimums of 180×130 keep it usable on tiny canvases.
-            var safe = Rect.MinMaxRect(right, top - Mathf.Max(130f, size.y - (mobile ? 235 : 335)), right + Mathf.Max(180f, size.x - (mobile ? 120 : 350)), top);
+            var safe = Rect.MinMaxRect(left, top - Mathf.Max(130f, size.y - (mobile ? 235 : 335)), left + Mathf.Max(180f, size.x - (mobile ? 120 : 350)), top);
             var onScreen = UI.WorldToCanvas(canvas, cam, target);
             var aimScreen = UI.WorldToCanvas(canvas, cam, aim);
             var heroScreen = UI.WorldToCanvas(canvas, cam, hero.Position);
