@@ -38,7 +38,7 @@ namespace SeltaVik {
       foreach (var kv in clips) if (kv.Key.StartsWith(state + "_")) return kv.Value.frames.Length;
       return 0;
     }
-    // The lit counterpart of a frame, when the glyph has one.
+    // The lit counterpart of a frame, when the frame has one.
     public Sprite Emissive(Sprite frame) => frame != null && emissive.TryGetValue(frame, out var e) ? e : null;
   }
 }

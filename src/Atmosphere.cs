@@ -79,18 +79,18 @@ namespace SeltaVik {
       // Halts and clears the system before configuring it, because Unity rejects changing duration
       // while it plays.
       ps.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
-      var m2 = ps.main; m2.loop = true; m2.playOnAwake = true; m2.duration = 5f;
-      m2.startLifetime = new ParticleSystem.MinMaxCurve(5f, 9f);
+      var main = ps.main; main.loop = true; main.playOnAwake = true; main.duration = 5f;
+      main.startLifetime = new ParticleSystem.MinMaxCurve(5f, 9f);
       // Zero start speed leaves all motion to velocity over lifetime and noise.
-      m2.startSpeed = 0f;
-      m2.startSize = new ParticleSystem.MinMaxCurve(4f, 11f);
-      m2.startColor = new ParticleSystem.MinMaxGradient(look.motes.A(0.9f), look.motes.Lighten(0.4f).A(0.6f));
+      main.startSpeed = 0f;
+      main.startSize = new ParticleSystem.MinMaxCurve(4f, 11f);
+      main.startColor = new ParticleSystem.MinMaxGradient(look.motes.A(0.9f), look.motes.Lighten(0.4f).A(0.6f));
       // World space keeps specks where they spawned as the target moves, so they drift instead of
       // sliding along with it.
-      m2.simulationSpace = ParticleSystemSimulationSpace.World;
+      main.simulationSpace = ParticleSystemSimulationSpace.World;
       // At 26 per second and up to 9 seconds of life, about 234 could be alive, so this cap can
       // clip emission.
-      m2.maxParticles = 220;
+      main.maxParticles = 220;
       var em = ps.emission; em.rateOverTime = 26f;
       var sh = ps.shape; sh.shapeType = ParticleSystemShapeType.Box; sh.scale = new Vector3(2000, 1300, 1);
       var v = ps.velocityOverLifetime; v.enabled = true; v.space = ParticleSystemSimulationSpace.World;

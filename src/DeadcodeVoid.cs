@@ -11,7 +11,7 @@ namespace SeltaVik
         SpriteRenderer background; readonly List<SpriteRenderer> tiles = new List<SpriteRenderer>();
         readonly List<Renderer> hidden = new List<Renderer>(); Image blackout; GameObject veil;
         public static void Begin(Game game, Foe boss)
-        { var go = new GameObject("DeadcodeVoid"); go.transform.SetParent(game.world.transform, false); var void_ = go.AddComponent<DeadcodeVoid>(); void_.game = game; void_.boss = boss; void_.Build(); }
+        { var go = new GameObject("DeadcodeVoid"); go.transform.SetParent(game.world.transform, false); var effect = go.AddComponent<DeadcodeVoid>(); effect.game = game; effect.boss = boss; effect.Build(); }
 
         void Build()
         {
@@ -28,10 +28,10 @@ namespace SeltaVik
                 var floorSprite = Sprite.Create(floorTex, new Rect(0, 0, floorTex.width, floorTex.height), .5f * Vector2.one, 1f);
                 foreach (var point in cells)
                 {
-                    var tinyTile = Art.Renderer(transform, "VoidTile", floorSprite, Art.SpriteMat, -31998);
+                    var tile = Art.Renderer(transform, "VoidTile", floorSprite, Art.SpriteMat, -31998);
                     // Tiles start hidden and transparent; Update enables them at 3 s and fades
                     // them in.
-                    tinyTile.transform.position = point; Art.Fit(tinyTile, new Vector2(96, 54)); tinyTile.color = new Color(.27f, .32f, .4f, 0); tinyTile.enabled = false; tiles.Add(tinyTile);
+                    tile.transform.position = point; Art.Fit(tile, new Vector2(96, 54)); tile.color = new Color(.27f, .32f, .4f, 0); tile.enabled = false; tiles.Add(tile);
                 }
             }
             var canvas = UI.Canvas("VoidVeil", 4); veil = canvas.gameObject;
@@ -46,7 +46,7 @@ namespace SeltaVik
             if (game.mode != GameMode.Play) return;
             // Black rises from 2.4 s to full at 2.9 s, stays until 3.2 s, and clears by 4.2 s, so
             // the swap at 3 s happens behind full black.
-            elapsed += Time.deltaTime; blackout.color = new Color(0, 0, 0, Mathf.Clamp01((elapsed - 2.4f) / .5f) * Mathf.Clamp01((4.2f - elapsed) / 1.0f));
+            elapsed += Time.deltaTime; blackout.color = new Color(0, 0, 0, Mathf.Clamp01((elapsed - 2.4f) / .5f) * Mathf.Clamp01((4.2f - elapsed)));
             if (elapsed >= 2.7f && !collapsed) { collapsed = true; game.sound.Play("boss"); }
             if (elapsed < 3f) return;
             if (!activated)
@@ -63,13 +63,13 @@ namespace SeltaVik
                 foreach (var tile in tiles) tile.enabled = true;
                 game.Toast("THE DEADCODE VOID / LOCAL REALITY REPLACED");
             }
-            // w goes from 0 at 3 s to 1 at 6 s, fading in the abyss, tiles and tint together.
-            float w = Mathf.Clamp01((elapsed - 3) / 3);
+            // fade goes from 0 at 3 s to 1 at 6 s, fading in the abyss, tiles and tint together.
+            float fade = Mathf.Clamp01((elapsed - 3) / 3);
             // The abyss follows the camera at 0.12 of its offset from the boss, so it drifts
             // slower than the floor.
-            if (background != null) { background.color = V.A(background.color, w); var camera = (Vector2)game.cam.transform.position; background.transform.position = boss.Position + new Vector2(0, 480) + (camera - boss.Position) * .12f; }
-            // Fades stop after 6.2 s, when w has held at 1 since 6 s.
-            if (elapsed < 6.2f) { foreach (var tile in tiles) tile.color = V.A(tile.color, w); game.world.SetVoidTint(new Color(.25f, .4f, .5f, Mathf.Lerp(1, .28f, w)), new Color(Mathf.Lerp(1, .22f, w), Mathf.Lerp(1, .37f, w), Mathf.Lerp(1, .5f, w))); }
+            if (background != null) { background.color = V.A(background.color, fade); var camera = (Vector2)game.cam.transform.position; background.transform.position = boss.Position + new Vector2(0, 480) + (camera - boss.Position) * .12f; }
+            // Fades stop after 6.2 s, when fade has held at 1 since 6 s.
+            if (elapsed < 6.2f) { foreach (var tile in tiles) tile.color = V.A(tile.color, fade); game.world.SetVoidTint(new Color(.25f, .4f, .5f, Mathf.Lerp(1, .28f, fade)), new Color(Mathf.Lerp(1, .22f, fade), Mathf.Lerp(1, .37f, fade), Mathf.Lerp(1, .5f, fade))); }
         }
 
         void OnDestroy() { foreach (var r in hidden) if (r != null) r.enabled = true; if (veil != null) Destroy(veil); if (game != null && game.world != null) game.world.SetVoidTint(Color.white, Color.white); }

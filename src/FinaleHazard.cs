@@ -27,7 +27,7 @@ void End(){if(shape=="portal")PendingPortals=Mathf.Max(0,PendingPortals-1);Destr
 /// each side of aim, and its radius grows from 75 to radius over the lifetime. The scythe covers
 /// about 74 degrees each side of aim, since cos is 0.28.
 /// </summary>
-bool Threatens(Vector2 p){var offset=p-(Vector2)transform.position;switch(shape){case "beam":return Vector2.Distance(V.ClosestOnSegment(offset,aim*55f,aim*radius),offset)<width;case "ring":float angle=V.Angle(offset);if(Mathf.Abs(Mathf.DeltaAngle(angle*Mathf.Rad2Deg,V.Angle(aim)*Mathf.Rad2Deg))<41.252964f)return false;float rr=Mathf.Lerp(75f,radius,Mathf.Clamp01((age-warning)/lifetime));return Mathf.Abs(offset.magnitude-rr)<width;case "scythe":return offset.magnitude<radius&&Vector2.Dot(aim,offset.normalized)>.28f;default:return offset.magnitude<radius;}}
+bool Threatens(Vector2 p){var offset=p-(Vector2)transform.position;switch(shape){case "beam":return Vector2.Distance(V.ClosestOnSegment(offset,aim*55f,aim*radius),offset)<width;case "ring":float angle=V.Angle(offset);if(Mathf.Abs(Mathf.DeltaAngle(angle*Mathf.Rad2Deg,V.Angle(aim)*Mathf.Rad2Deg))<41.252964f)return false;float ringRadius=Mathf.Lerp(75f,radius,Mathf.Clamp01((age-warning)/lifetime));return Mathf.Abs(offset.magnitude-ringRadius)<width;case "scythe":return offset.magnitude<radius&&Vector2.Dot(aim,offset.normalized)>.28f;default:return offset.magnitude<radius;}}
 /// <summary>
 /// Before activation the frame stays at 0. Fracture and portal loop at 12 frames a second; the
 /// other shapes play the 8 frames once over their lifetime.

@@ -73,7 +73,6 @@ public static class GameData
     /// </summary>
     public static float OpeningXpMultiplier(int level)=>level<=3?1.2f:level<=5?1.1f:1f;
     public const float XpMultiplier=1f;
-    public const float ComicTraversalSpawnDistance=300f;
     /// <summary>
     /// Stages 0 and 1 keep 30% of count and later stages keep 40%, rounded: count 20 gives 6 at
     /// stage 0 and 8 at stage 3.
@@ -93,12 +92,10 @@ public static class GameData
     // Color defaults to "ffffff" and ranged to false; armor is left at FoeProfile's default.
     FoeProfile P(string name,string sprite,string role,float hp,float speed,float reach,float windup,float dmg,int xp,string color="ffffff",bool ranged=false)=>
       new FoeProfile{name=name,sprite=sprite,role=role,hp=hp,speed=speed,reach=reach,windup=windup,damage=dmg,xp=xp,color=V.Hex(color),ranged=ranged};
-    // Reach for fox_mage and ember_courier reuses ComicTraversalSpawnDistance (300), and the xp
-    // for signal_relay reuses MaxLevel, so changing either constant changes those foes. Several
-    // kinds share a sprite, and ProjectileTint keys on that sprite.
+    // Several kinds share a sprite, and ProjectileTint keys on that sprite.
     profiles=new Dictionary<string,FoeProfile>{
       {"wolf",P("WOLF","wolf","wolf",90,115,75,.65f,16,40)},
-      {"fox_mage",P("FOX MAGE","fox_mage","fox",75,95,ComicTraversalSpawnDistance,.65f,17,40,ranged:true)},
+      {"fox_mage",P("FOX MAGE","fox_mage","fox",75,95,300,.65f,17,40,ranged:true)},
       {"bear",P("BEAR","bear","bear",320,80,220,.9f,28,60)},
       {"masked_usher",P("MASKED USHER","operative","shield",115,105,86,.8f,17,55,"e8cfaf")},
       {"bleed_gamer",P("REALITY BLEED GAMER","bleed_gamer","gamer",72,120,92,.62f,12,32)},
@@ -109,7 +106,7 @@ public static class GameData
       {"arcade_brawler",P("ARCADE BRAWLER","bear","rush",240,100,235,.95f,24,95,"c4baff")},
       {"patchforge_sentry",P("PATCHFORGE SENTRY","operative","shock",145,104,92,.8f,19,65,"c4d9ff")},
       {"static_channeler",P("STATIC CHANNELER","ritualist","spread",95,90,350,.95f,14,65,"b9ddff",true)},
-      {"ember_courier",P("EMBER COURIER","courier","skirmish",125,145,ComicTraversalSpawnDistance,.7f,19,75,"d9e8bd",true)},
+      {"ember_courier",P("EMBER COURIER","courier","skirmish",125,145,300,.7f,19,75,"d9e8bd",true)},
       {"relay_marksman",P("RELAY MARKSMAN","courier","precision",150,100,420,1.3f,32,85,"c2dbff",true)},
       {"corporate_enforcer",P("CORPORATE ENFORCER","operative","shield",260,102,100,.9f,27,110,"e8d7b6")},
       {"binding_technician",P("BINDING TECHNICIAN","ritualist","support",170,92,350,1.1f,22,100,"c1ffdd",true)},
@@ -123,7 +120,7 @@ public static class GameData
       {"build_overseer",P("BUILD OVERSEER","build_overseer","overseer",4000,75,360,1.5f,35,1000)},
       {"architect",P("THE ARCHITECT","architect","architect",6000,105,430,1.45f,37,1500,ranged:true)},
       {"carnage",P("CHAOS, THE SOVEREIGN","carnage","carnage",6200,128,215,1.2f,36,1600)},
-      {"signal_relay",P("GATEWAY RELAY","broadcast_drone","relay",240,0,420,2f,8,GameData.MaxLevel,"ffccaa",true)},
+      {"signal_relay",P("GATEWAY RELAY","broadcast_drone","relay",240,0,420,2f,8,30,"ffccaa",true)},
       {"ranked_tyrant",P("RANKED TYRANT","ranked_tyrant","miniboss_melee",2900,145,110,.7f,26,120)},
       {"stream_sniper",P("STREAM SNIPER","stream_sniper","miniboss_ranged",2800,165,420,.8f,23,150,ranged:true)},
       {"acquisition_warden",P("ACQUISITION WARDEN","acquisition_warden","miniboss_ranged",3200,145,430,.75f,32,240,ranged:true)},

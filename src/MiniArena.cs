@@ -35,7 +35,7 @@ namespace SeltaVik
                 Vector2Int c = Iso.Cell(foe.Position);
                 RectInt? room = null;
                 foreach (RectInt candidate in game.world.RoomRects)
-                    if (candidate.Contains(new Vector2Int(c.x, c.y))) { room = candidate; break; }
+                    if (candidate.Contains(c)) { room = candidate; break; }
                 RectInt actual = room ?? new RectInt(c.x - 6, c.y - 6, 13, 13);
                 arena.SetBounds(new Rect(actual.x + .55f, actual.y + .55f,
                     actual.width - 1.1f, actual.height - 1.1f));
@@ -110,7 +110,7 @@ namespace SeltaVik
                 Vector2 a = polygon[index], b = polygon[(index + 1) % 4];
                 SpriteRenderer edge = edges[index];
                 edge.enabled = true;
-                edge.transform.position = (Vector3)((a + b) * .5f);
+                edge.transform.position = (a + b) * .5f;
                 edge.transform.localRotation = Quaternion.Euler(0, 0, V.Angle(b - a) * Mathf.Rad2Deg);
                 Art.Fit(edge, new Vector2((b - a).magnitude, 3f));
                 edge.color = new Color(.8f, .16f, .25f, .55f);

@@ -29,21 +29,21 @@ public class Pickup : MonoBehaviour {
     } } }
     public static Pickup Create(Game g, Transform parent, Vector2 pos, string kind, int rarity=0, Item item=null, Vector2? from=null) {
         GameObject o=new GameObject("Pickup_"+kind); o.transform.SetParent(parent,false); o.transform.position=pos;
-        Pickup x=o.AddComponent<Pickup>(); x.game=g;x.kind=kind;x.rarity=rarity;x.item=item;
+        Pickup pickup=o.AddComponent<Pickup>(); pickup.game=g;pickup.kind=kind;pickup.rarity=rarity;pickup.item=item;
         // Drops that start within 4 units of their target skip the arc; arcTime stays 1 so the
         // pickup is Landed at once and its glows are not faded by arcTime.
-        if(from!=null && (from.Value-pos).sqrMagnitude>16f){x.arcOffset=from.Value-pos;x.arcTime=0;x.arcHeight=Random.Range(70f,120f);}
-        x.Build(); return x;
+        if(from!=null && (from.Value-pos).sqrMagnitude>16f){pickup.arcOffset=from.Value-pos;pickup.arcTime=0;pickup.arcHeight=Random.Range(70f,120f);}
+        pickup.Build(); return pickup;
     }
     Sprite ServiceSprite(bool back) {
         if(person.StartsWith("hero:")) {
             // The frame index wraps by frame count, so age can grow without limit.
-            SpriteSet hs=SpriteLibrary.Get(person.Substring(5)); Clip c=hs.Get("idle",back?"NE":"SW"); if(c==null || c.frames.Length==0) return null;
-            Sprite fs=c.frames[Mathf.FloorToInt(age*c.fps)%c.frames.Length]; visualSize=fs.bounds.size*hs.scale; return fs;
+            SpriteSet set=SpriteLibrary.Get(person.Substring(5)); Clip c=set.Get("idle",back?"NE":"SW"); if(c==null || c.frames.Length==0) return null;
+            Sprite frame=c.frames[Mathf.FloorToInt(age*c.fps)%c.frames.Length]; visualSize=frame.bounds.size*set.scale; return frame;
         }
         // The anchor is read from the top-left in pixels and turned into a bottom-up pivot
         // fraction for Sprite.Create.
-        if(prop.StartsWith("capital:")){ capital=capital??Json.Load("environments/capital/modules");Dictionary<string,object> cp=J.Obj(capital,prop.Substring(8));Texture2D ct=Resources.Load<Texture2D>("environments/capital/"+J.S(cp,"texture","").Replace(".png",""));if(ct==null)return null;Vector2 cp2=J.V2(J.Get(cp,"anchor"));visualSize=new Vector2(ct.width,ct.height)*J.F(cp,"native_scale",1);return Sprite.Create(ct,new Rect(0,0,ct.width,ct.height),new Vector2(cp2.x/ct.width,1-cp2.y/ct.height),1,0,SpriteMeshType.FullRect); }
+        if(prop.StartsWith("capital:")){ capital=capital??Json.Load("environments/capital/modules");Dictionary<string,object> cp=J.Obj(capital,prop.Substring(8));Texture2D ct=Resources.Load<Texture2D>("environments/capital/"+J.S(cp,"texture","").Replace(".png",""));if(ct==null)return null;Vector2 anchor=J.V2(J.Get(cp,"anchor"));visualSize=new Vector2(ct.width,ct.height)*J.F(cp,"native_scale",1);return Sprite.Create(ct,new Rect(0,0,ct.width,ct.height),new Vector2(anchor.x/ct.width,1-anchor.y/ct.height),1,0,SpriteMeshType.FullRect); }
         // Regions are counted from the top of the atlas, so y is flipped to Unity's bottom-origin
         // rect; the "sam" person reuses the "eli" regions.
         if(person.Length>0) { civilians=civilians??Json.Load("characters/civilians/regions");Texture2D t=Resources.Load<Texture2D>("characters/civilians/atlas");List<object> c=J.Arr(J.Obj(civilians,person=="sam"?"eli":person),back?"back":"front");if(t==null||c.Count<4)return null;float x=J.F(c[0],0),y=J.F(c[1],0),w=J.F(c[2],0),h=J.F(c[3],0);return Sprite.Create(t,new Rect(x,t.height-y-h,w,h),new Vector2(.5f,0),1,0,SpriteMeshType.FullRect); }
@@ -58,7 +58,7 @@ public class Pickup : MonoBehaviour {
         if(!person.StartsWith("hero:") && !prop.StartsWith("capital:"))visualSize=person.Length>0?new Vector2(140,138):new Vector2(160,prop=="comms"?112:92); lift=0; FitVisual();
     }
     public static Pickup CreateService(Game g, Transform parent, Vector2 pos, string key, string title, string person, string prop) {
-        GameObject o=new GameObject("Service_"+key);o.transform.SetParent(parent,false);o.transform.position=pos;Pickup x=o.AddComponent<Pickup>();x.game=g;x.kind="service";x.key=key;x.title=title;x.person=person??"";x.prop=prop??"";x.Build();return x;
+        GameObject o=new GameObject("Service_"+key);o.transform.SetParent(parent,false);o.transform.position=pos;Pickup pickup=o.AddComponent<Pickup>();pickup.game=g;pickup.kind="service";pickup.key=key;pickup.title=title;pickup.person=person??"";pickup.prop=prop??"";pickup.Build();return pickup;
     }
     void Build() {
         if(kind=="service"){ BuildService(); return; }
@@ -129,17 +129,17 @@ public class Pickup : MonoBehaviour {
         // freshly thrown drop starts dark.
         if(aura!=null) { Color c= kind=="portal"||kind=="lift"?new Color(.62f,.5f,1f):kind=="node"?new Color(.45f,.85f,1f):Objective?new Color(1,.6f,.25f):LabelColor;float p=.75f+Mathf.Sin(age*3)*.15f;float size= kind=="portal"||kind=="lift"?260:kind=="chest"?150:Objective?140:70;aura.color=V.A(c,(opened?.1f:kind=="gold"?.18f:.35f)*p*arcTime);Art.Fit(aura,new Vector2(size,size*.5f)); }
         // While an encounter runs, loot glow is muted unless the loot-labels control is held.
-        bool pileBusy=game.encounterActive && !Controls.Held(Act.LootLabels);
+        bool lootMuted=game.encounterActive && !Controls.Held(Act.LootLabels);
         // This runs after the aura is sized above, so the 0.62 shrink does not compound from frame
         // to frame.
-        if(aura!=null && pileBusy && (kind=="equipment"||kind=="gold"||kind=="health")){ aura.color=V.A(aura.color,aura.color.a*.47f);aura.transform.localScale*=.62f; }
-        if(beam!=null){float pulse=.8f+Mathf.Sin(age*4)*.2f, gate=pileBusy?.3f:1f;beam.color=V.A(beam.color,.5f*pulse*arcTime*gate);beamCore.color=V.A(beamCore.color,.75f*pulse*arcTime*gate);}
+        if(aura!=null && lootMuted && (kind=="equipment"||kind=="gold"||kind=="health")){ aura.color=V.A(aura.color,aura.color.a*.47f);aura.transform.localScale*=.62f; }
+        if(beam!=null){float pulse=.8f+Mathf.Sin(age*4)*.2f, gate=lootMuted?.3f:1f;beam.color=V.A(beam.color,.5f*pulse*arcTime*gate);beamCore.color=V.A(beamCore.color,.75f*pulse*arcTime*gate);}
         // The pillar is 100 units tall below rarity 3 and 155 from rarity 3 up, and those higher
         // rarities keep a small pillar even while muted.
-        if(pillar!=null){Color c=ItemCatalog.Colors[Mathf.Clamp(rarity,0,ItemCatalog.Colors.Length-1)];float h=rarity<3?100:155;pillar.enabled=!pileBusy || rarity>=3;if(pileBusy){pillar.transform.localPosition=new Vector3(0,25);Art.Fit(pillar,new Vector2(16,50));pillar.color=V.A(c,.25f*arcTime);}else{pillar.transform.localPosition=new Vector3(0,h*.5f);Art.Fit(pillar,new Vector2(28,h));pillar.color=V.A(c,(.28f+.04f*rarity)*arcTime);}
+        if(pillar!=null){Color c=ItemCatalog.Colors[Mathf.Clamp(rarity,0,ItemCatalog.Colors.Length-1)];float h=rarity<3?100:155;pillar.enabled=!lootMuted || rarity>=3;if(lootMuted){pillar.transform.localPosition=new Vector3(0,25);Art.Fit(pillar,new Vector2(16,50));pillar.color=V.A(c,.25f*arcTime);}else{pillar.transform.localPosition=new Vector3(0,h*.5f);Art.Fit(pillar,new Vector2(28,h));pillar.color=V.A(c,(.28f+.04f*rarity)*arcTime);}
             // Each of the five motes rises with a phase offset of 0.2 and loops about every 2.5 s,
             // fading in and out through a sine over its climb.
-            for(int i=0;i<motes.Length;i++){float u=Mathf.Repeat(age*.4f+i*.2f,1);motes[i].enabled=!pileBusy;motes[i].transform.localPosition=new Vector3(Mathf.Sin(i+age)*10,u*h);Art.Fit(motes[i],new Vector2(5,8));motes[i].color=V.A(c,Mathf.Sin(u*Mathf.PI)*.65f*arcTime);}}
+            for(int i=0;i<motes.Length;i++){float u=Mathf.Repeat(age*.4f+i*.2f,1);motes[i].enabled=!lootMuted;motes[i].transform.localPosition=new Vector3(Mathf.Sin(i+age)*10,u*h);Art.Fit(motes[i],new Vector2(5,8));motes[i].color=V.A(c,Mathf.Sin(u*Mathf.PI)*.65f*arcTime);}}
         if(ringA!=null) {
             ringA.transform.localRotation=Quaternion.Euler(0,0,age*25);ringA.color=V.A(Color.white,.6f+Mathf.Sin(age*2)*.2f);
             bool big= kind=="portal"||kind=="lift";ringB.transform.localPosition=new Vector3(0,big?80:40);Art.Fit(ringB,big?new Vector2(150,170):new Vector2(60,80));ringB.transform.localRotation=Quaternion.Euler(0,0,-age*40);ringB.color=V.A(Color.white,.75f);

@@ -327,14 +327,14 @@ namespace SeltaVik
             // no second refund.
             if (loadedVersion >= SaveVersion) return;
             int refund = 0;
-            Action<object> items = list => { foreach (object o in J.Arr(list)) refund += MigrateItem(o); };
+            Action<object> migrateList = list => { foreach (object o in J.Arr(list)) refund += MigrateItem(o); };
             foreach (KeyValuePair<string, object> kv in loadouts)
             {
-                Dictionary<string, object> lo = J.Obj(kv.Value);
-                items(J.Get(lo, "backpack")); items(J.Get(lo, "stash"));
-                foreach (KeyValuePair<string, object> e in J.Obj(lo, "equipped")) refund += MigrateItem(e.Value);
+                Dictionary<string, object> loadout = J.Obj(kv.Value);
+                migrateList(J.Get(loadout, "backpack")); migrateList(J.Get(loadout, "stash"));
+                foreach (KeyValuePair<string, object> e in J.Obj(loadout, "equipped")) refund += MigrateItem(e.Value);
             }
-            if (endgame.ContainsKey("inbox")) items(endgame["inbox"]);
+            if (endgame.ContainsKey("inbox")) migrateList(endgame["inbox"]);
             // Refunds are added to any "materials" already in endgame rather than replacing them;
             // with 40 stored and a refund of 15 the result is 55. Zero refund leaves the key
             // untouched.

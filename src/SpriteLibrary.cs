@@ -89,14 +89,14 @@ namespace SeltaVik
             // The pivot is the foot point measured from the cropped region's bottom-left, as a
             // fraction of the region. With margin.x = 20, foot.x = 60 and width 80, the pivot x is
             // (60 - 20) / 80 = 0.5.
-            float losLeft = foot.x - margin.x;
+            float footFromLeft = foot.x - margin.x;
             // The foot's Y is measured top-down on the full canvas, so the distance from the
             // region's bottom is the top margin plus the region height minus foot.y. This can go
             // below zero or above the height, which puts the pivot outside the sprite. Unity
             // accepts that, and it keeps the feet fixed while the crop changes from frame to
             // frame.
-            float losBottom = margin.y + region.height - foot.y;
-            var pivot = new Vector2(losLeft / region.width, losBottom / region.height);
+            float footFromBottom = margin.y + region.height - foot.y;
+            var pivot = new Vector2(footFromLeft / region.width, footFromBottom / region.height);
             // Pixels-per-unit is 1, so one texel is one world unit before SpriteSet.scale is
             // applied. Pivot offsets in ApplyFixes are in those same pixel units.
             return Sprite.Create(tex, r, pivot, 1f);
@@ -666,7 +666,7 @@ namespace SeltaVik
                     set.clips["attack_" + pose + "_" + k] = new Clip { frames = strike, fps = 9f, contact = 3 };
                 }
             }
-            set.scale = 5.43f / 5.43f;
+            set.scale = 1f;
         }
 
         // One cell list per direction for idle, walk, attack, ability, hit
@@ -724,7 +724,7 @@ namespace SeltaVik
                     clip.frames[i] = Frame(tex, J.R(cells[i]), new Rect(), foot);
                 set.clips[kv.Key] = clip;
             }
-            set.scale = 1.145f / 1.145f;
+            set.scale = 1f;
         }
 
         // ---- Patchwork Titan (regions + named animations)

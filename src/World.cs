@@ -136,11 +136,11 @@ namespace SeltaVik
             foreach (var room in layout.rooms)
             {
                 rooms.Add(new RectInt(room.center.x - 7, room.center.y - 7, 15, 15));
-                zones.Add(new Zone { name = room.id.Replace('_', ' ').ToUpperInvariant(), at = (Vector2)room.center });
+                zones.Add(new Zone { name = room.id.Replace('_', ' ').ToUpperInvariant(), at = room.center });
             }
             int r = DeadnetLayout.ArenaRadius;
             rooms.Add(new RectInt(layout.arenaCenter.x - r, layout.arenaCenter.y - r, r * 2 + 1, r * 2 + 1));
-            zones.Add(new Zone { name = "THE CORE", at = (Vector2)layout.arenaCenter });
+            zones.Add(new Zone { name = "THE CORE", at = layout.arenaCenter });
             Finish();
         }
 
