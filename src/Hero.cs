@@ -1326,7 +1326,7 @@ namespace SeltaVik {
         int hit = 0;
         // Breach Thrust without line pierce hits only the first foe found.
         foreach (Foe foe in game.Enemies()) { Vector2 to = foe.Position - Position; if (to.magnitude > move.reach + foe.HitRadius || Vector2.Dot(aim, to.normalized) < cone || !game.world.ClearSight(Position, foe.Position)) continue; foe.TakeDamage(damage, Position, critical, kind == "paladin" ? "holy" : "physical"); hit++; if (kind == "codebreaker" && variant == 2 && !foe.boss) foe.knock = to.normalized * 255; game.Burst(foe.Position + new Vector2(0, 45), 45, color, 0.2f, 3, V.Angle(aim)); if (kind == "codebreaker" && variant == 1 && !move.linePierce) break; }
-        if (hit > 0) { if (kind == "paladin") { resource = Mathf.Min(100, resource + 3); if (variant == 2) { wardTime = Mathf.Max(wardTime, move.wardSeconds > 0 ? move.wardSeconds : 0.55f); wardStrength = Mathf.Min(wardTime > 0 ? wardStrength : 1, move.wardSeconds > 0 ? move.wardMultiplier : 0.85f); } }
+        if (hit > 0) { if (kind == "paladin") { resource = Mathf.Min(100, resource + 3); if (variant == 2) { wardStrength = Mathf.Min(wardTime > 0 ? wardStrength : 1, move.wardSeconds > 0 ? move.wardMultiplier : 0.85f); wardTime = Mathf.Max(wardTime, move.wardSeconds > 0 ? move.wardSeconds : 0.55f); } }
             if (move.wardSeconds > 0 && kind == "codebreaker") { wardTime = Mathf.Max(wardTime, move.wardSeconds); wardStrength = move.wardMultiplier; } }
         game.Burst(Position + aim * 40 + new Vector2(0, 45), move.reach, color, 0.22f, 4, V.Angle(aim));
     }

@@ -13,7 +13,7 @@ namespace SeltaVik.Tests
         static void Frames(int n) { for (int i = 0; i < n; i++) EngineHost.Frame(); }
 
         // A new run on the title screen's path, with the save in a fresh temporary folder.
-        static Game Play()
+        static Game Play(string hero = "seltavik")
         {
             Environment.SetEnvironmentVariable("PERSISTENT_DATA_PATH", Path.Combine(Path.GetTempPath(), "seltavik-tests-" + Guid.NewGuid().ToString("N")));
             EngineHost.Reset();
@@ -21,7 +21,7 @@ namespace SeltaVik.Tests
             game.automated = true;
             Prefs.fullCampaignCompleted = false;
             Frames(2);
-            game.NewGame("seltavik");
+            game.NewGame(hero);
             Frames(2);
             game.menus.PendingContinue();
             Frames(3);
@@ -113,6 +113,27 @@ namespace SeltaVik.Tests
             boss.hp = 1;
             Assert.True(SkillField.Create(game, game.hero, at, "gravity", 1e6f, 300f).Tick(.1f));
             Assert.True(boss.dead && minion.dead);
+        }
+
+        // A Halo Sweep that connects after Protective Field's stronger ward has run out blocks its own 15%.
+        [Fact]
+        public void HaloSweepWardsFifteenPercent()
+        {
+            var game = Play("paladin");
+            var hero = game.hero;
+            hero.level = 10; hero.tree.sustained = 2;
+            float Hit() { hero.hp = hero.maxHp; hero.TakeDamage(100, hero.Position - hero.facing.normalized * 100); return hero.maxHp - hero.hp; }
+            Assert.True(hero.Cast(1));
+            Frames(600);
+            Assert.Equal(0, hero.wardTime);
+            float bare = Hit();
+            var wolf = game.SpawnEnemy("wolf", hero.Position + new Vector2(60f, 0f));
+            wolf.maxHp = wolf.hp = 100000;
+            hero.resource = 100;
+            Assert.True(hero.CoreAttack());
+            Frames(20);
+            Assert.True(hero.wardTime > 0 && wolf.hp < wolf.maxHp);
+            Assert.Equal(bare * .85f, Hit(), 2);
         }
 
         // Chapter 4's sabotage beat, resumed and started as play starts it, places its nodes and counts them in the objective.
